@@ -69,7 +69,7 @@ namespace AltaRio
                 // in case the scale is negative. It is 0 with no float collider.
                 if (s.m_floatCollider != null) { return Mathf.Abs(s.m_floatCollider.size.z * s.m_floatCollider.transform.lossyScale.z); }
             }
-            catch (Exception ex) { DraravoProfessions.Api.Oops("AltaRio/ShipSpeed.cs", ex); }
+            catch (Exception ex) { VargheimProfessions.Api.Oops("AltaRio/ShipSpeed.cs", ex); }
             return 0f;
         }
 
@@ -214,7 +214,7 @@ namespace AltaRio
             private static void Awake(Ship __instance)
             {
                 try { ShipSpeed.Apply(__instance); }
-                catch (Exception ex) { DraravoProfessions.Api.Oops("AltaRio/ShipSpeed.cs", ex); }
+                catch (Exception ex) { VargheimProfessions.Api.Oops("AltaRio/ShipSpeed.cs", ex); }
             }
 
             [HarmonyPatch(typeof(ZNetScene), "Awake"), HarmonyPostfix, HarmonyPriority(Priority.Last)]

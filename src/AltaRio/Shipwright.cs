@@ -5,7 +5,7 @@ using System.Reflection;
 using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
-using DraravoProfessions;
+using VargheimProfessions;
 
 namespace AltaRio
 {

@@ -5,15 +5,15 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using UnityEngine;
-using DraravoProfessions;
+using VargheimProfessions;
 
 namespace EltaLor
 {
     [BepInPlugin(Guid, "EltaLor", Version)]
-    [BepInDependency("fentetor.draravo.professions", "0.4.0")]
+    [BepInDependency("fentetor.vargheim.professions", "0.4.0")]
     public class Plugin : BaseUnityPlugin
     {
-        public const string Guid = "fentetor.draravo.exploration";
+        public const string Guid = "fentetor.vargheim.exploration";
         public const string Version = "1.1.1";
         private const string Prof = "Exploration";
         // Typed perk thresholds bound in Awake; the perk list and the patches BOTH read .Value so they cannot drift.

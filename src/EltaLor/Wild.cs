@@ -4,7 +4,7 @@ using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
-using DraravoProfessions;
+using VargheimProfessions;
 
 namespace EltaLor
 {

@@ -4,16 +4,16 @@ using HarmonyLib;
 using BepInEx;
 using BepInEx.Configuration;
 using UnityEngine;
-using DraravoProfessions;
+using VargheimProfessions;
 
 namespace PelvoTro
 {
     [BepInPlugin(Guid, "PelvoTro", Version)]
-    [BepInDependency("fentetor.draravo.professions", "0.4.0")]
+    [BepInDependency("fentetor.vargheim.professions", "0.4.0")]
     [BepInDependency("shudnal.Seasons", BepInDependency.DependencyFlags.SoftDependency)]
     public class Plugin : BaseUnityPlugin
     {
-        public const string Guid = "fentetor.draravo.ranching";
+        public const string Guid = "fentetor.vargheim.ranching";
         public const string Version = "1.2.1";
         private const string Prof = "Ranching";
 

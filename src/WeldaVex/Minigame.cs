@@ -4,7 +4,7 @@ using System.Text;
 using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
-using DraravoProfessions;
+using VargheimProfessions;
 
 namespace WeldaVex
 {

@@ -5,22 +5,22 @@ using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
-using DraravoProfessions;
+using VargheimProfessions;
 
-// Cooking for fentetor.draravo.professions: preserved food, camp cook, a signature dish
+// Cooking for fentetor.vargheim.professions: preserved food, camp cook, a signature dish
 // and a feast. Food is tagged with the cook at the moment of crafting or taking it off
 // a station, so tooltip, eat toast and effects all read the same source.
 
 namespace ZalteNor
 {
     [BepInPlugin(Guid, "ZalteNor", Version)]
-    [BepInDependency("fentetor.draravo.professions", "0.4.0")]
+    [BepInDependency("fentetor.vargheim.professions", "0.4.0")]
     public class Plugin : BaseUnityPlugin
     {
         /// <summary>
         /// Also used as the Harmony instance id in Awake.
         /// </summary>
-        public const string Guid = "fentetor.draravo.cooking";
+        public const string Guid = "fentetor.vargheim.cooking";
         public const string Version = "1.2.0";
         private const string Prof = "Cooking";
         /// <summary>

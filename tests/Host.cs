@@ -1,0 +1,67 @@
+// The tests' host: once per process it does what the start does (the loader on <repo>/plugins with a
+// fresh config folder, then the stand-in game, then a few frames), so every test class in the
+// "Pack" collection drives the same loaded pack.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using BepInEx;
+using BepInEx.Bootstrap;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests
+{
+    public static class Host
+    {
+        private static bool s_booted;
+
+        /// <summary>
+        /// Every line the loader logged, the engine's Debug.Log* lines too.
+        /// </summary>
+        public static List<string> Log => BepInEx.Logging.Logger.Lines;
+
+        public static void Boot()
+        {
+            if (s_booted) return;
+            s_booted = true;
+            BepInEx.Logging.Logger.Echo = false;
+            Chainloader.Start(Path.Combine(Repo(), "plugins"), Path.Combine(Path.GetTempPath(), "vargheim-tests-" + Guid.NewGuid().ToString("N")));
+            World.Boot();
+            Frames(5);
+        }
+
+        public static void Frames(int n, float dt = 0.02f)
+        {
+            for (int i = 0; i < n; i++) EngineLoop.Frame(dt);
+        }
+
+        /// <summary>
+        /// The loaded plug-in of that GUID (its Config holds its settings).
+        /// </summary>
+        public static BaseUnityPlugin Plugin(string guid) => Chainloader.PluginInfos[guid].Instance;
+
+        // The folder holding the solution, above the tests; else the one they were built from.
+        private static string Repo()
+        {
+            for (var d = new DirectoryInfo(AppContext.BaseDirectory); d != null; d = d.Parent)
+            {
+                if (d.GetFiles("*.sln*").Length > 0) return d.FullName;
+            }
+            return typeof(Host).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == "RepoRoot").Value;
+        }
+    }
+
+    public class PackFixture
+    {
+        public PackFixture() => Host.Boot();
+    }
+
+    [CollectionDefinition("Pack")]
+    public class PackCollection : ICollectionFixture<PackFixture>
+    {
+    }
+}

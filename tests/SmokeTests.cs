@@ -1,0 +1,41 @@
+// Smoke test of the build (issue 2, section 8): the pack loads through the loader as the start uses it.
+using System.Linq;
+using BepInEx.Bootstrap;
+using SolsaNor;
+using Xunit;
+
+namespace Tests
+{
+    [Collection("Pack")]
+    public class SmokeTests
+    {
+        private const string Core = "fentetor.vargheim.professions";
+
+        [Fact]
+        public void CoreAndAllTwelvePlugInsLoadInOrderWithNoWarning()
+        {
+            var load = Host.Log.TakeWhile(l => !l.Contains("Chainloader startup complete")).ToList();
+            var guids = Pack.Guids.Prepend(Core).ToList();
+            Assert.Equal(13, guids.Count);
+            Assert.All(guids, g => Assert.True(Chainloader.PluginInfos.ContainsKey(g), g + " was not loaded"));
+
+            // Dependencies load first, the core before every plug-in of the pack.
+            int At(string guid) => load.FindIndex(l => l.StartsWith("[Info   : BepInEx] Loading [" + Chainloader.PluginInfos[guid].Metadata.Name + " "));
+            foreach (var g in guids)
+            {
+                Assert.True(At(g) >= 0, g + " has no Loading line");
+                foreach (var d in Chainloader.PluginInfos[g].Dependencies.Where(d => Chainloader.PluginInfos.ContainsKey(d.DependencyGUID)))
+                {
+                    Assert.True(At(d.DependencyGUID) < At(g), d.DependencyGUID + " loaded after " + g);
+                }
+                Assert.True(g == Core || At(Core) < At(g), "the core loaded after " + g);
+
+                var name = Chainloader.PluginInfos[g].Metadata.Name;
+                Assert.Contains(load, l => l.StartsWith("[Info   : " + name + "] ") && l.EndsWith(" loaded."));
+            }
+
+            // No plug-in skipped or failed, and no warning (SafePatch's go through each plug-in's Logger).
+            Assert.Empty(load.Where(l => l.StartsWith("[Warning") || l.StartsWith("[Error") || l.StartsWith("[Fatal")));
+        }
+    }
+}
