@@ -40,6 +40,52 @@ namespace Tests
         }
 
         /// <summary>
+        /// Sets the local player's skill (CheatRaiseSkill), then takes the profession in the
+        /// Professions window, or leaves it at level 0.
+        /// </summary>
+        public static void Profession(string prof, int level)
+        {
+            Player p = Player.m_localPlayer;
+            p.GetSkills().CheatRaiseSkill(prof, level);
+            if (p.m_customData.ContainsKey("vp_prof_" + prof) != level > 0) Window((level > 0 ? "Take " : "Leave ") + prof);
+        }
+
+        /// <summary>
+        /// Opens the Professions window (F8), clicks the button, shuts it; returns what it drew.
+        /// </summary>
+        public static List<string> Window(string button)
+        {
+            EngineLoop.Press(KeyCode.F8);
+            Frames(1);
+            if (!EngineLoop.Drawn.Contains("Professions")) { EngineLoop.Press(KeyCode.F8); Frames(1); }
+            EngineLoop.Click(button);
+            Frames(1);
+            var drawn = new List<string>(EngineLoop.Drawn);
+            EngineLoop.Press(KeyCode.F8);
+            Frames(1);
+            return drawn;
+        }
+
+        /// <summary>
+        /// Puts n of the item prefab in the local player's inventory; returns the last stack.
+        /// </summary>
+        public static ItemDrop.ItemData Give(string prefab, int n = 1)
+        {
+            GameObject go = ObjectDB.instance.GetItemPrefab(prefab);
+            Player.m_localPlayer.GetInventory().AddItem(go, n);
+            return Player.m_localPlayer.GetInventory().GetAllItems().FindLast(i => i.m_dropPrefab == go);
+        }
+
+        /// <summary>
+        /// Unequips and removes everything the local player carries.
+        /// </summary>
+        public static void ClearInventory()
+        {
+            Player p = Player.m_localPlayer;
+            foreach (ItemDrop.ItemData i in p.GetInventory().GetAllItems().ToArray()) { p.UnequipItem(i); p.GetInventory().RemoveItem(i); }
+        }
+
+        /// <summary>
         /// The loaded plug-in of that GUID (its Config holds its settings).
         /// </summary>
         public static BaseUnityPlugin Plugin(string guid) => Chainloader.PluginInfos[guid].Instance;
