@@ -106,7 +106,7 @@ namespace VargheimWeaponsmithing
             // Each line after the first gets a newline before it, so an item with no tags produces
             // an empty string.
             string s = "";
-            if (Tag(i, "vp_quench") != null) s += "\n<color=#c9a84c>Quenched</color> (+" + Mathf.RoundToInt(QuenchBonus.Value * 100) + "% durability)";
+            if (Tag(i, "vp_quench") != null) s += "<color=#c9a84c>Quenched</color> (+" + Mathf.RoundToInt(QuenchBonus.Value * 100) + "% durability)";
             if (Tag(i, "vp_balanced") != null) s += (s.Length > 0 ? "\n" : "") + "<color=#ffd27a>Balanced</color>: " + Mathf.RoundToInt(BalanceCut.Value * 100) + "% less stamina per swing";
             var by = Tag(i, "vp_masterwork");
             if (by != null) s += (s.Length > 0 ? "\n" : "") + "<color=#ffd27a>Masterwork</color>: +" + Mathf.RoundToInt(MasterBonus.Value * 100) + "% damage. Forged by " + by;
