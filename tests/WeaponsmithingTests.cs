@@ -87,7 +87,7 @@ namespace Tests
         {
             ItemDrop.ItemData stone = Host.Give("VP_Whetstone", 3);
             m_player.m_hovering = m_player.gameObject;
-            m_player.UseItem(m_player.GetInventory(), stone, false);
+            Assert.True(m_player.UseItem(m_player.GetInventory(), stone, false));
             Assert.False(m_player.GetSEMan().HaveStatusEffect("VP_Sharpened".GetStableHashCode()));
             Assert.Equal(2, stone.m_stack);
             m_player.m_hovering = null;
