@@ -20,6 +20,7 @@ public static class World
               "MeadStaminaLingering MeadPoisonResist MeadFrostResist MeadTasty MeadEitrMinor BarleyWine"),
         ('t', "Hammer Cultivator"), ('r', "FishingRod"), ('p', "PickaxeAntler"), ('x', "AxeBronze"), ('w', "SwordBronze"),
         ('a', "ArmorBronzeChest"), ('l', "ArmorBronzeLegs"), ('h', "HelmetBronze"), ('s', "Fish1"),
+        ('e', "StaffFireball"),
     };
 
     private static GameObject s_root;
@@ -136,6 +137,12 @@ public static class World
             s.m_food = 20f;
             s.m_foodStamina = 20f;
             s.m_foodBurnTime = 600f;
+        }
+        if (kind == 'e')
+        {
+            s.m_itemType = ItemDrop.ItemData.ItemType.TwoHandedWeapon;
+            s.m_skillType = Skills.SkillType.ElementalMagic;
+            s.m_attack.m_attackEitr = 20f;
         }
         if ("trpxwalh".IndexOf(kind) < 0) return;
         s.m_useDurability = true;

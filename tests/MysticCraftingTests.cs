@@ -1,0 +1,192 @@
+// VargheimMysticCrafting (issue 10), Plugin.cs: gem gates, the gem furnace, the socket cap,
+// Appraiser and Attuned focus, Master cutter; with the jewelcrafting mod's stand-in loaded.
+using System;
+using System.Linq;
+using HarmonyLib;
+using UnityEngine;
+using Xunit;
+
+namespace Tests
+{
+    // What both Alchemist test classes do: take the profession in the window, give, craft, count, reset.
+    internal static class Alch
+    {
+        public const string Prof = "Jewelcrafting";
+        public static Player P => Player.m_localPlayer;
+        public static Inventory Inv => P.GetInventory();
+        public static System.Collections.Generic.List<string> Center => MessageHud.instance.m_center;
+        public static System.Collections.Generic.List<string> Notes => MessageHud.instance.m_topLeft;
+
+        // Takes (level > 0) or leaves the profession through the Professions window, then sets its skill.
+        public static void Level(int level, string prof = Prof)
+        {
+            if (P.m_customData.ContainsKey("vp_prof_" + prof) != level > 0)
+            {
+                EngineLoop.Press(KeyCode.F8);
+                EngineLoop.Click((level > 0 ? "Take " : "Leave ") + prof);
+                Host.Frames(1);
+                EngineLoop.Press(KeyCode.F8);
+                Host.Frames(1);
+            }
+            P.GetSkills().CheatRaiseSkill(prof, level);
+        }
+
+        public static ItemDrop.ItemData Give(string prefab, int n = 1)
+        {
+            Inv.AddItem(ObjectDB.instance.GetItemPrefab(prefab), n);
+            return Inv.GetAllItems().Last(i => i.m_dropPrefab.name == prefab);
+        }
+
+        public static int Count(string prefab) => Inv.GetAllItems().Where(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab).Sum(i => i.m_stack);
+
+        public static void Craft(string item, Recipe r = null) => InventoryGui.instance.Craft(P, r ?? ObjectDB.instance.m_recipes.Find(x => x.name == "Recipe_" + item));
+
+        // Calls the jewelcrafting mod the way its own UI would.
+        public static object Jc(string type, string method, params object[] args) => AccessTools.Method(AccessTools.TypeByName("Jewelcrafting." + type), method).Invoke(null, args);
+
+        // A time step long enough for throttled messages to show again.
+        public static void Later() => Host.Frames(1, 3.5f);
+
+        public static void Reset()
+        {
+            Level(0);
+            Level(0, "Building");
+            P.GetSkills().GetSkill((Skills.SkillType)Math.Abs(Prof.GetStableHashCode())).m_accumulator = 0f;
+            if (P.GetCurrentWeapon() != null) P.UnequipItem(P.GetCurrentWeapon());
+            Inv.GetAllItems().Clear();
+            Inv.UpdateTotalWeight();
+            P.m_customData.Remove("vp_day_vp_panacea");
+            foreach (string se in "VP_KitCooldown VP_PotionCooldown VP_FieldDressing Potion_poisonresist Poison VP_DraughtOfVigour VP_DeepBreath VP_StarWard VP_WarriorsDraught VP_NemesisBane VP_LoxVitality VP_Nightsight".Split(' '))
+                P.GetSEMan().RemoveStatusEffect(se.GetStableHashCode());
+            P.SetHealth(P.GetMaxHealth());
+            ZNet.instance.m_adminOrHost = false;
+            Center.Clear();
+            Notes.Clear();
+            UnityEngine.Random.InitState(Environment.TickCount);
+        }
+    }
+
+    [Collection("Pack")]
+    public class MysticCraftingTests : IDisposable
+    {
+        public void Dispose() => Alch.Reset();
+
+        [Fact]
+        public void GemGatesHoldAdvancedCutsBelow35ButNotDiscoveryOrBypass()
+        {
+            Recipe advanced = ObjectDB.instance.m_recipes.Find(r => r.name == "Recipe_Advanced_Red");
+            Alch.Give("Simple_Red", 4);
+            Alch.Level(34);
+            Assert.True(Alch.P.HaveRequirements(advanced, true, 1, 1));
+            Alch.Craft("Advanced_Red");
+            Assert.Equal(0, Alch.Count("Advanced_Red"));
+
+            ZNet.instance.m_adminOrHost = true;
+            Alch.Craft("Advanced_Red");
+            Assert.Equal(1, Alch.Count("Advanced_Red"));
+            ZNet.instance.m_adminOrHost = false;
+
+            Alch.Level(35);
+            Alch.Craft("Advanced_Red");
+            Assert.Equal(2, Alch.Count("Advanced_Red"));
+            Assert.Equal(0, Alch.Count("Simple_Red"));
+            Alch.Level(54);
+            Alch.Craft("Perfect_Red");
+            Assert.Equal(0, Alch.Count("Perfect_Red"));
+        }
+
+        [Fact]
+        public void GemFurnaceRefusesALockedGemAndTakesTheFirstUnlockedOne()
+        {
+            Smelter furnace = World.Spawn("JC_Gemstone_Furnace", new Vector3(300f, 0f, 0f)).GetComponent<Smelter>();
+            try
+            {
+                Alch.Later();
+                Alch.Level(35);
+                ItemDrop.ItemData advanced = Alch.Give("Advanced_Red");
+                Alch.Give("Simple_Red");
+                Assert.False(furnace.OnAddOre(null, Alch.P, advanced));
+                Assert.Contains("You need Alchemist 55 to refine that gem.", Alch.Center);
+                Assert.Equal(1, Alch.Count("Advanced_Red"));
+
+                // No item given: Advanced_Red (locked, listed first) is passed over for Simple_Red.
+                Assert.True(furnace.OnAddOre(null, Alch.P, null));
+                Assert.Equal(0, Alch.Count("Simple_Red"));
+                Assert.Equal(1, Alch.Count("Advanced_Red"));
+            }
+            finally { UnityEngine.Object.Destroy(furnace.gameObject); }
+        }
+
+        [Fact]
+        public void SocketCapFollowsTheLevelAndLiftsUnderBypass()
+        {
+            ItemDrop.ItemData sword = Alch.Give("SwordBronze");
+            bool Add() => (bool)Alch.Jc("GemStones", "AddSocket", sword);
+            Alch.Later();
+            Assert.True(Add());
+            Assert.False(Add());
+            Assert.Contains("You can add 1 socket at your Alchemist level.", Alch.Center);
+
+            Alch.Level(35);
+            Assert.True(Add());
+            Assert.False(Add());
+            Alch.Later();
+            Assert.False(Add());
+            Assert.Contains("You can add 2 sockets at your Alchemist level.", Alch.Center);
+
+            ZNet.instance.m_adminOrHost = true;
+            Assert.True(Add());
+            Assert.False(Add());
+            Assert.Equal(",,", sword.m_customData["org.bepinex.plugins.jewelcrafting#Jewelcrafting.Sockets"]);
+        }
+
+        [Fact]
+        public void AppraiserFillsFusionBoxesAQuarterFaster()
+        {
+            ItemDrop.ItemData box = Alch.Give("JC_Fusion_Box");
+            Alch.Level(74);
+            Alch.Jc("FusionBoxSetup", "IncreaseBoxProgress", box, new[] { 4f, 2f });
+            Alch.Level(75);
+            Alch.Jc("FusionBoxSetup", "IncreaseBoxProgress", box, new[] { 4f, 2f });
+            Assert.Equal(6f + 7.5f, (float)Alch.Jc("FusionBoxSetup", "Progress", box), 3);
+        }
+
+        [Fact]
+        public void AttunedStaffsCostLessEitrAndSaySo()
+        {
+            Recipe recipe = ScriptableObject.CreateInstance<Recipe>();
+            recipe.m_item = ObjectDB.instance.GetItemPrefab("StaffFireball").GetComponent<ItemDrop>();
+            Alch.Level(59);
+            Alch.Craft(null, recipe);
+            Alch.Level(60);
+            Alch.Craft(null, recipe);
+            var staffs = Alch.Inv.GetAllItems().Where(i => i.m_dropPrefab.name == "StaffFireball").ToList();
+            Assert.False(staffs[0].m_customData.ContainsKey("vp_attuned"));
+            ItemDrop.ItemData staff = staffs[1];
+            Assert.Equal("Player", staff.m_customData["vp_attuned"]);
+            Assert.Contains("Attuned</color>: 10% less eitr. Made by Player", ItemDrop.ItemData.GetTooltip(staff, 1, false, 0f));
+
+            Alch.P.UseItem(Alch.Inv, staff, true);
+            Alch.P.AddStamina(100f);
+            Assert.True(Alch.P.StartAttack(null, false));
+            Assert.Equal(18f, Traverse.Create(Alch.P).Field("m_currentAttack").GetValue<Attack>().GetAttackEitr(), 3);
+        }
+
+        [Fact]
+        public void MasterCutterTurnsOneSimpleGemInTenPerfect()
+        {
+            Alch.Level(100);
+            Alch.Give("Uncut_Red_Stone", 2);
+            UnityEngine.Random.value = 0.05f;
+            Alch.Craft("Simple_Red");
+            Assert.Equal(0, Alch.Count("Simple_Red"));
+            Assert.Equal(1, Alch.Count("Perfect_Red"));
+            Assert.Contains("Master cutter: a perfect gem!", Alch.Center);
+
+            UnityEngine.Random.value = 0.1f;
+            Alch.Craft("Simple_Red");
+            Assert.Equal(1, Alch.Count("Simple_Red"));
+            Assert.Equal(1, Alch.Count("Perfect_Red"));
+        }
+    }
+}
