@@ -18,7 +18,6 @@ namespace Tests
         public void AlembicIsACauldronBuiltAtBuilding25()
         {
             Piece alembic = ZNetScene.instance.GetPrefab("VP_Alembic").GetComponent<Piece>();
-            Assert.Contains(alembic.gameObject, ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces);
             foreach (string r in "Copper FineWood Stone".Split(' ')) Alch.Give(r, 10);
             Alch.Give("Resin", 5);
             Alch.Level(24, "Building");

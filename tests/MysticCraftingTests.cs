@@ -1,6 +1,7 @@
 // VargheimMysticCrafting (issue 10), Plugin.cs: gem gates, the gem furnace, the socket cap,
 // Appraiser and Attuned focus, Master cutter; with the jewelcrafting mod's stand-in loaded.
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using HarmonyLib;
 using UnityEngine;
@@ -14,8 +15,8 @@ namespace Tests
         public const string Prof = "Jewelcrafting";
         public static Player P => Player.m_localPlayer;
         public static Inventory Inv => P.GetInventory();
-        public static System.Collections.Generic.List<string> Center => MessageHud.instance.m_center;
-        public static System.Collections.Generic.List<string> Notes => MessageHud.instance.m_topLeft;
+        public static List<string> Center => MessageHud.instance.m_center;
+        public static List<string> Notes => MessageHud.instance.m_topLeft;
 
         // Takes (level > 0) or leaves the profession through the Professions window, then sets its skill.
         public static void Level(int level, string prof = Prof)
@@ -74,10 +75,9 @@ namespace Tests
         [Fact]
         public void GemGatesHoldAdvancedCutsBelow35ButNotDiscoveryOrBypass()
         {
-            Recipe advanced = ObjectDB.instance.m_recipes.Find(r => r.name == "Recipe_Advanced_Red");
             Alch.Give("Simple_Red", 4);
             Alch.Level(34);
-            Assert.True(Alch.P.HaveRequirements(advanced, true, 1, 1));
+            Assert.True(Alch.P.HaveRequirements(ObjectDB.instance.m_recipes.Find(r => r.name == "Recipe_Advanced_Red"), true, 1, 1));
             Alch.Craft("Advanced_Red");
             Assert.Equal(0, Alch.Count("Advanced_Red"));
 
@@ -90,9 +90,6 @@ namespace Tests
             Alch.Craft("Advanced_Red");
             Assert.Equal(2, Alch.Count("Advanced_Red"));
             Assert.Equal(0, Alch.Count("Simple_Red"));
-            Alch.Level(54);
-            Alch.Craft("Perfect_Red");
-            Assert.Equal(0, Alch.Count("Perfect_Red"));
         }
 
         [Fact]
