@@ -110,7 +110,9 @@ public static class World
         foreach ((char kind, string names) in s_itemTable)
             foreach (string name in names.Split(' '))
             {
-                GameObject go = Prefab(name, typeof(ItemDrop), typeof(BoxCollider));
+                // a drop is a body on the item layer
+                GameObject go = Prefab(name, typeof(ItemDrop), typeof(Rigidbody), typeof(BoxCollider));
+                go.layer = LayerMask.NameToLayer("item");
                 ItemDrop.ItemData.SharedData s = go.GetComponent<ItemDrop>().m_itemData.m_shared;
                 s.m_name = "$item_" + name.ToLowerInvariant();
                 Kind(s, kind);

@@ -1,0 +1,242 @@
+// Tests of the core (issue 3): ladders, gates, content, days, published levels, SafePatch and the
+// Professions window's actions, through the loaded core and the stand-in game.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using HarmonyLib;
+using UnityEngine;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// The core as a player and a plug-in meet it: its Api/Content by reflection (the tests don't
+    /// reference plug-in assemblies) and the Professions window through F8 and clicks.
+    /// </summary>
+    public static class CoreUse
+    {
+        public static Player P => Player.m_localPlayer;
+
+        public static object Call(string type, string method, params object[] args) =>
+            AccessTools.Method(AccessTools.TypeByName("VargheimProfessions." + type), method).Invoke(null, args);
+
+        public static bool Has(string prof) => (bool)Call("Api", "Has", prof);
+
+        // Opens the window with F8 if shut, clicks the button, closes it; what that frame drew.
+        public static List<string> Click(string button)
+        {
+            EngineLoop.Frame();
+            if (!EngineLoop.Drawn.Contains("Professions")) { EngineLoop.Press(KeyCode.F8); EngineLoop.Frame(); }
+            EngineLoop.Click(button);
+            EngineLoop.Frame();
+            var drawn = EngineLoop.Drawn.ToList();
+            EngineLoop.Press(KeyCode.F8);
+            EngineLoop.Frame();
+            return drawn;
+        }
+
+        public static void Take(string prof, int level)
+        {
+            if (!Has(prof)) Click("Take " + prof);
+            P.GetSkills().CheatRaiseSkill(prof, level);
+        }
+
+        public static void Leave(string prof)
+        {
+            if (Has(prof)) Click("Leave " + prof);
+            P.GetSkills().CheatRaiseSkill(prof, 0);
+        }
+
+        public static void ClearInventory()
+        {
+            P.GetInventory().GetAllItems().Clear();
+            P.GetInventory().UpdateTotalWeight();
+        }
+
+        public static void Give(string prefab, int n) => P.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(prefab), n);
+
+        public static void Craft(string recipe) =>
+            InventoryGui.instance.Craft(P, ObjectDB.instance.m_recipes.First(r => r.name == "Recipe_" + recipe));
+    }
+
+    [Collection("Pack")]
+    public class CoreTests
+    {
+        private static Player P => CoreUse.P;
+
+        [Fact]
+        public void LadderTakenInTheWindowGrantsPerksBySkillAndLeavingDropsThem()
+        {
+            try
+            {
+                CoreUse.Take("Mining", 30);
+                Assert.True(CoreUse.Has("Mining"));
+                Assert.True((bool)CoreUse.Call("Api", "HasPerk", "Mining", 25));
+                Assert.False((bool)CoreUse.Call("Api", "HasPerk", "Mining", 35));
+                Assert.Equal(30, (int)CoreUse.Call("Api", "PerkLevel", "Mining"));
+                List<string> drawn = CoreUse.Click("no such button");
+                Assert.Contains("Level 30, taken", drawn);
+                Assert.Contains(drawn, t => t.StartsWith("[x] 25 "));
+                Assert.Contains(drawn, t => t.StartsWith("[ ] 35 "));
+
+                CoreUse.Click("Leave Mining");
+                Assert.False(CoreUse.Has("Mining"));
+                Assert.False((bool)CoreUse.Call("Api", "HasPerk", "Mining", 25));
+                Assert.Equal(0, (int)CoreUse.Call("Api", "PerkLevel", "Mining"));
+            }
+            finally { CoreUse.Leave("Mining"); }
+        }
+
+        [Fact]
+        public void GatedRecipeIsRefusedBelowItsLevelAndLiftedByLevelAdminOrActiveOff()
+        {
+            var active = Host.Plugin("fentetor.vargheim.professions").Config.Bind("General", "Active", true, "");
+            int Kits() => P.GetInventory().CountItems("Repair Kit");
+            void TryCraft()
+            {
+                CoreUse.Give("Bronze", 1);
+                CoreUse.Give("LeatherScraps", 2);
+                CoreUse.Give("Resin", 2);
+                CoreUse.Craft("VP_RepairKit");
+            }
+            try
+            {
+                CoreUse.Take("Blacksmithing", 39);
+                TryCraft();
+                Assert.Equal(0, Kits());
+                P.GetSkills().CheatRaiseSkill("Blacksmithing", 40);
+                TryCraft();
+                Assert.Equal(1, Kits());
+
+                P.GetSkills().CheatRaiseSkill("Blacksmithing", 0);
+                ZNet.instance.m_adminOrHost = true;
+                TryCraft();
+                Assert.Equal(2, Kits());
+                Assert.False((bool)CoreUse.Call("Api", "HasPerk", "Blacksmithing", 1));
+
+                ZNet.instance.m_adminOrHost = false;
+                active.Value = false;
+                TryCraft();
+                Assert.Equal(3, Kits());
+            }
+            finally
+            {
+                active.Value = true;
+                ZNet.instance.m_adminOrHost = false;
+                CoreUse.Leave("Blacksmithing");
+                CoreUse.ClearInventory();
+            }
+        }
+
+        [Fact]
+        public void AddedItemHasItsOwnSharedDataAndTheBaseIsUnchanged()
+        {
+            GameObject kit = ObjectDB.instance.GetItemPrefab("VP_RepairKit");
+            GameObject nails = ObjectDB.instance.GetItemPrefab("BronzeNails");
+            ItemDrop.ItemData.SharedData k = kit.GetComponent<ItemDrop>().m_itemData.m_shared, n = nails.GetComponent<ItemDrop>().m_itemData.m_shared;
+            Assert.NotSame(n, k);
+            Assert.Equal("Repair Kit", k.m_name);
+            Assert.Equal(ItemDrop.ItemData.ItemType.Consumable, k.m_itemType);
+            Assert.Equal("$item_bronzenails", n.m_name);
+            Assert.Equal(ItemDrop.ItemData.ItemType.Material, n.m_itemType);
+            Assert.Equal("VP_RepairKit", kit.GetComponent<ItemDrop>().m_itemData.m_dropPrefab.name);
+            Assert.Same(kit, ZNetScene.instance.GetPrefab("VP_RepairKit"));
+            Assert.Single(ObjectDB.instance.m_items, g => g.name == "VP_RepairKit");
+            Assert.True((bool)CoreUse.Call("Content", "IsVanillaPrefab", "BronzeNails"));
+            Assert.False((bool)CoreUse.Call("Content", "IsVanillaPrefab", "VP_RepairKit"));
+        }
+
+        [Fact]
+        public void UsedTodayTurnsFalseOnTheNextInGameDay()
+        {
+            double t0 = ZNet.instance.GetTimeSeconds();
+            try
+            {
+                CoreUse.Call("Content", "MarkUsedToday", "coretest");
+                Assert.True((bool)CoreUse.Call("Content", "UsedToday", "coretest"));
+                ZNet.instance.SetTime(t0 + EnvMan.instance.m_dayLengthSec);
+                Assert.False((bool)CoreUse.Call("Content", "UsedToday", "coretest"));
+            }
+            finally
+            {
+                ZNet.instance.SetTime(t0);
+                P.m_customData.Remove("vp_day_coretest");
+            }
+        }
+
+        [Fact]
+        public void PerkLevelOfReadsAnotherPlayersPublishedLevel()
+        {
+            Player other = World.SpawnPlayer("Astrid", new Vector3(-7000f, 0f, 0f));
+            try
+            {
+                // The local core publishes on its own ZDO; another player's core does the same on theirs.
+                CoreUse.Take("Mining", 42);
+                Host.Frames(2, 1f);
+                Assert.Equal(42, P.GetComponent<ZNetView>().GetZDO().GetInt("vp_lvl_Mining"));
+                other.GetComponent<ZNetView>().GetZDO().Set("vp_lvl_Mining", 42);
+                Assert.Equal(42, (int)CoreUse.Call("Api", "PerkLevelOf", other, "Mining"));
+                Assert.Equal(0, (int)CoreUse.Call("Api", "PerkLevelOf", other, "Farming"));
+            }
+            finally
+            {
+                CoreUse.Leave("Mining");
+                UnityEngine.Object.Destroy(other.gameObject);
+                Host.Frames(2, 1f);
+            }
+        }
+
+        [HarmonyPatch]
+        public static class Sample
+        {
+            [HarmonyPatch(typeof(Player), "NoSuchMethod"), HarmonyPrefix]
+            private static void Missing() { }
+
+            [HarmonyPatch(typeof(Player), nameof(Player.GetMaxCarryWeight)), HarmonyPostfix]
+            private static void BadParameter(int noSuchArgument) { }
+
+            [HarmonyPatch(typeof(Player), nameof(Player.GetMaxCarryWeight)), HarmonyPostfix]
+            private static void Good(ref float __result) { __result += 1000f; }
+        }
+
+        [Fact]
+        public void SafePatchSkipsEachBadPatchMethodAndAppliesTheRest()
+        {
+            var h = new Harmony("tests.safepatch");
+            var warnings = new List<string>();
+            try
+            {
+                CoreUse.Call("SafePatch", "Apply", h, typeof(Sample), (Action<string>)warnings.Add, null);
+                Assert.Equal(2, warnings.Count);
+                Assert.Contains(warnings, w => w.Contains("Missing"));
+                Assert.Contains(warnings, w => w.Contains("BadParameter"));
+                Assert.Equal(P.m_maxCarryWeight + 1000f, P.GetMaxCarryWeight());
+            }
+            finally { h.UnpatchAll(h.Id); }
+        }
+
+        [Fact]
+        public void ActionButtonRunsAtItsLevelAndShowsItsTextButNotBelow()
+        {
+            const string Button = "Field sharpening: repair my weapons";
+            try
+            {
+                CoreUse.Give("SwordBronze", 1);
+                ItemDrop.ItemData sword = P.GetInventory().GetItem("$item_swordbronze");
+                sword.m_durability = 10f;
+                CoreUse.Take("Weaponsmithing", 69);
+                Assert.Contains("needs Weaponsmithing 70", CoreUse.Click(Button));
+                Assert.Equal(10f, sword.m_durability);
+
+                P.GetSkills().CheatRaiseSkill("Weaponsmithing", 70);
+                Assert.Contains("Sharpened and repaired 1 weapon.", CoreUse.Click(Button));
+                Assert.Equal(sword.GetMaxDurability(), sword.m_durability);
+            }
+            finally
+            {
+                CoreUse.Leave("Weaponsmithing");
+                CoreUse.ClearInventory();
+            }
+        }
+    }
+}
