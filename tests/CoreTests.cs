@@ -22,12 +22,12 @@ namespace Tests
 
         public static bool Has(string prof) => (bool)Call("Api", "Has", prof);
 
-        // Opens the window with F8 if shut, clicks the button, closes it; what that frame drew.
-        public static List<string> Click(string button)
+        // Opens the window with F8 if shut, clicks the button (if any), closes it; what that frame drew.
+        public static List<string> Click(string button = null)
         {
             EngineLoop.Frame();
             if (!EngineLoop.Drawn.Contains("Professions")) { EngineLoop.Press(KeyCode.F8); EngineLoop.Frame(); }
-            EngineLoop.Click(button);
+            if (button != null) EngineLoop.Click(button);
             EngineLoop.Frame();
             var drawn = EngineLoop.Drawn.ToList();
             EngineLoop.Press(KeyCode.F8);
@@ -74,7 +74,7 @@ namespace Tests
                 Assert.True((bool)CoreUse.Call("Api", "HasPerk", "Mining", 25));
                 Assert.False((bool)CoreUse.Call("Api", "HasPerk", "Mining", 35));
                 Assert.Equal(30, (int)CoreUse.Call("Api", "PerkLevel", "Mining"));
-                List<string> drawn = CoreUse.Click("no such button");
+                List<string> drawn = CoreUse.Click();
                 Assert.Contains("Level 30, taken", drawn);
                 Assert.Contains(drawn, t => t.StartsWith("[x] 25 "));
                 Assert.Contains(drawn, t => t.StartsWith("[ ] 35 "));
