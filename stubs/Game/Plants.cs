@@ -54,7 +54,8 @@ public partial class Plant : MonoBehaviour
     {
         double t = World.Now() - m_plantTime;
         UpdateHealth(t);
-        if (m_status == Status.Healthy && t >= GetGrowTime()) Grow();
+        // the sapling goes after Grow, so that Grow's postfixes still see it
+        if (m_status == Status.Healthy && t >= GetGrowTime() && Grow() != null) Destroy(gameObject);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -75,8 +76,6 @@ public partial class Plant : MonoBehaviour
     public GameObject Grow()
     {
         if (m_grownPrefabs.Length == 0) return null;
-        GameObject grown = Instantiate(m_grownPrefabs[0], transform.position, transform.rotation);
-        Destroy(gameObject);
-        return grown;
+        return Instantiate(m_grownPrefabs[0], transform.position, transform.rotation);
     }
 }
