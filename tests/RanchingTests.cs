@@ -136,6 +136,7 @@ namespace Tests
             Assert.Equal(2, piggy.GetLevel());
             Vector3 young = piggy.transform.position;
             Host.Frames(1);
+            Assert.Equal(60f, piggy.GetComponent<Growup>().m_growTime);
             Host.Frames(1, 46f);
             Assert.True(piggy == null);
             Assert.Equal(2, Near<Character>("Boar", young, 0.1f).Single().GetLevel());
