@@ -40,6 +40,23 @@ namespace Tests
         }
 
         /// <summary>
+        /// The local player takes the profession in the Professions window (F8) at that level;
+        /// level 0 leaves it and resets the skill.
+        /// </summary>
+        public static Player Profession(string prof, int level)
+        {
+            Player p = Player.m_localPlayer;
+            p.GetSkills().CheatRaiseSkill(prof, level);
+            if (p.m_customData.ContainsKey("vp_prof_" + prof) == (level > 0)) return p;
+            EngineLoop.Press(KeyCode.F8);
+            EngineLoop.Click((level > 0 ? "Take " : "Leave ") + prof);
+            EngineLoop.Frame();
+            EngineLoop.Press(KeyCode.F8);
+            EngineLoop.Frame();
+            return p;
+        }
+
+        /// <summary>
         /// The loaded plug-in of that GUID (its Config holds its settings).
         /// </summary>
         public static BaseUnityPlugin Plugin(string guid) => Chainloader.PluginInfos[guid].Instance;

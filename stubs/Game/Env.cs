@@ -114,6 +114,7 @@ public partial class EnvMan : MonoBehaviour
         intensity += Random.Range(-0.5f, 0.5f) / octave;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public Vector3 GetWindDir() => m_windDir;
     public float GetWindIntensity() => m_windIntensity;
 

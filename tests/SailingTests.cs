@@ -1,0 +1,188 @@
+// AltaRio (issue 12): each job through the loaded plug-in, with ships another mod would add, near x = 800.
+using System;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+namespace Tests
+{
+    [Collection("Pack")]
+    public class SailingTests : IDisposable
+    {
+        private const string Prof = "Sailing";
+        private readonly GameObject m_mod = new GameObject("SailingTests_Prefabs");
+        private readonly Player m_p = Player.m_localPlayer;
+
+        public SailingTests() => m_mod.SetActive(false);
+
+        public void Dispose()
+        {
+            UnityEngine.Object.Destroy(m_mod);
+            foreach (Ship s in UnityEngine.Object.FindObjectsOfType<Ship>())
+                if (s.transform.position.x >= 800f) UnityEngine.Object.Destroy(s.gameObject);
+            m_p.GetSkills().CheatRaiseSkill(Prof, 0f);
+            m_p.m_customData.Remove("vp_prof_" + Prof);
+        }
+
+        // AltaRio registers no ladder, so there is no Sailing button in the Professions window:
+        // the player takes it as the window would, by the taken key.
+        private void Sailor(int level)
+        {
+            m_p.m_customData["vp_prof_" + Prof] = "1";
+            m_p.GetSkills().CheatRaiseSkill(Prof, level);
+        }
+
+        // A modded ship prefab (inactive, as registered) and an instance of it at sea.
+        private Ship Boat(string name, float length, bool sail, float damping = 0.1f)
+        {
+            GameObject go = new GameObject(name);
+            go.transform.SetParent(m_mod.transform, false);
+            go.AddComponent<Rigidbody>();
+            go.AddComponent<WearNTear>();
+            Ship s = go.AddComponent<Ship>();
+            GameObject hull = new GameObject("FloatCollider");
+            hull.transform.SetParent(go.transform, false);
+            s.m_floatCollider = hull.AddComponent<BoxCollider>();
+            s.m_floatCollider.size = new Vector3(length / 3f, 1f, length);
+            s.m_hasSail = sail;
+            s.m_dampingForward = damping;
+            s.m_sailForceFactor = 0.5f;
+            s.m_backwardForce = 5f;
+            return UnityEngine.Object.Instantiate(go, new Vector3(800f, 0f, 20f * m_mod.transform.childCount), Quaternion.identity).GetComponent<Ship>();
+        }
+
+        private static GameObject Piece(string name, Transform under, params Type[] parts)
+        {
+            GameObject go = new GameObject(name);
+            go.transform.SetParent(under, false);
+            go.AddComponent<Piece>();
+            foreach (Type t in parts) go.AddComponent(t);
+            return go;
+        }
+
+        [Fact]
+        public void ModdedShipGetsTheForcesOfAVanillaShipOfItsLength()
+        {
+            // Length 15 lies halfway between the Karve (10 m, 0.3 and 8 per damping) and the
+            // VikingShip (20 m, 0.5 and 10); this ship's damping is 0.2.
+            Ship s = Boat("BigCargoShip", 15f, true, 0.2f);
+            Assert.Equal(0.08f, s.m_sailForceFactor, 4);
+            Assert.Equal(1.8f, s.m_backwardForce, 4);
+            Assert.Single(Host.Log, l => l.Contains("AltaRio ship speeds") && l.Contains("\n  Karve | 10.0 | 0.03 -> same | 0.8 -> same | damp 0.1 | sail"));
+        }
+
+        [Fact]
+        public void ExcludedAndVanillaShipsKeepTheirForces()
+        {
+            Ship trailer = Boat("Trailership", 15f, true, 0.2f);
+            Assert.Equal((0.5f, 5f), (trailer.m_sailForceFactor, trailer.m_backwardForce));
+            Ship karve = World.Spawn("Karve", new Vector3(800f, 0f, -20f)).GetComponent<Ship>();
+            Assert.Equal((0.03f, 0.8f), (karve.m_sailForceFactor, karve.m_backwardForce));
+        }
+
+        [Fact]
+        public void RowboatsKeepTheirForcesAndRowAgainstTheWind()
+        {
+            EnvMan env = EnvMan.instance;
+            var names = Host.Plugin("fentetor.vargheim.sailing").Config.Bind("Rowboats", "Names", "", "");
+            try
+            {
+                env.m_windFixed = true;
+                env.m_windIntensity = 1f;
+                names.Value = "NamedRowboat";
+                Ship[] row = { Boat("Rowboat", 8f, false), Boat("NamedRowboat", 15f, true) };
+                Ship sailer = Boat("Sailer", 15f, true);
+                Assert.All(row, s => Assert.Equal((0.5f, 5f), (s.m_sailForceFactor, s.m_backwardForce)));
+                foreach (Ship s in row.Append(sailer)) s.m_speed = Ship.Speed.Full;
+                foreach (Vector3 wind in new[] { Vector3.forward, -Vector3.forward, new Vector3(1f, 0f, 0f) })
+                {
+                    env.m_windDir = wind;
+                    Host.Frames(1);
+                    Assert.All(row, s => Assert.True(s.m_push == Vector3.forward * 0.5f));
+                    // Against the wind a sailing ship gets no push.
+                    Assert.True(wind != -Vector3.forward || sailer.m_push == Vector3.zero);
+                }
+                // A rowboat at half speed gets half of it.
+                row[0].m_speed = Ship.Speed.Half;
+                Host.Frames(1);
+                Assert.True(row[0].m_push == Vector3.forward * 0.25f);
+            }
+            finally
+            {
+                env.m_windFixed = false;
+                names.Value = "";
+            }
+        }
+
+        [Fact]
+        public void ShipwrightBenchBecomesAStationWhereSailorsCraftTheHammer()
+        {
+            // The dock kit's pieces in the Hammer, as that mod would place them, and a station
+            // whose recipes move to the bench.
+            ObjectDB db = ObjectDB.instance;
+            var hammer = db.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
+            GameObject bench = Piece("VRH_vd_shipwright_bench", m_mod.transform);
+            GameObject dock = Piece("VRH_vd_dock", m_mod.transform);
+            GameObject boat = Piece("VRH_vd_longboat", m_mod.transform, typeof(Ship));
+            GameObject carpenter = Piece("CarpentersTable", m_mod.transform, typeof(CraftingStation));
+            Recipe nails = ScriptableObject.CreateInstance<Recipe>();
+            nails.name = "Recipe_BronzeNails";
+            nails.m_item = db.GetItemPrefab("BronzeNails").GetComponent<ItemDrop>();
+            nails.m_craftingStation = carpenter.GetComponent<CraftingStation>();
+            hammer.m_pieces.AddRange(new[] { bench, dock, boat, carpenter });
+            db.m_recipes.Add(nails);
+            try
+            {
+                db.CopyOtherDB(db);
+                CraftingStation station = bench.GetComponent<CraftingStation>();
+                Assert.Equal("Shipwright bench", station.m_name);
+                var own = db.GetItemPrefab("VP_ShipwrightHammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
+                Assert.Equal(new[] { bench, dock }, own.m_pieces);
+                Assert.True(hammer.m_pieces.Contains(bench) && hammer.m_pieces.Contains(boat));
+                Assert.False(hammer.m_pieces.Contains(dock) || hammer.m_pieces.Contains(carpenter));
+                Assert.Same(station, nails.m_craftingStation);
+                Assert.Contains(Host.Log, l => l.EndsWith("Shipwright: bench VRH_vd_shipwright_bench is the 'Shipwright bench' station (Sailing 25); hammer shows 2 parts (removed from the vanilla Hammer); 1 recipe(s) moved to the bench; 0 Weaponsmith boat item(s) at forge; 1 station(s) taken out of the build menu."));
+
+                // The hammer (Wood 3, Bronze 1) is crafted at the bench from Sailing 25; so is the bench built.
+                Recipe recipe = db.m_recipes.Single(r => r.name == "Recipe_VP_ShipwrightHammer");
+                Assert.Same(station, recipe.m_craftingStation);
+                m_p.GetInventory().AddItem(db.GetItemPrefab("Wood"), 3);
+                m_p.GetInventory().AddItem(db.GetItemPrefab("Bronze"), 1);
+                Sailor(24);
+                InventoryGui.instance.Craft(m_p, recipe);
+                Assert.False(m_p.HaveRequirements(bench.GetComponent<Piece>(), Player.RequirementMode.CanBuild));
+                Sailor(25);
+                InventoryGui.instance.Craft(m_p, recipe);
+                Assert.True(m_p.HaveRequirements(bench.GetComponent<Piece>(), Player.RequirementMode.CanBuild));
+                Assert.Equal(1, m_p.GetInventory().CountItems("Shipwright hammer"));
+                Assert.Equal(0, m_p.GetInventory().CountItems("$item_wood") + m_p.GetInventory().CountItems("$item_bronze"));
+            }
+            finally
+            {
+                hammer.m_pieces.RemoveAll(g => g == bench || g == dock || g == boat || g == carpenter);
+                db.m_recipes.Remove(nails);
+                foreach (string item in new[] { "Shipwright hammer", "$item_wood", "$item_bronze" }) m_p.GetInventory().RemoveItem(item, 3);
+            }
+        }
+
+        [Fact]
+        public void ShipwrightWithNoBenchPieceSaysSoOnce()
+        {
+            Assert.Single(Host.Log, l => l.Contains("Shipwright: bench piece VRH_vd_shipwright_bench not found (is DraravoRoundhouse installed?)"));
+        }
+
+        [Fact]
+        public void MenuGuardSkipsTheSailingModsPrefixUntilThereIsALocalPlayer()
+        {
+            Assert.Contains(Host.Log, l => l.EndsWith("Sailing menu guard on (Sailing.Sailing+IncreaseHealth.Prefix)."));
+            m_p.GetSkills().CheatRaiseSkill(Prof, 50f);
+            Player.m_localPlayer = null;
+            WearNTear menu;
+            try { menu = Boat("MenuShip", 10f, true).GetComponent<WearNTear>(); }
+            finally { m_p.SetLocalPlayer(); }
+            Assert.Equal(100f, menu.m_health);
+            // In the world the prefix runs: +1% ship health per Sailing level.
+            Assert.Equal(150f, Boat("WorldShip", 10f, true).GetComponent<WearNTear>().m_health);
+        }
+    }
+}
