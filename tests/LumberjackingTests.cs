@@ -29,7 +29,7 @@ namespace Tests
                 m_p.GetInventory().RemoveItem(it);
             }
             foreach (Component c in UnityEngine.Object.FindObjectsOfType<Component>())
-                if (c != null && c.transform.position.x > 650f && c.transform.position.x < 850f) UnityEngine.Object.Destroy(c.gameObject);
+                if (c != null && c.transform.position.x > 690f && c.transform.position.x < 790f) UnityEngine.Object.Destroy(c.gameObject);
             UnityEngine.Random.InitState(Environment.TickCount);
         }
 
