@@ -43,11 +43,12 @@ namespace Tests
         /// Sets the local player's skill (CheatRaiseSkill), then takes the profession in the
         /// Professions window, or leaves it at level 0.
         /// </summary>
-        public static void Profession(string prof, int level)
+        public static Player Profession(string prof, int level)
         {
             Player p = Player.m_localPlayer;
             p.GetSkills().CheatRaiseSkill(prof, level);
             if (p.m_customData.ContainsKey("vp_prof_" + prof) != level > 0) Window((level > 0 ? "Take " : "Leave ") + prof);
+            return p;
         }
 
         /// <summary>
