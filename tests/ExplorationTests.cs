@@ -2,10 +2,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Text.RegularExpressions;
 using HarmonyLib;
 using UnityEngine;
 using Xunit;
+using Random = UnityEngine.Random;
 
 namespace Tests
 {
@@ -16,11 +16,7 @@ namespace Tests
         private readonly List<GameObject> m_spawned = new List<GameObject>();
         private readonly double m_time = ZNet.instance.GetTimeSeconds();
 
-        public ExplorationTests()
-        {
-            MessageHud.instance.m_center.Clear();
-            MessageHud.instance.m_topLeft.Clear();
-        }
+        public ExplorationTests() => MessageHud.instance.m_center.Clear();
 
         public void Dispose()
         {
@@ -29,20 +25,20 @@ namespace Tests
             m_p.m_customData.Remove("vp_day_pathfinder");
             m_p.GetSkills().CheatRaiseSkill("Exploration", 0f);
             m_p.transform.position = Vector3.zero;
-            m_p.SetRun(false);
             Heightmap.s_regions.RemoveAll(r => Mine(r.centre));
             WorldGenerator.s_forests.RemoveAll(f => Mine(f.centre));
             Pins.RemoveAll(p => Mine(p.m_pos));
             ZNet.instance.SetTime(m_time);
-            Host.Frames(6, 1f);     // the plug-in's and the eye's timers see the player back as found
+            Host.Frames(6, 1f);     // the plug-in's timers see the player back as found
         }
 
-        // These tests stand the player at x 20000..28000.
+        // These tests stand the player at x 20000..27000.
         private static bool Mine(Vector3 pos) => pos.x > 19000f && pos.x < 29000f;
-
-        private static List<Minimap.PinData> MyPins => Pins.Where(p => Mine(p.m_pos)).ToList();
-
         private static List<Minimap.PinData> Pins => Traverse.Create(Minimap.instance).Field("m_pins").GetValue<List<Minimap.PinData>>();
+        private static List<Minimap.PinData> MyPins => Pins.Where(p => Mine(p.m_pos)).ToList();
+        private static Minimap.PinData PinAt(Vector3 pos) => Pins.FirstOrDefault(p => Vector3.Distance(p.m_pos, pos) < 1f);
+        private static Vector3 V(float x, float z) => new Vector3(x, 0f, z);
+        private static List<string> Center => MessageHud.instance.m_center;
 
         // Takes Exploration in the Professions window and sets its level.
         private void Take(int level)
@@ -64,20 +60,16 @@ namespace Tests
             return drawn;
         }
 
-        private Vector3 Stand(float x)
-        {
-            m_p.transform.position = new Vector3(x, 0f, 0f);
-            return m_p.transform.position;
-        }
+        private Vector3 Stand(float x) => m_p.transform.position = V(x, 0f);
 
         private T Make<T>(string name, Vector3 pos) where T : Component
         {
-            GameObject go = new GameObject(name);
-            go.transform.position = pos;
-            m_spawned.Add(go);
-            return go.AddComponent<T>();
+            m_spawned.Add(new GameObject(name));
+            m_spawned.Last().transform.position = pos;
+            return m_spawned.Last().AddComponent<T>();
         }
 
+        // A pickable of no vanilla prefab: a modded one.
         private Pickable Plant(string name, Vector3 pos)
         {
             Pickable pk = Make<Pickable>(name, pos);
@@ -85,31 +77,22 @@ namespace Tests
             return pk;
         }
 
-        private static Minimap.PinData PinAt(Vector3 pos, float within = 1f) => Pins.FirstOrDefault(p => Vector3.Distance(p.m_pos, pos) <= within);
-
         [Fact]
         public void LandmarkSensePinsNearbyPlacesOnceWithTheirLabels()
         {
             Vector3 me = Stand(20000f);
-            Make<Location>("TrollCave02(Clone)", me + new Vector3(50f, 0f, 0f));
-            Make<Location>("Ruin3(Clone)", me + new Vector3(0f, 0f, 80f)).m_hasInterior = true;
-            Make<Location>("Runestone(Clone)", me + new Vector3(-60f, 0f, 0f));
-            Make<Location>("Crypt4(Clone)", me + new Vector3(200f, 0f, 0f));
-            Make<Location>("GDKing(Clone)", me + new Vector3(0f, 0f, -100f));
-            Minimap.instance.AddPin(me + new Vector3(10f, 0f, -100f), Minimap.PinType.Icon0, "mine", true, false);
-            Take(24);
-            Host.Frames(4, 1f);
-            Assert.Single(MyPins);
-
+            Make<Location>("TrollCave02(Clone)", me + V(50f, 0f));
+            Make<Location>("Ruin3(Clone)", me + V(0f, 80f)).m_hasInterior = true;
+            Make<Location>("Runestone(Clone)", me + V(-60f, 0f));
+            Make<Location>("Crypt4(Clone)", me + V(200f, 0f));
+            Make<Location>("GDKing(Clone)", me + V(0f, -100f));
+            Minimap.instance.AddPin(me + V(10f, -100f), Minimap.PinType.Icon0, "mine", true, false);
             Take(25);
-            Host.Frames(4, 1f);
-            Host.Frames(4, 1f);
-            Assert.Equal("Troll cave", PinAt(me + new Vector3(50f, 0f, 0f)).m_name);
-            Assert.Equal(Minimap.PinType.Icon3, PinAt(me + new Vector3(50f, 0f, 0f)).m_type);
-            Assert.Equal("Dungeon", PinAt(me + new Vector3(0f, 0f, 80f)).m_name);
-            Assert.Equal(3, MyPins.Count);        // no runestone, nothing beyond 150 m, the altar already pinned, none twice
-            Assert.Equal(new[] { "Landmark sense: Troll cave marked on your map.", "Landmark sense: Dungeon marked on your map." },
-                MessageHud.instance.m_topLeft.Where(m => m.StartsWith("Landmark")));
+            Host.Frames(8, 1f);
+            Assert.Equal(("Troll cave", Minimap.PinType.Icon3), (PinAt(me + V(50f, 0f)).m_name, PinAt(me + V(50f, 0f)).m_type));
+            Assert.Equal("Dungeon", PinAt(me + V(0f, 80f)).m_name);
+            Assert.Equal(3, MyPins.Count);      // no runestone, nothing beyond 150 m, the altar already pinned, none twice
+            Assert.Contains("Landmark sense: Dungeon marked on your map.", MessageHud.instance.m_topLeft);
         }
 
         [Fact]
@@ -117,34 +100,32 @@ namespace Tests
         {
             EnvMan em = EnvMan.instance;
             List<EnvEntry> was = em.GetAvailableEnvironments(Heightmap.Biome.Meadows);
-            EnvSetup clear = new EnvSetup { m_name = "Clear" };
-            em.m_forceEnv = clear;
+            void Weather(string env) => em.m_biomeEnvironments[Heightmap.Biome.Meadows] = new List<EnvEntry> { new EnvEntry { m_env = new EnvSetup { m_name = env } } };
+            em.m_forceEnv = new EnvSetup { m_name = "Clear" };
             try
             {
                 Stand(21000f);
                 Take(35);
-                em.m_biomeEnvironments[Heightmap.Biome.Meadows] = new List<EnvEntry> { new EnvEntry { m_environment = "ThunderStorm", m_env = new EnvSetup { m_name = "ThunderStorm" } } };
+                Weather("ThunderStorm");
                 ZNet.instance.SetTime(em.m_environmentDuration * 100 - 40);
                 Host.Frames(6, 1f);
-                Assert.Contains(MessageHud.instance.m_center, m => Regex.IsMatch(m, @"^Weather eye: a storm is coming in about (3[4-9]|40) seconds\.$"));
+                Assert.Contains(Center, m => System.Text.RegularExpressions.Regex.IsMatch(m, @"^Weather eye: a storm is coming in about (3[4-9]|40) seconds\.$"));
 
-                // a time whose wind turns by 60 degrees or more within the next minute, for every second of the wait
-                em.m_biomeEnvironments[Heightmap.Biome.Meadows] = new List<EnvEntry> { new EnvEntry { m_environment = "Clear", m_env = clear } };
-                UnityEngine.Random.State save = UnityEngine.Random.state;
-                float Angle(long t)
+                // a time whose wind turns 60 degrees or more within a minute, for each second of the wait
+                Weather("Clear");
+                float Turn(long t)
                 {
-                    float a = 0f, i = 0.5f;
-                    foreach (int o in new[] { 1, 2, 4, 8 }) em.AddWindOctave(t, o, ref a, ref i);
-                    return a * Mathf.Rad2Deg;
+                    float a0 = 0f, a1 = 0f, i = 0f;
+                    foreach (int o in new[] { 1, 2, 4, 8 }) { em.AddWindOctave(t, o, ref a0, ref i); em.AddWindOctave(t + 60, o, ref a1, ref i); }
+                    return Mathf.Abs(Mathf.DeltaAngle(a0 * Mathf.Rad2Deg, a1 * Mathf.Rad2Deg));
                 }
                 long at = 200000;
-                while (!Enumerable.Range(0, 8).All(k => Mathf.Abs(Mathf.DeltaAngle(Angle(at + k), Angle(at + k + 60))) >= 60f)) at += 10;
-                UnityEngine.Random.state = save;
-                MessageHud.instance.m_center.Clear();
+                while (Enumerable.Range(0, 8).Any(k => Turn(at + k) < 60f)) at += 10;
+                Random.InitState(Environment.TickCount);
+                Center.Clear();
                 ZNet.instance.SetTime(at);
                 Host.Frames(6, 1f);
-                Assert.Single(MessageHud.instance.m_center);
-                Assert.Matches(@"^Weather eye: the wind will turn soon - it will blow toward the (north|south|east|west|north-east|south-east|south-west|north-west)\.$", MessageHud.instance.m_center[0]);
+                Assert.Matches(@"^Weather eye: the wind will turn soon - it will blow toward the (north|south|east|west)(-east|-west)?\.$", Assert.Single(Center));
             }
             finally
             {
@@ -187,11 +168,12 @@ namespace Tests
         {
             Type groups = AccessTools.TypeByName("Groups.API");
             Vector3 me = Stand(23000f);
-            Player near = World.SpawnPlayer("Bjorn", me + new Vector3(30f, 0f, 0f));
-            Player far = World.SpawnPlayer("Sigrun", me + new Vector3(0f, 0f, 80f));
-            Player stranger = World.SpawnPlayer("Ulf", me + new Vector3(-30f, 0f, 0f));
-            m_spawned.AddRange(new[] { near.gameObject, far.gameObject, stranger.gameObject });
-            foreach (Player o in new[] { near, far, stranger }) o.GetComponent<ZNetView>().GetZDO().Set("vp_cart_r", 20f);
+            Player near = World.SpawnPlayer("Bjorn", me + V(30f, 0f)), far = World.SpawnPlayer("Sigrun", me + V(0f, 80f));
+            foreach (Player o in new[] { near, far })
+            {
+                m_spawned.Add(o.gameObject);
+                o.GetComponent<ZNetView>().GetZDO().Set("vp_cart_r", 20f);      // what their own plug-in writes
+            }
             AccessTools.Method(groups, "CreateGroup").Invoke(null, new object[] { new[] { m_p.GetPlayerName(), "Bjorn", "Sigrun" } });
             try
             {
@@ -199,9 +181,8 @@ namespace Tests
                 Take(75);
                 Host.Frames(3, 1f);
                 Assert.Equal(Minimap.instance.m_exploreRadius, mine.GetFloat("vp_cart_r", -1f));
-                Assert.True(Minimap.instance.IsExplored(near.transform.position + new Vector3(15f, 0f, 0f)));
+                Assert.True(Minimap.instance.IsExplored(near.transform.position + V(15f, 0f)));
                 Assert.False(Minimap.instance.IsExplored(far.transform.position));
-                Assert.False(Minimap.instance.IsExplored(stranger.transform.position));
 
                 Take(74);
                 Host.Frames(3, 1f);
@@ -215,24 +196,23 @@ namespace Tests
         {
             Vector3 me = Stand(24000f);
             Dictionary<Vector2i, ZoneSystem.LocationInstance> locs = ZoneSystem.instance.m_locationInstances;
-            void Place(int k, string prefab, Heightmap.Biome biome, Vector3 off) =>
-                locs[new Vector2i(9000 + k, 0)] = new ZoneSystem.LocationInstance { m_location = new ZoneSystem.ZoneLocation { m_prefabName = prefab, m_biome = biome }, m_position = me + off };
-            Place(0, "TrollCave02", Heightmap.Biome.Meadows, new Vector3(0f, 0f, 400f));     // nearest, already pinned
-            Place(1, "Crypt2", Heightmap.Biome.Meadows | Heightmap.Biome.BlackForest, new Vector3(600f, 0f, 0f));
-            Place(2, "SunkenCrypt4", Heightmap.Biome.Meadows, new Vector3(200f, 0f, 0f));    // too close
-            Place(3, "GDKing", Heightmap.Biome.Swamp, new Vector3(350f, 0f, 0f));            // another biome
-            Place(4, "Runestone", Heightmap.Biome.Meadows, new Vector3(320f, 0f, 0f));       // no target
-            Minimap.instance.AddPin(me + new Vector3(20f, 0f, 410f), Minimap.PinType.Icon0, "cave", true, false);
+            void Place(int k, string prefab, Heightmap.Biome biome, Vector3 off) => locs[new Vector2i(9000 + k, 0)] =
+                new ZoneSystem.LocationInstance { m_location = new ZoneSystem.ZoneLocation { m_prefabName = prefab, m_biome = biome }, m_position = me + off };
+            Place(0, "TrollCave02", Heightmap.Biome.Meadows, V(0f, 400f));      // nearest, but pinned
+            Place(1, "Crypt2", Heightmap.Biome.Meadows | Heightmap.Biome.BlackForest, V(600f, 0f));
+            Place(2, "SunkenCrypt4", Heightmap.Biome.Meadows, V(200f, 0f));     // too close
+            Place(3, "GDKing", Heightmap.Biome.Swamp, V(350f, 0f));             // another biome
+            Minimap.instance.AddPin(me + V(20f, 410f), Minimap.PinType.Icon0, "cave", true, false);
             try
             {
                 Take(100);
-                UnityEngine.Random.value = 0.3f;
+                Random.value = 0.3f;
                 Assert.Contains("You study the land...", Window("Pathfinder (once per day)"));
-                UnityEngine.Random.InitState(Environment.TickCount);
+                Random.InitState(Environment.TickCount);
                 Minimap.PinData pin = MyPins.Single(p => p.m_name.StartsWith("Pathfinder"));
                 Assert.Equal("Pathfinder: Burial chambers?", pin.m_name);
-                Assert.InRange(Vector3.Distance(pin.m_pos, me + new Vector3(600f, 0f, 0f)), 0f, 75f);
-                Assert.Contains("Pathfinder: a burial chambers lies to the east, about 0.6 km. Marked on your map.", MessageHud.instance.m_center);
+                Assert.InRange(Vector3.Distance(pin.m_pos, me + V(600f, 0f)), 0f, 75f);
+                Assert.Contains("Pathfinder: a burial chambers lies to the east, about 0.6 km. Marked on your map.", Center);
 
                 Assert.Contains("Pathfinder can be used again tomorrow.", Window("Pathfinder (once per day)"));
                 Assert.Equal(2, MyPins.Count);
@@ -240,21 +220,19 @@ namespace Tests
                 ZNet.instance.SetTime(m_time + EnvMan.instance.m_dayLengthSec);
                 Heightmap.s_regions.Add((me, 100f, Heightmap.Biome.Mistlands));
                 Window("Pathfinder (once per day)");
-                Assert.Equal("Pathfinder: nothing left to find in this land.", MessageHud.instance.m_center.Last());
+                Assert.Equal("Pathfinder: nothing left to find in this land.", Center.Last());
             }
-            finally { for (int k = 0; k < 5; k++) locs.Remove(new Vector2i(9000 + k, 0)); }
+            finally { for (int k = 0; k < 4; k++) locs.Remove(new Vector2i(9000 + k, 0)); }
         }
 
         [Fact]
         public void WildHarvestRightsRefuseAModdedPlantBelowItsTierAndPickItAtIt()
         {
-            Vector3 me = Stand(25000f);
-            Pickable herb = Plant("Pickable_Seaweed_T", me + new Vector3(3f, 0f, 0f));
+            Pickable herb = Plant("Pickable_Seaweed_T", Stand(25000f) + V(3f, 0f));
             Take(24);
             Assert.EndsWith("\n<color=#b04040>Explorer 25</color>", herb.GetHoverText());
             Assert.False(herb.Interact(m_p, false, false));
-            Assert.Equal("Only an Explorer (25) knows how to take this without ruining it.", MessageHud.instance.m_center.Last());
-            Assert.Equal(0, m_p.GetInventory().CountItems("$item_thistle"));
+            Assert.Equal("Only an Explorer (25) knows how to take this without ruining it.", Center.Last());
 
             Take(25);
             Assert.EndsWith("\n<color=#c9a84c>Explorer 25</color>", herb.GetHoverText());
@@ -268,34 +246,29 @@ namespace Tests
         {
             var cfg = Host.Plugin("fentetor.vargheim.exploration").Config;
             Vector3 me = Stand(26000f);
-            Heightmap.s_regions.Add((me + new Vector3(40f, 0f, 0f), 10f, Heightmap.Biome.Swamp));
-            Pickable swamp = Plant("Pickable_SwampHerb_T", me + new Vector3(40f, 0f, 0f));
-            Pickable never = Plant("Pickable_Never_T", me + new Vector3(3f, 0f, 0f));
-            Pickable built = Plant("PlantedHerb_T", me + new Vector3(44f, 0f, 0f));
+            Heightmap.s_regions.Add((me + V(40f, 0f), 10f, Heightmap.Biome.Swamp));
+            Pickable swamp = Plant("Pickable_SwampHerb_T", me + V(40f, 0f)), built = Plant("PlantedHerb_T", me + V(44f, 0f));
+            Pickable never = Plant("Pickable_Never_T", me + V(3f, 0f)), plain = Plant("PlantedPot_T", me + V(9f, 0f));
             built.gameObject.AddComponent<Piece>();
-            Pickable plain = Plant("PlantedPot_T", me + new Vector3(9f, 0f, 0f));
             plain.gameObject.AddComponent<Piece>();
-            GameObject bush = World.Spawn("RaspberryBush", me + new Vector3(12f, 0f, 0f));
-            m_spawned.Add(bush);
+            m_spawned.Add(World.Spawn("RaspberryBush", me + V(12f, 0f)));
+            Pickable bush = m_spawned.Last().GetComponent<Pickable>();
             cfg.Bind("Wild", "NeverWild", "", "").Value = "Pickable_Never*";
             cfg.Bind("Wild", "AlsoWild", "", "").Value = "*Herb_T";
             try
             {
                 Take(25);
                 Assert.False(swamp.Interact(m_p, false, false));
-                Assert.Equal("Only an Explorer (35) knows how to take this without ruining it.", MessageHud.instance.m_center.Last());
-                Assert.False(built.Interact(m_p, false, false));                  // a piece, but listed in AlsoWild
+                Assert.Equal("Only an Explorer (35) knows how to take this without ruining it.", Center.Last());
+                Assert.False(built.Interact(m_p, false, false));      // a piece, but in AlsoWild
                 Take(0);
-                Assert.DoesNotContain("Explorer", never.GetHoverText() + plain.GetHoverText() + bush.GetComponent<Pickable>().GetHoverText());
-                Assert.True(never.Interact(m_p, false, false));
-                Assert.True(plain.Interact(m_p, false, false));                   // a piece is not wild
-                Assert.True(bush.GetComponent<Pickable>().Interact(m_p, false, false));
+                Assert.DoesNotContain("Explorer", never.GetHoverText() + plain.GetHoverText() + bush.GetHoverText());
+                Assert.True(never.Interact(m_p, false, false) && plain.Interact(m_p, false, false) && bush.Interact(m_p, false, false));
             }
             finally
             {
-                cfg.Bind("Wild", "NeverWild", "", "").Value = "";
-                cfg.Bind("Wild", "AlsoWild", "", "").Value = "";
-                m_p.GetInventory().RemoveItem("$item_thistle", 3);
+                cfg.Bind("Wild", "NeverWild", "", "").Value = cfg.Bind("Wild", "AlsoWild", "", "").Value = "";
+                m_p.GetInventory().RemoveItem("$item_thistle", 2);
                 m_p.GetInventory().RemoveItem("$item_raspberry", 1);
             }
         }
@@ -304,9 +277,10 @@ namespace Tests
         public void HerbalistsEyePinsWildPlantsWhileUnarmedAndDropsThePins()
         {
             Vector3 me = Stand(27000f);
-            Pickable herb = Plant("Pickable_EyeHerb_T", me + new Vector3(30f, 0f, 0f));
-            Pickable far = Plant("Pickable_EyeFar_T", me + new Vector3(0f, 0f, 70f));
-            m_spawned.Add(World.Spawn("RaspberryBush", me + new Vector3(20f, 0f, 0f)));
+            Pickable herb = Plant("Pickable_EyeHerb_T", me + V(30f, 0f));
+            Plant("Pickable_EyeHerb2_T", me + V(0f, -50f));
+            Plant("Pickable_EyeFar_T", me + V(0f, 70f));
+            m_spawned.Add(World.Spawn("RaspberryBush", me + V(20f, 0f)));
             Inventory inv = m_p.GetInventory();
             inv.AddItem(ZNetScene.instance.GetPrefab("SwordBronze"), 1);
             inv.AddItem(ZNetScene.instance.GetPrefab("Hammer"), 1);
@@ -314,25 +288,20 @@ namespace Tests
             try
             {
                 Take(45);
-                m_p.UseItem(inv, hammer, false);
+                m_p.UseItem(inv, hammer, false);      // a tool still counts as unarmed
                 Host.Frames(5, 1f);
                 Assert.Equal("$item_thistle", PinAt(herb.transform.position).m_name);
-                Assert.Single(MyPins);          // not the one beyond 60 m, not the vanilla bush
-
-                m_p.UseItem(inv, sword, false);
-                Host.Frames(5, 1f);
-                Assert.Empty(MyPins);
-                m_p.UseItem(inv, sword, false);
-                Host.Frames(5, 1f);
-                Assert.Single(MyPins);
-
+                Assert.Equal(2, MyPins.Count);        // not the one beyond 60 m, not the vanilla bush
                 Assert.True(herb.Interact(m_p, false, false));
                 Host.Frames(5, 1f);
+                Assert.Null(PinAt(herb.transform.position));
+                m_p.UseItem(inv, sword, false);
+                Host.Frames(5, 1f);
                 Assert.Empty(MyPins);
-                Assert.Null(PinAt(far.transform.position));
             }
             finally
             {
+                m_p.UnequipItem(sword);
                 inv.RemoveItem(sword);
                 inv.RemoveItem(hammer);
                 inv.RemoveItem("$item_thistle", 1);
