@@ -226,50 +226,44 @@ namespace Tests
         }
 
         [Fact]
-        public void WildHarvestRightsRefuseAModdedPlantBelowItsTierAndPickItAtIt()
-        {
-            Pickable herb = Plant("Pickable_Seaweed_T", Stand(25000f) + V(3f, 0f));
-            Take(24);
-            Assert.EndsWith("\n<color=#b04040>Explorer 25</color>", herb.GetHoverText());
-            Assert.False(herb.Interact(m_p, false, false));
-            Assert.Equal("Only an Explorer (25) knows how to take this without ruining it.", Center.Last());
-
-            Take(25);
-            Assert.EndsWith("\n<color=#c9a84c>Explorer 25</color>", herb.GetHoverText());
-            Assert.True(herb.Interact(m_p, false, false));
-            Assert.Equal(1, m_p.GetInventory().CountItems("$item_thistle"));
-            m_p.GetInventory().RemoveItem("$item_thistle", 1);
-        }
-
-        [Fact]
-        public void WildHarvestRightsFollowTheBiomeTierAndTheWildLists()
+        public void WildHarvestRightsGateModdedWildPlantsByTheBiomeTier()
         {
             var cfg = Host.Plugin("fentetor.vargheim.exploration").Config;
-            Vector3 me = Stand(26000f);
+            Vector3 me = Stand(25000f);
             Heightmap.s_regions.Add((me + V(40f, 0f), 10f, Heightmap.Biome.Swamp));
-            Pickable swamp = Plant("Pickable_SwampHerb_T", me + V(40f, 0f)), built = Plant("PlantedHerb_T", me + V(44f, 0f));
-            Pickable never = Plant("Pickable_Never_T", me + V(3f, 0f)), plain = Plant("PlantedPot_T", me + V(9f, 0f));
+            Pickable herb = Plant("Pickable_Seaweed_T", me + V(3f, 0f)), swamp = Plant("Pickable_SwampHerb_T", me + V(40f, 0f));
+            Pickable built = Plant("PlantedHerb_T", me + V(44f, 0f)), never = Plant("Pickable_Never_T", me + V(6f, 0f)), plain = Plant("PlantedPot_T", me + V(9f, 0f));
             built.gameObject.AddComponent<Piece>();
             plain.gameObject.AddComponent<Piece>();
             m_spawned.Add(World.Spawn("RaspberryBush", me + V(12f, 0f)));
             Pickable bush = m_spawned.Last().GetComponent<Pickable>();
             cfg.Bind("Wild", "NeverWild", "", "").Value = "Pickable_Never*";
             cfg.Bind("Wild", "AlsoWild", "", "").Value = "*Herb_T";
+            Inventory inv = m_p.GetInventory();
+            int had = inv.CountItems("$item_thistle");
             try
             {
+                Take(24);
+                Assert.EndsWith("\n<color=#b04040>Explorer 25</color>", herb.GetHoverText());
+                Assert.False(herb.Interact(m_p, false, false));
+                Assert.Equal("Only an Explorer (25) knows how to take this without ruining it.", Center.Last());
+                // NeverWild, a piece, a vanilla plant: anyone picks them
+                Assert.DoesNotContain("Explorer", never.GetHoverText() + plain.GetHoverText() + bush.GetHoverText());
+                Assert.True(never.Interact(m_p, false, false) && plain.Interact(m_p, false, false) && bush.Interact(m_p, false, false));
+
                 Take(25);
+                Assert.EndsWith("\n<color=#c9a84c>Explorer 25</color>", herb.GetHoverText());
+                Assert.True(herb.Interact(m_p, false, false));
+                Assert.Equal(had + 3, inv.CountItems("$item_thistle"));
                 Assert.False(swamp.Interact(m_p, false, false));
                 Assert.Equal("Only an Explorer (35) knows how to take this without ruining it.", Center.Last());
                 Assert.False(built.Interact(m_p, false, false));      // a piece, but in AlsoWild
-                Take(0);
-                Assert.DoesNotContain("Explorer", never.GetHoverText() + plain.GetHoverText() + bush.GetHoverText());
-                Assert.True(never.Interact(m_p, false, false) && plain.Interact(m_p, false, false) && bush.Interact(m_p, false, false));
             }
             finally
             {
                 cfg.Bind("Wild", "NeverWild", "", "").Value = cfg.Bind("Wild", "AlsoWild", "", "").Value = "";
-                m_p.GetInventory().RemoveItem("$item_thistle", 2);
-                m_p.GetInventory().RemoveItem("$item_raspberry", 1);
+                inv.RemoveItem("$item_thistle", 3);
+                inv.RemoveItem("$item_raspberry", 1);
             }
         }
 
