@@ -13,11 +13,12 @@ namespace Example
 {
     internal static class Program
     {
-        private static int Main()
+        private static int Main(string[] args)
         {
             var repo = Repo();
             BepInEx.Logging.Logger.Echo = false;
-            Chainloader.Start(Path.Combine(repo, "plugins"), Path.Combine(repo, "BepInEx", "config"));
+            // The plug-in folder may be given, e.g. to start without some of the other mods.
+            Chainloader.Start(args.Length > 0 ? args[0] : Path.Combine(repo, "plugins"), Path.Combine(repo, "BepInEx", "config"));
             World.Boot();
             for (int i = 0; i < 50; i++) EngineLoop.Frame();
 

@@ -92,7 +92,7 @@ namespace Tests
         public static BaseUnityPlugin Plugin(string guid) => Chainloader.PluginInfos[guid].Instance;
 
         // The folder holding the solution, above the tests; else the one they were built from.
-        private static string Repo()
+        internal static string Repo()
         {
             for (var d = new DirectoryInfo(AppContext.BaseDirectory); d != null; d = d.Parent)
             {

@@ -20,16 +20,7 @@ namespace Tests
             UnityEngine.Object.Destroy(m_mod);
             foreach (Ship s in UnityEngine.Object.FindObjectsOfType<Ship>())
                 if (s.transform.position.x >= 800f) UnityEngine.Object.Destroy(s.gameObject);
-            m_p.GetSkills().CheatRaiseSkill(Prof, 0f);
-            m_p.m_customData.Remove("vp_prof_" + Prof);
-        }
-
-        // AltaRio registers no ladder, so there is no Sailing button in the Professions window:
-        // the player takes it as the window would, by the taken key.
-        private void Sailor(int level)
-        {
-            m_p.m_customData["vp_prof_" + Prof] = "1";
-            m_p.GetSkills().CheatRaiseSkill(Prof, level);
+            Host.Profession(Prof, 0);
         }
 
         // A modded ship prefab (inactive, as registered) and an instance of it at sea.
@@ -148,10 +139,10 @@ namespace Tests
                 Assert.Same(station, recipe.m_craftingStation);
                 m_p.GetInventory().AddItem(db.GetItemPrefab("Wood"), 3);
                 m_p.GetInventory().AddItem(db.GetItemPrefab("Bronze"), 1);
-                Sailor(24);
+                Host.Profession(Prof, 24);
                 InventoryGui.instance.Craft(m_p, recipe);
                 Assert.False(m_p.HaveRequirements(bench.GetComponent<Piece>(), Player.RequirementMode.CanBuild));
-                Sailor(25);
+                Host.Profession(Prof, 25);
                 InventoryGui.instance.Craft(m_p, recipe);
                 Assert.True(m_p.HaveRequirements(bench.GetComponent<Piece>(), Player.RequirementMode.CanBuild));
                 Assert.Equal(1, m_p.GetInventory().CountItems("Shipwright hammer"));

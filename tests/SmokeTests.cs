@@ -1,4 +1,6 @@
 // Smoke test of the build (issue 2, section 8): the pack loads through the loader as the start uses it.
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using BepInEx.Bootstrap;
 using SolsaNor;
@@ -36,6 +38,24 @@ namespace Tests
 
             // No plug-in skipped or failed, and no warning (SafePatch's go through each plug-in's Logger).
             Assert.Empty(load.Where(l => l.StartsWith("[Warning") || l.StartsWith("[Error") || l.StartsWith("[Fatal")));
+        }
+
+        // The bridges to other mods find nothing when those mods are absent: the start, run in its
+        // own process on a plug-in folder without them.
+        [Fact]
+        public void WithoutTheFishingAndSailingModsTheirBridgesStandDown()
+        {
+            var dir = Directory.CreateTempSubdirectory("vargheim-nomods").FullName;
+            foreach (var f in Directory.GetFiles(Path.Combine(Host.Repo(), "plugins"), "*.dll"))
+            {
+                if (Path.GetFileName(f) != "Hooked.dll" && Path.GetFileName(f) != "Sailing.dll") File.Copy(f, Path.Combine(dir, Path.GetFileName(f)));
+            }
+            var run = Process.Start(new ProcessStartInfo("dotnet", new[] { "run", "--no-build", "--project", Path.Combine(Host.Repo(), "example"), "--", dir }) { RedirectStandardOutput = true });
+            string output = run.StandardOutput.ReadToEnd();
+            run.WaitForExit();
+            Assert.Equal(0, run.ExitCode);
+            Assert.Contains("[Info   : WeldaVex] Hooked not loaded: minigame perks off.", output);
+            Assert.Contains("IncreaseHealth not found - nothing to guard.", output);
         }
     }
 }

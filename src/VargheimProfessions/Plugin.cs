@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
@@ -101,7 +102,11 @@ namespace VargheimProfessions
             m_scroll = GUILayout.BeginScrollView(m_scroll);
             Player p = Player.m_localPlayer;
             if (!Api.Active) GUILayout.Label("Professions are switched off: no perks, no level gates.");
-            foreach (Api.Ladder l in Api.s_ladders.ToArray())
+            // A profession that only gates or acts (no ladder) can still be taken here.
+            var ladders = Api.s_ladders.ToList();
+            foreach (string prof in Content.s_gates.Values.Select(g => g.Prof).Concat(Content.s_actions.Select(a => a.Prof)).Distinct().ToList())
+                if (!ladders.Exists(x => x.Prof == prof)) ladders.Add(new Api.Ladder { Prof = prof, Source = "", Summary = "", Perks = new Api.Perk[0] });
+            foreach (Api.Ladder l in ladders)
             {
                 bool taken = Api.Has(l.Prof);
                 GUILayout.Label(l.Prof + " - " + l.Source);
@@ -125,7 +130,7 @@ namespace VargheimProfessions
                     {
                         try { a.Last = a.Run?.Invoke(); } catch (Exception e) { Api.Oops("VargheimProfessions/" + a.Label, e); }
                     }
-                    string said = a.Last ?? (can ? null : "needs " + l.Prof + " " + a.Level);
+                    string said = can ? a.Last : "needs " + l.Prof + " " + a.Level;
                     if (!string.IsNullOrEmpty(said)) GUILayout.Label(said);
                     GUILayout.EndHorizontal();
                 }
