@@ -70,6 +70,7 @@ public partial class Fish : MonoBehaviour, IMonoUpdater
         else if (IsHooked() && (m_hookedFor += Time.fixedDeltaTime) >= m_escapeInterval) Escape();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnHooked(FishingFloat ff)
     {
         m_fishingFloat = ff;

@@ -124,6 +124,7 @@ public static class World
         Item("Cultivator").m_itemData.m_shared.m_buildPieces = cultivator;
         Fish fish = s_prefabs["Fish1"].AddComponent<Fish>();
         fish.m_baits.Add(new Fish.BaitSetting { m_bait = Item("FishingBait"), m_chance = 1f });
+        Item("Fish1").m_itemData.m_shared.m_maxQuality = 5;
         return items;
     }
 

@@ -1,0 +1,365 @@
+// Tests of WeldaVex (fishing, issue 15): the plug-in as the loader loaded it, driven through the stand-in world.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using BepInEx.Bootstrap;
+using BepInEx.Configuration;
+using UnityEngine;
+using Xunit;
+using Random = UnityEngine.Random;
+
+namespace Tests
+{
+    [Collection("Pack")]
+    public class FishingTests : IDisposable
+    {
+        private static readonly Vector3 At = new Vector3(-3000f, 0f, 3000f);
+        private const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
+        private readonly Player m_p = Player.m_localPlayer;
+        private readonly Vector3 m_was;
+        private readonly float m_stamina, m_base;
+        private readonly List<ItemDrop.ItemData> m_had;
+        private readonly List<GameObject> m_made = new List<GameObject>();
+        private readonly int m_notes, m_center;
+
+        // A well-fed angler at a lake of the tests' own, by day, the dice fixed high.
+        public FishingTests()
+        {
+            m_was = m_p.transform.position;
+            m_p.transform.position = At;
+            m_had = m_p.GetInventory().GetAllItems().ToList();
+            m_notes = MessageHud.instance.m_topLeft.Count;
+            m_center = MessageHud.instance.m_center.Count;
+            m_stamina = m_p.GetStamina();
+            m_base = m_p.m_baseStamina;
+            m_p.m_baseStamina = 200f;
+            m_p.AddStamina(1000f);
+            EnvMan.s_forceNight = false;
+            Random.value = 0.9f;
+        }
+
+        public void Dispose()
+        {
+            m_p.m_blocking = false;
+            foreach (GameObject go in m_made) if (go != null) UnityEngine.Object.Destroy(go);
+            Mode("Hooked");
+            if (m_p.m_customData.ContainsKey("vp_prof_Fishing")) Window("Leave Fishing");
+            Skills.Skill s = m_p.GetSkills().GetSkill(Skills.SkillType.Fishing);
+            s.m_level = s.m_accumulator = 0f;
+            m_p.m_customData.Remove("vf_log");
+            foreach (ItemDrop.ItemData it in m_p.GetInventory().GetAllItems().Except(m_had).ToList())
+            {
+                m_p.UnequipItem(it);
+                m_p.GetInventory().RemoveItem(it);
+            }
+            m_p.m_baseStamina = m_base;
+            m_p.UseStamina(m_p.GetStamina() - m_stamina);
+            m_p.transform.position = m_was;
+            EnvMan.s_forceNight = null;
+            Random.InitState(Environment.TickCount);
+        }
+
+        private List<string> Notes => MessageHud.instance.m_topLeft.Skip(m_notes).ToList();
+        private List<string> Center => MessageHud.instance.m_center.Skip(m_center).ToList();
+        private List<ItemDrop.ItemData> Caught => m_p.GetInventory().GetAllItems().Where(i => i.m_shared.m_name == "$item_fish1").ToList();
+
+        // The Professions window (F8): one button clicked, what that frame drew.
+        private static List<string> Window(string button)
+        {
+            EngineLoop.Press(KeyCode.F8);
+            EngineLoop.Click(button);
+            Host.Frames(1);
+            List<string> drawn = EngineLoop.Drawn.ToList();
+            EngineLoop.Press(KeyCode.F8);
+            Host.Frames(1);
+            return drawn;
+        }
+
+        private void Angler(int level)
+        {
+            if (!m_p.m_customData.ContainsKey("vp_prof_Fishing")) Window("Take Fishing");
+            m_p.GetSkills().CheatRaiseSkill("Fishing", level);
+        }
+
+        // Minigame.Mode in WeldaVex's settings: Hooked or Draravo (the plug-in's own fight).
+        private static void Mode(string mode)
+        {
+            Type mg = Host.Plugin("fentetor.vargheim.fishing").GetType().Assembly.GetType("WeldaVex.Minigame");
+            ((ConfigEntryBase)mg.GetField("ModeSetting", Any).GetValue(null)).SetSerializedValue(mode);
+        }
+
+        private T Spawn<T>(string prefab, float z) where T : Component
+        {
+            GameObject go = World.Spawn(prefab, At + new Vector3(0f, 0f, z));
+            m_made.Add(go);
+            return go.GetComponent<T>();
+        }
+
+        private Fish Fish(float z, int quality = 1)
+        {
+            Fish fish = Spawn<Fish>("Fish1", z);
+            fish.GetComponent<ItemDrop>().m_itemData.m_quality = quality;
+            return fish;
+        }
+
+        // The cast: the float lands at z and the game sets it up for its owner.
+        private FishingFloat Cast(float z)
+        {
+            FishingFloat ff = Spawn<FishingFloat>("FishingFloat", z);
+            ff.Setup(m_p, Vector3.zero, 0f, null);
+            return ff;
+        }
+
+        private FishingFloat Hook(Fish fish)
+        {
+            FishingFloat ff = Cast(fish.transform.position.z - At.z);
+            m_p.m_blocking = true;
+            Host.Frames(1);
+            Assert.True(fish.IsHooked());
+            return ff;
+        }
+
+        // Frames of the fight; after each the player pulls (blocks) or not from what the panel drew.
+        // Returns the panel's headline labels in the order they came.
+        private List<string> Fight(Func<List<string>, bool> pull, Func<bool> until)
+        {
+            List<string> seen = new List<string>();
+            for (int i = 0; i < 2000 && !until(); i++)
+            {
+                Host.Frames(1);
+                string label = new[] { "REEL", "GET READY", "HOLD!", "LAND IT", "BREATHE" }.FirstOrDefault(EngineLoop.Drawn.Contains);
+                if (label != null && (seen.Count == 0 || seen[seen.Count - 1] != label)) seen.Add(label);
+                m_p.m_blocking = pull(EngineLoop.Drawn);
+            }
+            return seen;
+        }
+
+        private static bool OnGreen(List<string> d) => d.Contains("REEL") || d.Contains("LAND IT");
+
+        // Fills every empty slot with wood, then frees `free` of them.
+        private void Fill(int free)
+        {
+            Inventory inv = m_p.GetInventory();
+            while (inv.HaveEmptySlot()) inv.AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 50);
+            for (int i = 0; i < free; i++) inv.RemoveItem(inv.GetAllItems().Last(it => it.m_shared.m_name == "$item_wood"));
+        }
+
+        [Fact]
+        public void Fight_PullingThroughTheRunsCracksTheLineUntilItSnaps()
+        {
+            Mode("Draravo");
+            Fish fish = Fish(6f, 5);
+            FishingFloat ff = Hook(fish);
+            List<string> line = new List<string>();
+            List<string> seen = Fight(d => { line.AddRange(d.Where(t => t.EndsWith(" cracks") || t == "snaps next!").Except(line)); return true; }, () => ff == null);
+
+            Assert.Equal(new[] { "REEL", "GET READY", "HOLD!", "REEL", "GET READY", "HOLD!" }, seen);
+            Assert.Equal(new[] { "0 of 4 cracks", "1 of 4 cracks", "2 of 4 cracks", "snaps next!" }, line);
+            Assert.Contains("$msg_fishing_linebroke", Center);
+            Assert.Contains("It got away, but you learned from the fight.", Notes);
+            Assert.False(fish.IsHooked());
+            Assert.True(m_p.GetSkills().GetSkill(Skills.SkillType.Fishing).m_accumulator > 1f);
+        }
+
+        [Fact]
+        public void Fight_ACrackHealsAfterHalfTheHealTimeAtSteadyHands()
+        {
+            Angler(10);
+            Mode("Draravo");
+            FishingFloat ff = Hook(Fish(6f, 5));
+            float cracked = 0f, healed = 0f;
+            Fight(d =>
+            {
+                if (cracked == 0f && d.Contains("1 of 4 cracks")) cracked = Time.time;
+                if (cracked > 0f && d.Contains("0 of 4 cracks")) healed = Time.time;
+                return cracked == 0f;
+            }, () => healed > 0f);
+            Assert.InRange(healed - cracked, 2.99f, 3.1f);
+        }
+
+        [Fact]
+        public void Fight_AnotherFloatWithoutACatchLeavesTheFightAlone_LosingTheCatchEndsIt()
+        {
+            Mode("Draravo");
+            Fish fish = Fish(6f);
+            Hook(fish);
+            Cast(60f);
+            Host.Frames(10);
+            Assert.Contains("perfect", EngineLoop.Drawn);
+            UnityEngine.Object.Destroy(fish.gameObject);
+            Host.Frames(1);
+            Assert.DoesNotContain("perfect", EngineLoop.Drawn);
+            Assert.DoesNotContain("REEL", EngineLoop.Drawn);
+        }
+
+        [Fact]
+        public void CleanFight_TheLandedFishIsGradedLoggedAndPaysXp()
+        {
+            Angler(10);
+            Mode("Draravo");
+            Fish fish = Fish(6f);
+            Hook(fish);
+            bool escapedOnGreen = false, escapedOnRed = false;
+            List<string> seen = Fight(d =>
+            {
+                escapedOnGreen |= d.Contains("REEL") && fish.IsEscaping();
+                escapedOnRed |= d.Contains("HOLD!") && fish.IsEscaping();
+                return OnGreen(d);
+            }, () => EngineLoop.Drawn.Contains("LAND IT"));
+            Assert.Equal(new[] { "REEL", "GET READY", "HOLD!", "REEL", "GET READY", "HOLD!", "LAND IT" }, seen);
+            Assert.False(escapedOnGreen);
+            Assert.True(escapedOnRed);
+            Assert.Contains("perfect", EngineLoop.Drawn);
+
+            Assert.True(fish.Pickup(m_p));
+            Assert.Equal(2, Caught.Single().m_quality);
+            Assert.Contains("Perfect catch! The $item_fish1 is a size bigger.", Notes);
+            Assert.Contains("New species in your fish log: $item_fish1.", Notes);
+            // lerp(1, 12, hook force 2 of 8) x (1 + one star x 0.5), then the perfect catch's 2
+            Assert.Equal(3.75f * 1.5f + 2f, m_p.GetSkills().GetSkill(Skills.SkillType.Fishing).m_accumulator, 3);
+            Assert.Contains("$item_fish1: 1 caught, best \u2605, 1 perfect\n\n1 species, 1 fish, 1 perfect catches.", Window("Fish log"));
+        }
+
+        [Fact]
+        public void Catch_FullInventoryStagesNothing_ARefusedPickupKeepsItsGrade_TheRetryIsNotGradedTwice()
+        {
+            Angler(45);
+            Random.value = 0.1f;
+            Fish fish = Fish(6f);
+            ItemDrop.ItemData.SharedData shared = fish.GetComponent<ItemDrop>().m_itemData.m_shared;
+            Fill(0);
+            Assert.False(fish.Pickup(m_p));
+            Assert.Empty(Notes.Where(n => n == "Big catch!"));
+            Assert.Equal(1, fish.GetComponent<ItemDrop>().m_itemData.m_quality);
+
+            // a stack of one-star fish with room takes it in; the big catch's second star then does not fit
+            shared.m_maxStackSize = 20;
+            try
+            {
+                Fill(1);
+                m_p.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Fish1"), 1);
+                Assert.False(fish.Pickup(m_p));
+                Assert.Equal(2, fish.GetComponent<ItemDrop>().m_itemData.m_quality);
+                Fill(1);
+                Assert.True(fish.Pickup(m_p));
+            }
+            finally { shared.m_maxStackSize = 1; }
+            Assert.Contains(Caught, i => i.m_quality == 2);
+            Assert.DoesNotContain(Caught, i => i.m_quality > 2);
+            Assert.Single(Notes.Where(n => n == "Big catch!"));
+        }
+
+        [Fact]
+        public void BigCatch_TheLandedFishIsOneSizeBigger()
+        {
+            Angler(45);
+            Random.value = 0.1f;
+            Assert.True(Fish(6f).Pickup(m_p));
+            Assert.Contains("Big catch!", Notes);
+            Assert.All(Caught, i => Assert.Equal(2, i.m_quality));
+        }
+
+        [Fact]
+        public void DoubleCatch_MasterAnglerDoublesTheChance_NotIntoAFullInventory()
+        {
+            Angler(30);
+            Random.value = 0.4f;
+            Assert.True(Fish(6f).Pickup(m_p));
+            Assert.Single(Caught);
+            Angler(100);
+            Assert.True(Fish(8f, 3).Pickup(m_p));
+            Assert.Equal(2, Caught.Count(i => i.m_quality == 3));
+            Assert.Contains("Double catch: a second $item_fish1.", Notes);
+
+            Fill(1);
+            Assert.True(Fish(10f).Pickup(m_p));
+            Assert.Single(Notes.Where(n => n.StartsWith("Double catch")));
+        }
+
+        [Fact]
+        public void StrongLineAndBoatAngler_TuneTheLocalPlayersFloat()
+        {
+            Angler(55);
+            FishingFloat ff = Cast(6f);
+            Assert.Equal(7f, ff.m_pullStaminaUse, 4);
+            Assert.Equal(0.7f, ff.m_hookedStaminaPerSec, 4);
+            Assert.Equal(0.14f, ff.m_hookedStaminaPerSecMaxSkill, 4);
+            Assert.Equal(new[] { 45f, 52.5f, 15f }, new[] { ff.m_maxDistance, ff.m_breakDistance, ff.m_range });
+            Mode("Draravo");
+            Assert.Equal(0f, Cast(6f).m_hookedStaminaPerSec);
+        }
+
+        [Fact]
+        public void FishFinder_ListsFishAndBaitsNearARodWithNothingCast_ThenTheNibbler()
+        {
+            Angler(10);
+            Mode("Draravo");
+            m_p.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("FishingRod"), 1);
+            m_p.EquipItem(m_p.GetInventory().GetItem("$item_fishingrod"));
+            Host.Frames(30);
+            Assert.Contains("nothing within 15 m", EngineLoop.Drawn);
+            Fish(10f);
+            Host.Frames(30);
+            Assert.Contains("FISH FINDER  15 m", EngineLoop.Drawn);
+            Assert.Contains("$item_fish1 \u00d71  \u00b7  $item_fishingbait", EngineLoop.Drawn);
+            Cast(12f);
+            Host.Frames(1);
+            Assert.Contains("$item_fish1 is nibbling...", EngineLoop.Drawn);
+        }
+
+        [Fact]
+        public void ReadTheWater_PinsFishInRangeForAMinute()
+        {
+            List<Minimap.PinData> pins = (List<Minimap.PinData>)typeof(Minimap).GetField("m_pins", Any).GetValue(Minimap.instance);
+            Angler(50);
+            Fish(120f);
+            Assert.Contains("No fish within 80 m.", Window("Read the water"));
+            Angler(65);
+            Fish(30f);
+            Assert.Contains("2 fish marked on the map for a minute.", Window("Read the water"));
+            Assert.Equal(2, pins.Count(p => p.m_name == "$item_fish1"));
+            Host.Frames(1, 61f);
+            Assert.DoesNotContain(pins, p => p.m_name == "$item_fish1");
+
+            Minimap map = Minimap.instance;
+            Minimap.instance = null;
+            try { Assert.Contains("Not in game.", Window("Read the water")); }
+            finally { Minimap.instance = map; }
+        }
+
+        [Fact]
+        public void RoeKeeper_AFishingTierCraftYieldsOneExtra()
+        {
+            Type content = Host.Plugin("fentetor.vargheim.professions").GetType().Assembly.GetType("VargheimProfessions.Content");
+            content.GetMethod("AddItem").Invoke(null, new object[] { "Resin", "VP_FishingT_Roe", "Roe oil", "", null });
+            content.GetMethod("AddRecipe").Invoke(null, new object[] { "VP_FishingT_Roe", "piece_cauldron", 1, 1, "Resin:1", "Fishing", 75 });
+            Recipe recipe = ObjectDB.instance.m_recipes.First(r => r.m_item != null && r.m_item.name == "VP_FishingT_Roe");
+            Angler(75);
+            m_p.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Resin"), 1);
+            Random.value = 0.1f;
+            InventoryGui.instance.Craft(m_p, recipe);
+            Assert.Equal(2, m_p.GetInventory().CountItems("Roe oil"));
+            Assert.Contains("Roe keeper: one extra.", Notes);
+        }
+
+        [Fact]
+        public void Hooked_TheSessionIsTunedByLevel_AndSkippedInTheVargheimFight()
+        {
+            Type session = AppDomain.CurrentDomain.GetAssemblies().First(a => a.GetName().Name == "Hooked").GetType("Hooked.Fishing.FishingSession");
+            Angler(65);
+            Hook(Fish(6f));
+            dynamic s = session.GetProperty("Active").GetValue(null);
+            // level 65: speed x0.51, thrash x0.38, bar +62.4 and Deep line's 16
+            Assert.Equal(10.2f, (float)s.baseDifficulty, 3);
+            Assert.Equal(15f, (float)s.Bar.Difficulty);
+            Assert.Equal(96f + 65f + 62.4f + 16f, (float)s.Bar.BarHeight, 3);
+            Assert.Equal(0.51f, (float)s.Bar.WanderScale, 3);
+            Assert.Equal(0.38f, (float)s.preset.Escape, 3);
+
+            Mode("Draravo");
+            Hook(Fish(40f));
+            Assert.Same(s, session.GetProperty("Active").GetValue(null));
+        }
+    }
+}
