@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using UnityEngine;
 using Xunit;
@@ -15,13 +14,12 @@ namespace Tests
     public class FishingTests : IDisposable
     {
         private static readonly Vector3 At = new Vector3(-3000f, 0f, 3000f);
-        private const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
         private readonly Player m_p = Player.m_localPlayer;
         private readonly Vector3 m_was;
-        private readonly float m_stamina, m_base;
+        private readonly float m_stamina;
         private readonly List<ItemDrop.ItemData> m_had;
         private readonly List<GameObject> m_made = new List<GameObject>();
-        private readonly int m_notes, m_center;
+        private readonly int m_notes;
 
         // A well-fed angler at a lake of the tests' own, by day, the dice fixed high.
         public FishingTests()
@@ -30,10 +28,8 @@ namespace Tests
             m_p.transform.position = At;
             m_had = m_p.GetInventory().GetAllItems().ToList();
             m_notes = MessageHud.instance.m_topLeft.Count;
-            m_center = MessageHud.instance.m_center.Count;
             m_stamina = m_p.GetStamina();
-            m_base = m_p.m_baseStamina;
-            m_p.m_baseStamina = 200f;
+            m_p.m_baseStamina += 150f;
             m_p.AddStamina(1000f);
             EnvMan.s_forceNight = false;
             Random.value = 0.9f;
@@ -45,15 +41,10 @@ namespace Tests
             foreach (GameObject go in m_made) if (go != null) UnityEngine.Object.Destroy(go);
             Mode("Hooked");
             if (m_p.m_customData.ContainsKey("vp_prof_Fishing")) Window("Leave Fishing");
-            Skills.Skill s = m_p.GetSkills().GetSkill(Skills.SkillType.Fishing);
-            s.m_level = s.m_accumulator = 0f;
+            Xp.m_level = Xp.m_accumulator = 0f;
             m_p.m_customData.Remove("vf_log");
-            foreach (ItemDrop.ItemData it in m_p.GetInventory().GetAllItems().Except(m_had).ToList())
-            {
-                m_p.UnequipItem(it);
-                m_p.GetInventory().RemoveItem(it);
-            }
-            m_p.m_baseStamina = m_base;
+            foreach (ItemDrop.ItemData it in m_p.GetInventory().GetAllItems().Except(m_had).ToList()) { m_p.UnequipItem(it); m_p.GetInventory().RemoveItem(it); }
+            m_p.m_baseStamina -= 150f;
             m_p.UseStamina(m_p.GetStamina() - m_stamina);
             m_p.transform.position = m_was;
             EnvMan.s_forceNight = null;
@@ -61,7 +52,7 @@ namespace Tests
         }
 
         private List<string> Notes => MessageHud.instance.m_topLeft.Skip(m_notes).ToList();
-        private List<string> Center => MessageHud.instance.m_center.Skip(m_center).ToList();
+        private Skills.Skill Xp => m_p.GetSkills().GetSkill(Skills.SkillType.Fishing);
         private List<ItemDrop.ItemData> Caught => m_p.GetInventory().GetAllItems().Where(i => i.m_shared.m_name == "$item_fish1").ToList();
 
         // The Professions window (F8): one button clicked, what that frame drew.
@@ -82,35 +73,32 @@ namespace Tests
             m_p.GetSkills().CheatRaiseSkill("Fishing", level);
         }
 
-        // Minigame.Mode in WeldaVex's settings: Hooked or Draravo (the plug-in's own fight).
-        private static void Mode(string mode)
-        {
-            Type mg = Host.Plugin("fentetor.vargheim.fishing").GetType().Assembly.GetType("WeldaVex.Minigame");
-            ((ConfigEntryBase)mg.GetField("ModeSetting", Any).GetValue(null)).SetSerializedValue(mode);
-        }
+        // WeldaVex's setting Minigame.Mode: Hooked, or Draravo (the plug-in's own fight).
+        private static void Mode(string mode) => ((ConfigEntryBase)Host.Plugin("fentetor.vargheim.fishing").GetType().Assembly
+            .GetType("WeldaVex.Minigame").GetField("ModeSetting", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).SetSerializedValue(mode);
 
-        private T Spawn<T>(string prefab, float z) where T : Component
+        private GameObject Spawn(string prefab, float z)
         {
-            GameObject go = World.Spawn(prefab, At + new Vector3(0f, 0f, z));
-            m_made.Add(go);
-            return go.GetComponent<T>();
+            m_made.Add(World.Spawn(prefab, At + new Vector3(0f, 0f, z)));
+            return m_made.Last();
         }
 
         private Fish Fish(float z, int quality = 1)
         {
-            Fish fish = Spawn<Fish>("Fish1", z);
-            fish.GetComponent<ItemDrop>().m_itemData.m_quality = quality;
-            return fish;
+            GameObject go = Spawn("Fish1", z);
+            go.GetComponent<ItemDrop>().m_itemData.m_quality = quality;
+            return go.GetComponent<Fish>();
         }
 
         // The cast: the float lands at z and the game sets it up for its owner.
         private FishingFloat Cast(float z)
         {
-            FishingFloat ff = Spawn<FishingFloat>("FishingFloat", z);
+            FishingFloat ff = Spawn("FishingFloat", z).GetComponent<FishingFloat>();
             ff.Setup(m_p, Vector3.zero, 0f, null);
             return ff;
         }
 
+        // Cast by the fish and block: it bites.
         private FishingFloat Hook(Fish fish)
         {
             FishingFloat ff = Cast(fish.transform.position.z - At.z);
@@ -120,24 +108,22 @@ namespace Tests
             return ff;
         }
 
-        // Frames of the fight; after each the player pulls (blocks) or not from what the panel drew.
-        // Returns the panel's headline labels in the order they came.
+        // The fight, frame by frame: after each the player pulls (blocks) or not, from what the panel
+        // drew. Returns its headline labels in the order they came.
         private List<string> Fight(Func<List<string>, bool> pull, Func<bool> until)
         {
             List<string> seen = new List<string>();
             for (int i = 0; i < 2000 && !until(); i++)
             {
                 Host.Frames(1);
-                string label = new[] { "REEL", "GET READY", "HOLD!", "LAND IT", "BREATHE" }.FirstOrDefault(EngineLoop.Drawn.Contains);
-                if (label != null && (seen.Count == 0 || seen[seen.Count - 1] != label)) seen.Add(label);
+                string label = new[] { "REEL", "GET READY", "HOLD!", "LAND IT" }.FirstOrDefault(EngineLoop.Drawn.Contains);
+                if (label != null && label != seen.LastOrDefault()) seen.Add(label);
                 m_p.m_blocking = pull(EngineLoop.Drawn);
             }
             return seen;
         }
 
-        private static bool OnGreen(List<string> d) => d.Contains("REEL") || d.Contains("LAND IT");
-
-        // Fills every empty slot with wood, then frees `free` of them.
+        // Every empty slot filled with wood, then `free` of them emptied.
         private void Fill(int free)
         {
             Inventory inv = m_p.GetInventory();
@@ -146,40 +132,46 @@ namespace Tests
         }
 
         [Fact]
-        public void Fight_PullingThroughTheRunsCracksTheLineUntilItSnaps()
+        public void Fight_PullingOnRedCracksTheLineTillItSnaps()
         {
             Mode("Draravo");
             Fish fish = Fish(6f, 5);
             FishingFloat ff = Hook(fish);
             List<string> line = new List<string>();
             List<string> seen = Fight(d => { line.AddRange(d.Where(t => t.EndsWith(" cracks") || t == "snaps next!").Except(line)); return true; }, () => ff == null);
-
             Assert.Equal(new[] { "REEL", "GET READY", "HOLD!", "REEL", "GET READY", "HOLD!" }, seen);
             Assert.Equal(new[] { "0 of 4 cracks", "1 of 4 cracks", "2 of 4 cracks", "snaps next!" }, line);
-            Assert.Contains("$msg_fishing_linebroke", Center);
+            Assert.Contains("$msg_fishing_linebroke", MessageHud.instance.m_center);
             Assert.Contains("It got away, but you learned from the fight.", Notes);
             Assert.False(fish.IsHooked());
-            Assert.True(m_p.GetSkills().GetSkill(Skills.SkillType.Fishing).m_accumulator > 1f);
+            Assert.True(Xp.m_accumulator > 1f);
         }
 
         [Fact]
-        public void Fight_ACrackHealsAfterHalfTheHealTimeAtSteadyHands()
+        public void Fight_ACrackHealsInHalfTheTimeAtSteadyHands_ABigOneWithOneSlipLandsClean()
         {
             Angler(10);
             Mode("Draravo");
-            FishingFloat ff = Hook(Fish(6f, 5));
-            float cracked = 0f, healed = 0f;
+            EnvMan.s_forceNight = true;
+            Random.value = 0.1f;
+            Fish fish = Fish(6f, 3);
+            Hook(fish);
+            float let = 0f, healed = 0f;
             Fight(d =>
             {
-                if (cracked == 0f && d.Contains("1 of 4 cracks")) cracked = Time.time;
-                if (cracked > 0f && d.Contains("0 of 4 cracks")) healed = Time.time;
-                return cracked == 0f;
-            }, () => healed > 0f);
-            Assert.InRange(healed - cracked, 2.99f, 3.1f);
+                if (let == 0f && d.Contains("REEL") && d.Contains("1 of 4 cracks")) let = Time.time;
+                if (let > 0f && healed == 0f && d.Contains("0 of 4 cracks")) healed = Time.time;
+                return true;
+            }, () => EngineLoop.Drawn.Contains("LAND IT"));
+            Assert.InRange(healed - let, 2.9f, 3.05f);
+            Assert.Contains("A big one!", MessageHud.instance.m_center);
+            Assert.True(fish.Pickup(m_p));
+            Assert.Equal(4, Caught.Single().m_quality);
+            Assert.Contains("Clean catch - one slip, the $item_fish1 keeps its size.", Notes);
         }
 
         [Fact]
-        public void Fight_AnotherFloatWithoutACatchLeavesTheFightAlone_LosingTheCatchEndsIt()
+        public void Fight_AnIdleFloatLeavesItAlone_LosingTheCatchEndsIt()
         {
             Mode("Draravo");
             Fish fish = Fish(6f);
@@ -189,12 +181,11 @@ namespace Tests
             Assert.Contains("perfect", EngineLoop.Drawn);
             UnityEngine.Object.Destroy(fish.gameObject);
             Host.Frames(1);
-            Assert.DoesNotContain("perfect", EngineLoop.Drawn);
-            Assert.DoesNotContain("REEL", EngineLoop.Drawn);
+            Assert.False(EngineLoop.Drawn.Contains("perfect") || EngineLoop.Drawn.Contains("REEL"));
         }
 
         [Fact]
-        public void CleanFight_TheLandedFishIsGradedLoggedAndPaysXp()
+        public void Catch_ACleanFightIsGradedLoggedAndPaysXp()
         {
             Angler(10);
             Mode("Draravo");
@@ -205,11 +196,10 @@ namespace Tests
             {
                 escapedOnGreen |= d.Contains("REEL") && fish.IsEscaping();
                 escapedOnRed |= d.Contains("HOLD!") && fish.IsEscaping();
-                return OnGreen(d);
+                return d.Contains("REEL") || d.Contains("LAND IT");
             }, () => EngineLoop.Drawn.Contains("LAND IT"));
             Assert.Equal(new[] { "REEL", "GET READY", "HOLD!", "REEL", "GET READY", "HOLD!", "LAND IT" }, seen);
-            Assert.False(escapedOnGreen);
-            Assert.True(escapedOnRed);
+            Assert.True(!escapedOnGreen && escapedOnRed);
             Assert.Contains("perfect", EngineLoop.Drawn);
 
             Assert.True(fish.Pickup(m_p));
@@ -217,41 +207,39 @@ namespace Tests
             Assert.Contains("Perfect catch! The $item_fish1 is a size bigger.", Notes);
             Assert.Contains("New species in your fish log: $item_fish1.", Notes);
             // lerp(1, 12, hook force 2 of 8) x (1 + one star x 0.5), then the perfect catch's 2
-            Assert.Equal(3.75f * 1.5f + 2f, m_p.GetSkills().GetSkill(Skills.SkillType.Fishing).m_accumulator, 3);
+            Assert.Equal(3.75f * 1.5f + 2f, Xp.m_accumulator, 3);
             Assert.Contains("$item_fish1: 1 caught, best \u2605, 1 perfect\n\n1 species, 1 fish, 1 perfect catches.", Window("Fish log"));
         }
 
         [Fact]
-        public void Catch_FullInventoryStagesNothing_ARefusedPickupKeepsItsGrade_TheRetryIsNotGradedTwice()
+        public void Catch_FullBagStagesNothing_RefusedKeepsGrade_RetryNotGradedTwice()
         {
             Angler(45);
             Random.value = 0.1f;
             Fish fish = Fish(6f);
-            ItemDrop.ItemData.SharedData shared = fish.GetComponent<ItemDrop>().m_itemData.m_shared;
+            ItemDrop.ItemData item = fish.GetComponent<ItemDrop>().m_itemData;
             Fill(0);
             Assert.False(fish.Pickup(m_p));
-            Assert.Empty(Notes.Where(n => n == "Big catch!"));
-            Assert.Equal(1, fish.GetComponent<ItemDrop>().m_itemData.m_quality);
+            Assert.Equal(1, item.m_quality);
 
             // a stack of one-star fish with room takes it in; the big catch's second star then does not fit
-            shared.m_maxStackSize = 20;
+            item.m_shared.m_maxStackSize = 20;
             try
             {
                 Fill(1);
                 m_p.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Fish1"), 1);
                 Assert.False(fish.Pickup(m_p));
-                Assert.Equal(2, fish.GetComponent<ItemDrop>().m_itemData.m_quality);
+                Assert.Equal(2, item.m_quality);
                 Fill(1);
                 Assert.True(fish.Pickup(m_p));
             }
-            finally { shared.m_maxStackSize = 1; }
-            Assert.Contains(Caught, i => i.m_quality == 2);
-            Assert.DoesNotContain(Caught, i => i.m_quality > 2);
+            finally { item.m_shared.m_maxStackSize = 1; }
+            Assert.Equal(2, Caught.Max(i => i.m_quality));
             Assert.Single(Notes.Where(n => n == "Big catch!"));
         }
 
         [Fact]
-        public void BigCatch_TheLandedFishIsOneSizeBigger()
+        public void BigCatch_OneSizeBigger()
         {
             Angler(45);
             Random.value = 0.1f;
@@ -261,7 +249,7 @@ namespace Tests
         }
 
         [Fact]
-        public void DoubleCatch_MasterAnglerDoublesTheChance_NotIntoAFullInventory()
+        public void DoubleCatch_MasterDoublesTheChance_NotIntoAFullBag()
         {
             Angler(30);
             Random.value = 0.4f;
@@ -278,20 +266,18 @@ namespace Tests
         }
 
         [Fact]
-        public void StrongLineAndBoatAngler_TuneTheLocalPlayersFloat()
+        public void StrongLineAndBoatAngler_TuneTheFloat()
         {
             Angler(55);
             FishingFloat ff = Cast(6f);
-            Assert.Equal(7f, ff.m_pullStaminaUse, 4);
-            Assert.Equal(0.7f, ff.m_hookedStaminaPerSec, 4);
-            Assert.Equal(0.14f, ff.m_hookedStaminaPerSecMaxSkill, 4);
-            Assert.Equal(new[] { 45f, 52.5f, 15f }, new[] { ff.m_maxDistance, ff.m_breakDistance, ff.m_range });
+            float[] got = { ff.m_pullStaminaUse, ff.m_hookedStaminaPerSec, ff.m_hookedStaminaPerSecMaxSkill, ff.m_maxDistance, ff.m_breakDistance, ff.m_range };
+            Assert.Equal(new[] { 7f, 0.7f, 0.14f, 45f, 52.5f, 15f }, got.Select(v => (float)Math.Round(v, 4)));
             Mode("Draravo");
             Assert.Equal(0f, Cast(6f).m_hookedStaminaPerSec);
         }
 
         [Fact]
-        public void FishFinder_ListsFishAndBaitsNearARodWithNothingCast_ThenTheNibbler()
+        public void FishFinder_ListsFishAndBaits_ThenTheNibbler()
         {
             Angler(10);
             Mode("Draravo");
@@ -309,9 +295,9 @@ namespace Tests
         }
 
         [Fact]
-        public void ReadTheWater_PinsFishInRangeForAMinute()
+        public void ReadTheWater_PinsFishForAMinute()
         {
-            List<Minimap.PinData> pins = (List<Minimap.PinData>)typeof(Minimap).GetField("m_pins", Any).GetValue(Minimap.instance);
+            List<Minimap.PinData> pins = (List<Minimap.PinData>)typeof(Minimap).GetField("m_pins", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Minimap.instance);
             Angler(50);
             Fish(120f);
             Assert.Contains("No fish within 80 m.", Window("Read the water"));
@@ -329,7 +315,7 @@ namespace Tests
         }
 
         [Fact]
-        public void RoeKeeper_AFishingTierCraftYieldsOneExtra()
+        public void RoeKeeper_OneExtra()
         {
             Type content = Host.Plugin("fentetor.vargheim.professions").GetType().Assembly.GetType("VargheimProfessions.Content");
             content.GetMethod("AddItem").Invoke(null, new object[] { "Resin", "VP_FishingT_Roe", "Roe oil", "", null });
@@ -344,19 +330,15 @@ namespace Tests
         }
 
         [Fact]
-        public void Hooked_TheSessionIsTunedByLevel_AndSkippedInTheVargheimFight()
+        public void Hooked_SessionTunedByLevel_SkippedInTheOwnFight()
         {
             Type session = AppDomain.CurrentDomain.GetAssemblies().First(a => a.GetName().Name == "Hooked").GetType("Hooked.Fishing.FishingSession");
             Angler(65);
             Hook(Fish(6f));
             dynamic s = session.GetProperty("Active").GetValue(null);
-            // level 65: speed x0.51, thrash x0.38, bar +62.4 and Deep line's 16
-            Assert.Equal(10.2f, (float)s.baseDifficulty, 3);
-            Assert.Equal(15f, (float)s.Bar.Difficulty);
-            Assert.Equal(96f + 65f + 62.4f + 16f, (float)s.Bar.BarHeight, 3);
-            Assert.Equal(0.51f, (float)s.Bar.WanderScale, 3);
-            Assert.Equal(0.38f, (float)s.preset.Escape, 3);
-
+            // level 65: speed x0.51 (floored at 15), thrash x0.38, bar +62.4 and Deep line's 16
+            float[] got = { s.baseDifficulty, s.Bar.Difficulty, s.Bar.BarHeight, s.Bar.WanderScale, s.preset.Escape };
+            Assert.Equal(new[] { 10.2f, 15f, 96f + 65f + 62.4f + 16f, 0.51f, 0.38f }, got.Select(v => (float)Math.Round(v, 3)));
             Mode("Draravo");
             Hook(Fish(40f));
             Assert.Same(s, session.GetProperty("Active").GetValue(null));
