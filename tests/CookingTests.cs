@@ -21,13 +21,13 @@ namespace Tests
             try
             {
                 MessageHud.instance.m_topLeft.Clear();
-                CoreUse.Take("Cooking", level);
+                Host.Profession("Cooking", level);
                 test();
             }
             finally
             {
-                CoreUse.Leave("Cooking");
-                CoreUse.ClearInventory();
+                Host.Profession("Cooking", 0);
+                Host.ClearInventory();
                 P.GetFoods().Clear();
                 P.GetSEMan().RemoveStatusEffect(SEMan.s_statusEffectRested);
                 Group();
@@ -42,8 +42,8 @@ namespace Tests
 
         private static void CraftJam()
         {
-            CoreUse.Give("Raspberry", 8);
-            CoreUse.Give("Blueberries", 6);
+            Host.Give("Raspberry", 8);
+            Host.Give("Blueberries", 6);
             CoreUse.Craft("QueensJam");
         }
 
@@ -63,7 +63,7 @@ namespace Tests
         private static CookingStation CookMeat()
         {
             CookingStation st = World.Spawn("piece_cookingstation", Far).GetComponent<CookingStation>();
-            CoreUse.Give("RawMeat", 1);
+            Host.Give("RawMeat", 1);
             Assert.True(st.Interact(P, false, false));
             ZNet.instance.SetTime(ZNet.instance.GetTimeSeconds() + 11.0);
             Assert.True(st.Interact(P, false, false));
@@ -83,8 +83,8 @@ namespace Tests
         [Fact]
         public void NonFoodAndUntaggedItemsGetNoTagAndNoTooltipLine() => Run(75, () =>
         {
-            CoreUse.Give("Bronze", 8);
-            CoreUse.Give("Wood", 2);
+            Host.Give("Bronze", 8);
+            Host.Give("Wood", 2);
             CoreUse.Craft("SwordBronze");
             ItemDrop.ItemData sword = Inv.GetItem("$item_swordbronze");
             Assert.Null(Tag(sword));
@@ -179,12 +179,12 @@ namespace Tests
         [Fact]
         public void FeastGivesNoSecondDishForAFailedCraftOrAFullInventory() => Run(90, () =>
         {
-            CoreUse.Give("Raspberry", 8);
+            Host.Give("Raspberry", 8);
             CoreUse.Craft("QueensJam");
             Assert.Equal(0, Inv.CountItems(Jam));
 
-            CoreUse.Give("Blueberries", 6);
-            while (Inv.HaveEmptySlot()) CoreUse.Give("Wood", 50);
+            Host.Give("Blueberries", 6);
+            while (Inv.HaveEmptySlot()) Host.Give("Wood", 50);
             CoreUse.Craft("QueensJam");
             Assert.Equal(0, Inv.CountItems(Jam));
             Assert.DoesNotContain(MessageHud.instance.m_topLeft, m => m.StartsWith("Feast"));

@@ -11,7 +11,7 @@ namespace Tests
 {
     /// <summary>
     /// The core as a player and a plug-in meet it: its Api/Content by reflection (the tests don't
-    /// reference plug-in assemblies) and the Professions window through F8 and clicks.
+    /// reference plug-in assemblies).
     /// </summary>
     public static class CoreUse
     {
@@ -21,39 +21,6 @@ namespace Tests
             AccessTools.Method(AccessTools.TypeByName("VargheimProfessions." + type), method).Invoke(null, args);
 
         public static bool Has(string prof) => (bool)Call("Api", "Has", prof);
-
-        // Opens the window with F8 if shut, clicks the button (if any), closes it; what that frame drew.
-        public static List<string> Click(string button = null)
-        {
-            EngineLoop.Frame();
-            if (!EngineLoop.Drawn.Contains("Professions")) { EngineLoop.Press(KeyCode.F8); EngineLoop.Frame(); }
-            if (button != null) EngineLoop.Click(button);
-            EngineLoop.Frame();
-            var drawn = EngineLoop.Drawn.ToList();
-            EngineLoop.Press(KeyCode.F8);
-            EngineLoop.Frame();
-            return drawn;
-        }
-
-        public static void Take(string prof, int level)
-        {
-            if (!Has(prof)) Click("Take " + prof);
-            P.GetSkills().CheatRaiseSkill(prof, level);
-        }
-
-        public static void Leave(string prof)
-        {
-            if (Has(prof)) Click("Leave " + prof);
-            P.GetSkills().CheatRaiseSkill(prof, 0);
-        }
-
-        public static void ClearInventory()
-        {
-            P.GetInventory().GetAllItems().Clear();
-            P.GetInventory().UpdateTotalWeight();
-        }
-
-        public static void Give(string prefab, int n) => P.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(prefab), n);
 
         public static void Craft(string recipe) =>
             InventoryGui.instance.Craft(P, ObjectDB.instance.m_recipes.First(r => r.name == "Recipe_" + recipe));
@@ -69,22 +36,22 @@ namespace Tests
         {
             try
             {
-                CoreUse.Take("Mining", 30);
+                Host.Profession("Mining", 30);
                 Assert.True(CoreUse.Has("Mining"));
                 Assert.True((bool)CoreUse.Call("Api", "HasPerk", "Mining", 25));
                 Assert.False((bool)CoreUse.Call("Api", "HasPerk", "Mining", 35));
                 Assert.Equal(30, (int)CoreUse.Call("Api", "PerkLevel", "Mining"));
-                List<string> drawn = CoreUse.Click();
+                List<string> drawn = Host.Window();
                 Assert.Contains("Level 30, taken", drawn);
                 Assert.Contains(drawn, t => t.StartsWith("[x] 25 "));
                 Assert.Contains(drawn, t => t.StartsWith("[ ] 35 "));
 
-                CoreUse.Click("Leave Mining");
+                Host.Window("Leave Mining");
                 Assert.False(CoreUse.Has("Mining"));
                 Assert.False((bool)CoreUse.Call("Api", "HasPerk", "Mining", 25));
                 Assert.Equal(0, (int)CoreUse.Call("Api", "PerkLevel", "Mining"));
             }
-            finally { CoreUse.Leave("Mining"); }
+            finally { Host.Profession("Mining", 0); }
         }
 
         [Fact]
@@ -94,14 +61,14 @@ namespace Tests
             int Kits() => P.GetInventory().CountItems("Repair Kit");
             void TryCraft()
             {
-                CoreUse.Give("Bronze", 1);
-                CoreUse.Give("LeatherScraps", 2);
-                CoreUse.Give("Resin", 2);
+                Host.Give("Bronze", 1);
+                Host.Give("LeatherScraps", 2);
+                Host.Give("Resin", 2);
                 CoreUse.Craft("VP_RepairKit");
             }
             try
             {
-                CoreUse.Take("Blacksmithing", 39);
+                Host.Profession("Blacksmithing", 39);
                 TryCraft();
                 Assert.Equal(0, Kits());
                 P.GetSkills().CheatRaiseSkill("Blacksmithing", 40);
@@ -123,8 +90,8 @@ namespace Tests
             {
                 active.Value = true;
                 ZNet.instance.m_adminOrHost = false;
-                CoreUse.Leave("Blacksmithing");
-                CoreUse.ClearInventory();
+                Host.Profession("Blacksmithing", 0);
+                Host.ClearInventory();
             }
         }
 
@@ -171,7 +138,7 @@ namespace Tests
             try
             {
                 // The local core publishes on its own ZDO; another player's core does the same on theirs.
-                CoreUse.Take("Mining", 42);
+                Host.Profession("Mining", 42);
                 Host.Frames(2, 1f);
                 Assert.Equal(42, P.GetComponent<ZNetView>().GetZDO().GetInt("vp_lvl_Mining"));
                 other.GetComponent<ZNetView>().GetZDO().Set("vp_lvl_Mining", 42);
@@ -180,7 +147,7 @@ namespace Tests
             }
             finally
             {
-                CoreUse.Leave("Mining");
+                Host.Profession("Mining", 0);
                 UnityEngine.Object.Destroy(other.gameObject);
                 Host.Frames(2, 1f);
             }
@@ -221,21 +188,21 @@ namespace Tests
             const string Button = "Field sharpening: repair my weapons";
             try
             {
-                CoreUse.Give("SwordBronze", 1);
+                Host.Give("SwordBronze", 1);
                 ItemDrop.ItemData sword = P.GetInventory().GetItem("$item_swordbronze");
                 sword.m_durability = 10f;
-                CoreUse.Take("Weaponsmithing", 69);
-                Assert.Contains("needs Weaponsmithing 70", CoreUse.Click(Button));
+                Host.Profession("Weaponsmithing", 69);
+                Assert.Contains("needs Weaponsmithing 70", Host.Window(Button));
                 Assert.Equal(10f, sword.m_durability);
 
                 P.GetSkills().CheatRaiseSkill("Weaponsmithing", 70);
-                Assert.Contains("Sharpened and repaired 1 weapon.", CoreUse.Click(Button));
+                Assert.Contains("Sharpened and repaired 1 weapon.", Host.Window(Button));
                 Assert.Equal(sword.GetMaxDurability(), sword.m_durability);
             }
             finally
             {
-                CoreUse.Leave("Weaponsmithing");
-                CoreUse.ClearInventory();
+                Host.Profession("Weaponsmithing", 0);
+                Host.ClearInventory();
             }
         }
     }

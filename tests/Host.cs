@@ -52,14 +52,14 @@ namespace Tests
         }
 
         /// <summary>
-        /// Opens the Professions window (F8), clicks the button, shuts it; returns what it drew.
+        /// Opens the Professions window (F8), clicks the button (none: only looks), shuts it; returns what it drew.
         /// </summary>
-        public static List<string> Window(string button)
+        public static List<string> Window(string button = null)
         {
             EngineLoop.Press(KeyCode.F8);
             Frames(1);
             if (!EngineLoop.Drawn.Contains("Professions")) { EngineLoop.Press(KeyCode.F8); Frames(1); }
-            EngineLoop.Click(button);
+            if (button != null) EngineLoop.Click(button);
             Frames(1);
             var drawn = new List<string>(EngineLoop.Drawn);
             EngineLoop.Press(KeyCode.F8);
