@@ -16,30 +16,6 @@ namespace Tests
         private readonly double m_time = ZNet.instance.m_timeOffset;
         private readonly int m_regions = Heightmap.s_regions.Count;
 
-        // The player takes the profession in the Professions window (F8), then is set to the level.
-        internal static void Take(string prof, int level)
-        {
-            if (!Has(prof)) Window("Take " + prof);
-            Me.GetSkills().CheatRaiseSkill(prof, level);
-        }
-
-        internal static void Leave(string prof)
-        {
-            if (Has(prof)) Window("Leave " + prof);
-            Me.GetSkills().CheatRaiseSkill(prof, 0);
-        }
-
-        private static void Window(string button)
-        {
-            EngineLoop.Press(KeyCode.F8);
-            EngineLoop.Click(button);
-            Host.Frames(1);
-            EngineLoop.Press(KeyCode.F8);
-            Host.Frames(1);
-        }
-
-        private static bool Has(string prof) => Me.m_customData.ContainsKey("vp_prof_" + prof);
-
         internal static void Season(string season) => AccessTools.Field(AccessTools.TypeByName("Seasons.SeasonState"), "s_current").SetValue(null, Enum.Parse(AccessTools.TypeByName("Seasons.Season"), season));
 
         internal static int Count(string item) => Me.GetInventory().CountItems(item);
@@ -53,8 +29,7 @@ namespace Tests
         {
             foreach (var c in UnityEngine.Object.FindObjectsOfType<Component>())
                 if (c != null && c.GetComponent<Player>() == null && c.transform.parent == null && Vector3.Distance(c.transform.position, at) < 500f) UnityEngine.Object.Destroy(c.gameObject);
-            Me.GetInventory().GetAllItems().Clear();
-            Me.GetInventory().UpdateTotalWeight();
+            Host.ClearInventory();
             Season("Summer");
             UnityEngine.Random.InitState(Environment.TickCount);
             Host.Frames(1, 5.1f);                       // the farming plug-in looks up lamps and totems again
@@ -62,7 +37,7 @@ namespace Tests
 
         public void Dispose()
         {
-            Leave("Farming");
+            Host.Profession("Farming", 0);
             Heightmap.s_regions.RemoveRange(m_regions, Heightmap.s_regions.Count - m_regions);
             ZNet.instance.m_timeOffset = m_time;
             CleanUp(At);
@@ -90,7 +65,7 @@ namespace Tests
         public void FarmProduceIsCraftedAt35AndRefusedBelow()
         {
             var recipe = ObjectDB.instance.m_recipes.Single(r => r.name == "Recipe_VP_FarmProduce");
-            Take("Farming", 34);
+            Host.Profession("Farming", 34);
             foreach (var r in recipe.m_resources) Me.GetInventory().AddItem(r.m_resItem.gameObject, r.m_amount);
             InventoryGui.instance.Craft(Me, recipe);
             Assert.Equal(0, Count("Farm Produce"));
@@ -106,7 +81,7 @@ namespace Tests
         [Fact]
         public void WildHarvestPicksTheSameBerriesAroundButACropPicksAlone()
         {
-            Take("Farming", 35);
+            Host.Profession("Farming", 35);
             var bushes = new[] { 0f, 3f, 4.5f, 8f }.Select(dx => Spawn("RaspberryBush", dx)).ToArray();
             Spawn("Pickable_Dandelion", 1f);
             Assert.True(bushes[0].Interact(Me, false, false));
@@ -122,7 +97,7 @@ namespace Tests
         [Fact]
         public void SeedSaverDropsTheCropsSeedAboveIt()
         {
-            Take("Farming", 60);
+            Host.Profession("Farming", 60);
             var crop = Spawn("Pickable_Carrot", 100f);
             UnityEngine.Random.value = 0.19f;
             crop.Interact(Me, false, false);
@@ -132,7 +107,7 @@ namespace Tests
         [Fact]
         public void SeedSaverFindsAWildSeedButNoneOfAnUnknownName()
         {
-            Take("Farming", 60);
+            Host.Profession("Farming", 60);
             UnityEngine.Random.value = 0.1f;
             Spawn("RaspberryBush", 150f).Interact(Me, false, false);
             Assert.Single(Near<ItemDrop>("CarrotSeeds", At + new Vector3(150f, 0f, 0f)));
@@ -152,7 +127,7 @@ namespace Tests
         [Fact]
         public void HardyCropsSurviveWinterAndKeepTheMarkWhenGrown()
         {
-            Take("Farming", 39);
+            Host.Profession("Farming", 39);
             var frail = Place("sapling_carrot", 200f);
             Me.GetSkills().CheatRaiseSkill("Farming", 40);
             var hardy = Place("sapling_carrot", 210f);
@@ -173,11 +148,11 @@ namespace Tests
         [Fact]
         public void FertilityTotemIsBuiltAt75AndCropsAnyonePlantsByItGrowFaster()
         {
-            Take("Farming", 74);
+            Host.Profession("Farming", 74);
             Assert.Null(Place("VP_FertilityTotem", 300f));
             Me.GetSkills().CheatRaiseSkill("Farming", 75);
             Assert.NotNull(Place("VP_FertilityTotem", 300f));
-            Leave("Farming");
+            Host.Profession("Farming", 0);
             Host.Frames(1, 5.1f);                       // lamps and totems are looked up every 5 s
             Place("sapling_carrot", 314f);
             Place("sapling_carrot", 316f);
@@ -190,9 +165,9 @@ namespace Tests
         public void GrowLampKeepsPlantsOutOfTheirBiomeAndThroughWinter()
         {
             Heightmap.s_regions.Add((At + new Vector3(400f, 0f, 0f), 50f, Heightmap.Biome.Mountain));
-            Take("Farming", 100);
+            Host.Profession("Farming", 100);
             Assert.NotNull(Place("VP_GrowLamp", 400f));
-            Leave("Farming");
+            Host.Profession("Farming", 0);
             Host.Frames(1, 5.1f);
             Assert.Null(Place("sapling_carrot", 413f));    // out of the lamp's reach: wrong biome
             var plant = Place("sapling_carrot", 411f).GetComponent<Plant>();

@@ -18,7 +18,7 @@ namespace Tests
 
         public void Dispose()
         {
-            Leave("Ranching");
+            Host.Profession("Ranching", 0);
             Me.StopDoodadControl();
             Me.transform.position = Vector3.zero;
             ZNet.instance.m_timeOffset = m_time;
@@ -47,7 +47,7 @@ namespace Tests
         [Fact]
         public void TannedHideIsCraftedAt35AndRefusedBelow()
         {
-            Take("Ranching", 34);
+            Host.Profession("Ranching", 34);
             Assert.False(Craft("VP_TannedHide"));
             Me.GetSkills().CheatRaiseSkill("Ranching", 35);
             Assert.True(Craft("VP_TannedHide"));
@@ -61,7 +61,7 @@ namespace Tests
             var level = Setting<int>("StockmanLevel");
             string was = items.Value;
             int lv = level.Value;
-            Take("Ranching", 30);
+            Host.Profession("Ranching", 30);
             try
             {
                 items.Value = was + ",VP_TannedHide";       // gated at Stockman's 25 now
@@ -101,7 +101,7 @@ namespace Tests
             boar.GetComponent<Tameable>().Tame();
             Assert.True(boar.IsTamed());
 
-            Take("Ranching", 25);
+            Host.Profession("Ranching", 25);
             Assert.DoesNotContain("Needs a Rancher", tameable.GetHoverText());
             tameable.Tame();
             Assert.True(horse.IsTamed());
@@ -110,7 +110,7 @@ namespace Tests
         [Fact]
         public void GentleHandCutsDamageToATamedAnimal()
         {
-            Take("Ranching", 35);
+            Host.Profession("Ranching", 35);
             var boar = Beast("Boar", 3f);
             var hit = new HitData();
             hit.m_damage.m_slash = 20f;
@@ -121,7 +121,7 @@ namespace Tests
         [Fact]
         public void HerdBreederBreedsAndRaisesFasterAndBloodlineAddsAStar()
         {
-            Take("Ranching", 100);
+            Host.Profession("Ranching", 100);
             var mum = Beast("Boar", 0f).GetComponent<Procreation>();
             Beast("Boar", 2f, false);
             UnityEngine.Random.value = 0.6f;            // above the chance of 0.5, below 0.5 / 0.75
@@ -146,7 +146,7 @@ namespace Tests
         public void WinterHerdBreedsInWinterOnlyNearARancher()
         {
             Season("Winter");
-            Take("Ranching", 25);
+            Host.Profession("Ranching", 25);
             var near = Beast("Boar", 0f).GetComponent<Procreation>();
             Beast("Boar", 2f, false);
             var far = Beast("Boar", 40f).GetComponent<Procreation>();
@@ -166,7 +166,7 @@ namespace Tests
         [Fact]
         public void MilkmaidGivesEachAnimalsDropOncePerDay()
         {
-            Take("Ranching", 50);
+            Host.Profession("Ranching", 50);
             NextDay();
             var boar = Beast("Boar", 3f);
             Host.Frames(1, 20.1f);                      // the scan runs every 20 s
@@ -182,7 +182,7 @@ namespace Tests
         [Fact]
         public void MilkmaidDropsTheGiftWhenTheInventoryIsFull()
         {
-            Take("Ranching", 50);
+            Host.Profession("Ranching", 50);
             NextDay();
             Me.GetInventory().AddItem(ZNetScene.instance.GetPrefab("Stone"), 50 * 32);
             var boar = Beast("Boar", 3f);
@@ -194,7 +194,7 @@ namespace Tests
         [Fact]
         public void TrailRiderSpeedsUpTheRiddenMountUntilDismount()
         {
-            Take("Ranching", 60);
+            Host.Profession("Ranching", 60);
             var lox = Beast("Lox", 3f);
             var saddle = lox.GetComponentInChildren<Sadle>();
             Assert.True(saddle.Interact(Me, false, false));
@@ -213,7 +213,7 @@ namespace Tests
         [Fact]
         public void ButcherAddsMeatAndHidesFromATamedAnimal()
         {
-            Take("Ranching", 75);
+            Host.Profession("Ranching", 75);
             var boar = Beast("Boar", 3f);
             Vector3 drops = boar.transform.position + Vector3.up;
             var hit = new HitData();
