@@ -26,31 +26,13 @@ namespace Tests
 
         public void Dispose()
         {
-            Leave(m_p, "Building");
+            Host.Profession("Building", 0);
             foreach (GameObject go in m_spawned) UnityEngine.Object.Destroy(go);
             AccessTools.Field(Host.Plugin(Guid).GetType(), "EyeOn").SetValue(null, false);
             Key().Value = KeyboardShortcut.Empty;
             Chat.instance.m_hasFocus = Console.s_visible = TextInput.s_visible = false;
             UnityEngine.Random.InitState(Environment.TickCount);
             Restore(m_p, m_had);
-        }
-
-        // Takes the profession in the Professions window (opened with F8 when shut) at that level.
-        internal static void Take(string prof, int level)
-        {
-            Player p = Player.m_localPlayer;
-            p.GetSkills().CheatRaiseSkill(prof, level);
-            if (p.m_customData.ContainsKey("vp_prof_" + prof)) return;
-            if (!EngineLoop.Drawn.Contains("Professions")) EngineLoop.Press(KeyCode.F8);
-            EngineLoop.Click("Take " + prof);
-            Host.Frames(1);
-            Assert.True(p.m_customData.ContainsKey("vp_prof_" + prof));
-        }
-
-        internal static void Leave(Player p, string prof)
-        {
-            p.m_customData.Remove("vp_prof_" + prof);
-            p.GetSkills().CheatRaiseSkill(prof, 0f);
         }
 
         // Back to the items held before, nothing in hand, at the origin.
@@ -62,14 +44,7 @@ namespace Tests
             p.transform.position = Vector3.zero;
         }
 
-        internal static ItemDrop.ItemData Give(Player p, string prefab, int amount)
-        {
-            GameObject go = ZNetScene.instance.GetPrefab(prefab);
-            Assert.True(p.GetInventory().AddItem(go, amount));
-            return p.GetInventory().GetItem(go.GetComponent<ItemDrop>().m_itemData.m_shared.m_name);
-        }
-
-        internal static void Wield(Player p, string prefab) => Assert.True(p.UseItem(null, Give(p, prefab, 1), false));
+        internal static void Wield(Player p, string prefab) => Assert.True(p.UseItem(null, Host.Give(prefab), false));
 
         private T Spawn<T>(string prefab, Vector3 offset) where T : Component
         {
@@ -92,14 +67,13 @@ namespace Tests
         [Fact]
         public void BuildersEyeFromTheWindowLightsPiecesInRangeWithAHammer()
         {
-            Take("Building", 40);
+            Host.Profession("Building", 40);
             Wield(m_p, "Hammer");
             WearNTear near = Spawn<WearNTear>("woodwall", new Vector3(5f, 0f, 0f));
             WearNTear far = Spawn<WearNTear>("woodwall", new Vector3(20f, 0f, 0f));
             WearNTear raft = Spawn<WearNTear>("Raft", new Vector3(0f, 0f, 6f));
 
-            EngineLoop.Click("Builder's eye: on / off");
-            Host.Frames(1);
+            Host.Window("Builder's eye: on / off");
             Assert.Contains("Builder's eye on (shows with a hammer in hand).", MessageHud.instance.m_topLeft);
             Host.Frames(1, 1.1f);
             Host.Frames(20);        // past the game's own reset: KeepLit holds it
@@ -107,8 +81,7 @@ namespace Tests
             Assert.False(far.m_highlighted);
             Assert.False(raft.m_highlighted);
 
-            EngineLoop.Click("Builder's eye: on / off");
-            Host.Frames(1);
+            Host.Window("Builder's eye: on / off");
             Assert.Contains("Builder's eye off.", MessageHud.instance.m_topLeft);
             Assert.False(near.m_highlighted);
         }
@@ -116,12 +89,11 @@ namespace Tests
         [Fact]
         public void BuildersEyeResetsPiecesLeavingRangeAndAllWhenTheHammerIsPutAway()
         {
-            Take("Building", 40);
+            Host.Profession("Building", 40);
             Wield(m_p, "Hammer");
             WearNTear a = Spawn<WearNTear>("woodwall", new Vector3(5f, 0f, 0f));
             WearNTear b = Spawn<WearNTear>("woodwall", new Vector3(-5f, 0f, 0f));
-            EngineLoop.Click("Builder's eye: on / off");
-            Host.Frames(1);
+            Host.Window("Builder's eye: on / off");
             Host.Frames(1, 1.1f);
             Assert.True(a.m_highlighted && b.m_highlighted);
 
@@ -141,7 +113,7 @@ namespace Tests
             Key().Value = new KeyboardShortcut(KeyCode.K);
             Action press = () => { EngineLoop.Press(KeyCode.K); Host.Frames(1); };
             press();        // no perk yet
-            Take("Building", 40);
+            Host.Profession("Building", 40);
             foreach (Action typing in new Action[] { () => Chat.instance.m_hasFocus = true, () => Console.s_visible = true, () => TextInput.s_visible = true })
             {
                 typing();
@@ -159,14 +131,14 @@ namespace Tests
         [Fact]
         public void MasterBuilderPlacesAPieceForFreeButACraftStillPays()
         {
-            Take("Building", 100);
-            Give(m_p, "Wood", 10);
+            Host.Profession("Building", 100);
+            Host.Give("Wood", 10);
             UnityEngine.Random.value = 0.1f;
             Place("woodwall");
             Assert.Equal(10, m_p.GetInventory().CountItems("$item_wood"));
             Assert.Contains("Master builder: that one was free.", MessageHud.instance.m_topLeft);
 
-            Give(m_p, "Bronze", 8);
+            Host.Give("Bronze", 8);
             Recipe sword = ObjectDB.instance.m_recipes.Find(r => r.name == "Recipe_SwordBronze");
             InventoryGui.instance.Craft(m_p, sword);
             Assert.Equal(0, m_p.GetInventory().CountItems("$item_bronze"));
@@ -176,8 +148,8 @@ namespace Tests
         [Fact]
         public void FortifiedPieceTakesLessFromWildCreaturesOnly()
         {
-            Take("Building", 75);
-            Give(m_p, "Wood", 2);
+            Host.Profession("Building", 75);
+            Host.Give("Wood", 2);
             WearNTear wall = Place("woodwall").GetComponent<WearNTear>();
             Assert.True(wall.GetComponent<ZNetView>().GetZDO().GetBool("vp_fort"));
             wall.m_health = 1000f;

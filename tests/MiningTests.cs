@@ -24,7 +24,7 @@ namespace Tests
 
         public void Dispose()
         {
-            foreach (string prof in new[] { "Mining", "Lumberjacking", "Farming" }) BuildingTests.Leave(m_p, prof);
+            foreach (string prof in new[] { "Mining", "Lumberjacking", "Farming" }) Host.Profession(prof, 0);
             Group("LeaveGroup");
             m_p.GetComponent<ZNetView>().GetZDO().Set("vp_mine_crew", 0);
             foreach (GameObject go in m_spawned) UnityEngine.Object.Destroy(go);
@@ -65,7 +65,7 @@ namespace Tests
         [Fact]
         public void ProspectorLightsOreDepositsInRangeUntilThePickaxeIsPutAway()
         {
-            BuildingTests.Take("Mining", 25);
+            Host.Profession("Mining", 25);
             BuildingTests.Wield(m_p, "PickaxeAntler");
             GameObject[] ore = { Spawn("rock4_copper", new Vector3(5f, 0f, 0f)), Spawn("MineRock_Tin", new Vector3(0f, 0f, 8f)), Spawn("MudPile", new Vector3(-6f, 0f, 0f)) };
             GameObject[] none = { Spawn("Birch1_Stub", new Vector3(0f, 0f, -4f)), Spawn("rock4_copper", new Vector3(40f, 0f, 0f)) };
@@ -82,11 +82,11 @@ namespace Tests
         public void StrongBackGrowsCarryWeightFromLevel20To50()
         {
             float w = m_p.GetMaxCarryWeight();
-            BuildingTests.Take("Mining", 20);
+            Host.Profession("Mining", 20);
             Assert.Equal(w, m_p.GetMaxCarryWeight(), 3);
-            BuildingTests.Take("Mining", 35);
+            Host.Profession("Mining", 35);
             Assert.Equal(w + 75f, m_p.GetMaxCarryWeight(), 3);
-            BuildingTests.Take("Mining", 80);
+            Host.Profession("Mining", 80);
             Assert.Equal(w + 150f, m_p.GetMaxCarryWeight(), 3);
         }
 
@@ -94,12 +94,12 @@ namespace Tests
         public void StrongBackTakesTheBestProfessionWithoutStackingForAnyPlayer()
         {
             float w = m_p.GetMaxCarryWeight();
-            BuildingTests.Take("Mining", 50);
-            BuildingTests.Take("Lumberjacking", 50);
+            Host.Profession("Mining", 50);
+            Host.Profession("Lumberjacking", 50);
             Assert.Equal(w + 150f, m_p.GetMaxCarryWeight(), 3);
-            BuildingTests.Take("Mining", 20);
-            BuildingTests.Leave(m_p, "Lumberjacking");
-            BuildingTests.Take("Farming", 35);
+            Host.Profession("Mining", 20);
+            Host.Profession("Lumberjacking", 0);
+            Host.Profession("Farming", 35);
             Assert.Equal(w + 75f, m_p.GetMaxCarryWeight(), 3);
 
             Player other = World.SpawnPlayer("Other", At + new Vector3(3f, 0f, 0f));
@@ -112,15 +112,15 @@ namespace Tests
         public void TemperingFluxIsCraftedFourAtATimeFromMining35()
         {
             Recipe flux = ObjectDB.instance.m_recipes.Find(r => r.name == "Recipe_VP_TemperingFlux");
-            BuildingTests.Give(m_p, "Coal", 4);
-            BuildingTests.Give(m_p, "Resin", 2);
-            BuildingTests.Give(m_p, "Stone", 4);
-            BuildingTests.Take("Mining", 34);
+            Host.Give("Coal", 4);
+            Host.Give("Resin", 2);
+            Host.Give("Stone", 4);
+            Host.Profession("Mining", 34);
             InventoryGui.instance.Craft(m_p, flux);
             Assert.Equal(0, m_p.GetInventory().CountItems("Tempering Flux"));
             Assert.Equal(4, m_p.GetInventory().CountItems("$item_coal"));
 
-            BuildingTests.Take("Mining", 35);
+            Host.Profession("Mining", 35);
             InventoryGui.instance.Craft(m_p, flux);
             Assert.Equal(4, m_p.GetInventory().CountItems("Tempering Flux"));
             Assert.Equal(0, m_p.GetInventory().CountItems("$item_coal"));
@@ -129,7 +129,7 @@ namespace Tests
         [Fact]
         public void RichVeinAddsOreFromEveryKindOfDeposit()
         {
-            BuildingTests.Take("Mining", 35);
+            Host.Profession("Mining", 35);
             Dig("rock4_copper", new Vector3(0f, 0f, 20f), 0.1f, 2);
             Dig("MineRock_Tin", new Vector3(5f, 0f, 20f), 0.1f, 2);
             Dig("MudPile", new Vector3(10f, 0f, 20f), 0.1f, 2);
@@ -150,14 +150,14 @@ namespace Tests
             Host.Frames(1, 2f);
             Assert.Equal(0, mine.GetInt("vp_mine_crew"));
 
-            BuildingTests.Take("Mining", 100);
+            Host.Profession("Mining", 100);
             Dig("rock4_copper", new Vector3(5f, 0f, -20f), 0.2f, 2);
         }
 
         [Fact]
         public void ToughPickGivesBackWearOfPickaxeSwingsOnly()
         {
-            BuildingTests.Take("Mining", 45);
+            Host.Profession("Mining", 45);
             foreach ((string tool, float left) in new[] { ("PickaxeAntler", 99.3f), ("AxeBronze", 99f) })
             {
                 BuildingTests.Wield(m_p, tool);
@@ -170,10 +170,10 @@ namespace Tests
         [Fact]
         public void OreHaulerLightensOreInTheMinersOwnInventory()
         {
-            BuildingTests.Take("Mining", 60);
+            Host.Profession("Mining", 60);
             float w = m_p.GetInventory().GetTotalWeight();
-            BuildingTests.Give(m_p, "CopperOre", 20);
-            BuildingTests.Give(m_p, "Wood", 10);
+            Host.Give("CopperOre", 20);
+            Host.Give("Wood", 10);
             Assert.Equal(w + 25f, m_p.GetInventory().GetTotalWeight(), 3);
             Inventory chest = new Inventory("Chest", null, 4, 4);
             chest.AddItem(ZNetScene.instance.GetPrefab("CopperOre"), 20);
