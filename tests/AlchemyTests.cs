@@ -18,11 +18,11 @@ namespace Tests
         public void AlembicIsACauldronBuiltAtBuilding25()
         {
             Piece alembic = ZNetScene.instance.GetPrefab("VP_Alembic").GetComponent<Piece>();
-            foreach (string r in "Copper FineWood Stone".Split(' ')) Alch.Give(r, 10);
-            Alch.Give("Resin", 5);
-            Alch.Level(24, "Building");
+            foreach (string r in "Copper FineWood Stone".Split(' ')) Host.Give(r, 10);
+            Host.Give("Resin", 5);
+            Host.Profession("Building", 24);
             Assert.Null(Alch.P.PlacePiece(alembic, new Vector3(400f, 0f, 0f), Quaternion.identity));
-            Alch.Level(25, "Building");
+            Host.Profession("Building", 25);
             Piece placed = Alch.P.PlacePiece(alembic, new Vector3(400f, 0f, 0f), Quaternion.identity);
             Assert.NotNull(placed);
             Assert.Equal("Alembic", placed.GetComponent<CraftingStation>().m_name);
@@ -33,11 +33,11 @@ namespace Tests
         [Fact]
         public void BrewsAreGatedStampedAndTrainTheSkill()
         {
-            Alch.Give("LeatherScraps", 8);
-            Alch.Level(9);
+            Host.Give("LeatherScraps", 8);
+            Host.Profession(Alch.Prof, 9);
             Alch.Craft("VP_FieldDressing");
             Assert.Equal(0, Alch.Count("VP_FieldDressing"));
-            Alch.Level(10);
+            Host.Profession(Alch.Prof, 10);
             Alch.Craft("VP_FieldDressing");
             Assert.Equal(3, Alch.Count("VP_FieldDressing"));
             Assert.Equal("10", Alch.Inv.GetAllItems().Find(i => i.m_dropPrefab.name == "VP_FieldDressing").m_customData["vp_brew"]);
@@ -48,8 +48,8 @@ namespace Tests
         [Fact]
         public void SteadyBrewAddsOneAndPanaceaRefundsOnceADay()
         {
-            Alch.Give("LeatherScraps", 8);
-            Alch.Level(90);
+            Host.Give("LeatherScraps", 8);
+            Host.Profession(Alch.Prof, 90);
             UnityEngine.Random.value = 0.2f;
             Alch.Craft("VP_FieldDressing");
             Assert.Equal(4, Alch.Count("VP_FieldDressing"));
@@ -70,7 +70,7 @@ namespace Tests
         [Fact]
         public void AKitHealsOverTimeThenWaitsOutItsCooldown()
         {
-            ItemDrop.ItemData kit = Alch.Give("VP_FieldDressing", 2);
+            ItemDrop.ItemData kit = Host.Give("VP_FieldDressing", 2);
             Alch.P.SetHealth(5f);
             Alch.P.UseItem(Alch.Inv, kit, true);
             Assert.Contains("You bind the wound.", Alch.Notes);
@@ -82,7 +82,7 @@ namespace Tests
             Assert.Contains("Kits are on cooldown (111 s).", Alch.Center);
             Assert.Equal(1, Alch.Count("VP_FieldDressing"));
             // Potions keep their own cooldown.
-            Alch.P.UseItem(Alch.Inv, Alch.Give("VP_NemesisBane"), true);
+            Alch.P.UseItem(Alch.Inv, Host.Give("VP_NemesisBane"), true);
             Assert.True(Se.HaveStatusEffect(Hash("VP_NemesisBane")));
         }
 
@@ -90,13 +90,13 @@ namespace Tests
         public void PotionsGiveTheMeadsOrTheirOwnEffectAndDistilledOnesLastLonger()
         {
             Se.AddStatusEffect(Hash("Poison"));
-            Alch.P.UseItem(Alch.Inv, Alch.Give("VP_Antivenom"), true);
+            Alch.P.UseItem(Alch.Inv, Host.Give("VP_Antivenom"), true);
             Assert.False(Se.HaveStatusEffect(Hash("Poison")));
             Assert.Equal(120f, Se.GetStatusEffect(Hash("Potion_poisonresist")).m_ttl);
             Assert.Contains("You drink the Antivenom.", Alch.Notes);
 
             // A distilled potion waits out the potion cooldown of the Antivenom, then lasts 1.5x.
-            ItemDrop.ItemData vigour = Alch.Give("VP_DraughtOfVigour");
+            ItemDrop.ItemData vigour = Host.Give("VP_DraughtOfVigour");
             vigour.m_customData["vp_brew"] = "60";
             Alch.P.UseItem(Alch.Inv, vigour, true);
             Assert.Equal(1, Alch.Count("VP_DraughtOfVigour"));

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Tests
 {
-    // What both Alchemist test classes do: take the profession in the window, give, craft, count, reset.
+    // What both Alchemist test classes share: count, craft, call the jewelcrafting mod, reset.
     internal static class Alch
     {
         public const string Prof = "Jewelcrafting";
@@ -17,26 +17,6 @@ namespace Tests
         public static Inventory Inv => P.GetInventory();
         public static List<string> Center => MessageHud.instance.m_center;
         public static List<string> Notes => MessageHud.instance.m_topLeft;
-
-        // Takes (level > 0) or leaves the profession through the Professions window, then sets its skill.
-        public static void Level(int level, string prof = Prof)
-        {
-            if (P.m_customData.ContainsKey("vp_prof_" + prof) != level > 0)
-            {
-                EngineLoop.Press(KeyCode.F8);
-                EngineLoop.Click((level > 0 ? "Take " : "Leave ") + prof);
-                Host.Frames(1);
-                EngineLoop.Press(KeyCode.F8);
-                Host.Frames(1);
-            }
-            P.GetSkills().CheatRaiseSkill(prof, level);
-        }
-
-        public static ItemDrop.ItemData Give(string prefab, int n = 1)
-        {
-            Inv.AddItem(ObjectDB.instance.GetItemPrefab(prefab), n);
-            return Inv.GetAllItems().Last(i => i.m_dropPrefab.name == prefab);
-        }
 
         public static int Count(string prefab) => Inv.GetAllItems().Where(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab).Sum(i => i.m_stack);
 
@@ -50,12 +30,10 @@ namespace Tests
 
         public static void Reset()
         {
-            Level(0);
-            Level(0, "Building");
+            Host.Profession(Prof, 0);
+            Host.Profession("Building", 0);
             P.GetSkills().GetSkill((Skills.SkillType)Math.Abs(Prof.GetStableHashCode())).m_accumulator = 0f;
-            if (P.GetCurrentWeapon() != null) P.UnequipItem(P.GetCurrentWeapon());
-            Inv.GetAllItems().Clear();
-            Inv.UpdateTotalWeight();
+            Host.ClearInventory();
             P.m_customData.Remove("vp_day_vp_panacea");
             foreach (string se in "VP_KitCooldown VP_PotionCooldown VP_FieldDressing Potion_poisonresist Poison VP_DraughtOfVigour VP_DeepBreath VP_StarWard VP_WarriorsDraught VP_NemesisBane VP_LoxVitality VP_Nightsight".Split(' '))
                 P.GetSEMan().RemoveStatusEffect(se.GetStableHashCode());
@@ -75,8 +53,8 @@ namespace Tests
         [Fact]
         public void GemGatesHoldAdvancedCutsBelow35ButNotDiscoveryOrBypass()
         {
-            Alch.Give("Simple_Red", 4);
-            Alch.Level(34);
+            Host.Give("Simple_Red", 4);
+            Host.Profession(Alch.Prof, 34);
             Assert.True(Alch.P.HaveRequirements(ObjectDB.instance.m_recipes.Find(r => r.name == "Recipe_Advanced_Red"), true, 1, 1));
             Alch.Craft("Advanced_Red");
             Assert.Equal(0, Alch.Count("Advanced_Red"));
@@ -86,7 +64,7 @@ namespace Tests
             Assert.Equal(1, Alch.Count("Advanced_Red"));
             ZNet.instance.m_adminOrHost = false;
 
-            Alch.Level(35);
+            Host.Profession(Alch.Prof, 35);
             Alch.Craft("Advanced_Red");
             Assert.Equal(2, Alch.Count("Advanced_Red"));
             Assert.Equal(0, Alch.Count("Simple_Red"));
@@ -99,9 +77,9 @@ namespace Tests
             try
             {
                 Alch.Later();
-                Alch.Level(35);
-                ItemDrop.ItemData advanced = Alch.Give("Advanced_Red");
-                Alch.Give("Simple_Red");
+                Host.Profession(Alch.Prof, 35);
+                ItemDrop.ItemData advanced = Host.Give("Advanced_Red");
+                Host.Give("Simple_Red");
                 Assert.False(furnace.OnAddOre(null, Alch.P, advanced));
                 Assert.Contains("You need Alchemist 55 to refine that gem.", Alch.Center);
                 Assert.Equal(1, Alch.Count("Advanced_Red"));
@@ -117,14 +95,14 @@ namespace Tests
         [Fact]
         public void SocketCapFollowsTheLevelAndLiftsUnderBypass()
         {
-            ItemDrop.ItemData sword = Alch.Give("SwordBronze");
+            ItemDrop.ItemData sword = Host.Give("SwordBronze");
             bool Add() => (bool)Alch.Jc("GemStones", "AddSocket", sword);
             Alch.Later();
             Assert.True(Add());
             Assert.False(Add());
             Assert.Contains("You can add 1 socket at your Alchemist level.", Alch.Center);
 
-            Alch.Level(35);
+            Host.Profession(Alch.Prof, 35);
             Assert.True(Add());
             Assert.False(Add());
             Alch.Later();
@@ -140,10 +118,10 @@ namespace Tests
         [Fact]
         public void AppraiserFillsFusionBoxesAQuarterFaster()
         {
-            ItemDrop.ItemData box = Alch.Give("JC_Fusion_Box");
-            Alch.Level(74);
+            ItemDrop.ItemData box = Host.Give("JC_Fusion_Box");
+            Host.Profession(Alch.Prof, 74);
             Alch.Jc("FusionBoxSetup", "IncreaseBoxProgress", box, new[] { 4f, 2f });
-            Alch.Level(75);
+            Host.Profession(Alch.Prof, 75);
             Alch.Jc("FusionBoxSetup", "IncreaseBoxProgress", box, new[] { 4f, 2f });
             Assert.Equal(6f + 7.5f, (float)Alch.Jc("FusionBoxSetup", "Progress", box), 3);
         }
@@ -153,9 +131,9 @@ namespace Tests
         {
             Recipe recipe = ScriptableObject.CreateInstance<Recipe>();
             recipe.m_item = ObjectDB.instance.GetItemPrefab("StaffFireball").GetComponent<ItemDrop>();
-            Alch.Level(59);
+            Host.Profession(Alch.Prof, 59);
             Alch.Craft(null, recipe);
-            Alch.Level(60);
+            Host.Profession(Alch.Prof, 60);
             Alch.Craft(null, recipe);
             var staffs = Alch.Inv.GetAllItems().Where(i => i.m_dropPrefab.name == "StaffFireball").ToList();
             Assert.False(staffs[0].m_customData.ContainsKey("vp_attuned"));
@@ -172,8 +150,8 @@ namespace Tests
         [Fact]
         public void MasterCutterTurnsOneSimpleGemInTenPerfect()
         {
-            Alch.Level(100);
-            Alch.Give("Uncut_Red_Stone", 2);
+            Host.Profession(Alch.Prof, 100);
+            Host.Give("Uncut_Red_Stone", 2);
             UnityEngine.Random.value = 0.05f;
             Alch.Craft("Simple_Red");
             Assert.Equal(0, Alch.Count("Simple_Red"));
