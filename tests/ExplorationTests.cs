@@ -12,6 +12,7 @@ namespace Tests
     [Collection("Pack")]
     public class ExplorationTests : IDisposable
     {
+        private const string Prof = "Exploration";
         private readonly Player m_p = Player.m_localPlayer;
         private readonly List<GameObject> m_spawned = new List<GameObject>();
         private readonly double m_time = ZNet.instance.GetTimeSeconds();
@@ -21,9 +22,8 @@ namespace Tests
         public void Dispose()
         {
             foreach (GameObject go in m_spawned) UnityEngine.Object.Destroy(go);
-            m_p.m_customData.Remove("vp_prof_Exploration");
+            Host.Profession(Prof, 0);
             m_p.m_customData.Remove("vp_day_pathfinder");
-            m_p.GetSkills().CheatRaiseSkill("Exploration", 0f);
             m_p.transform.position = Vector3.zero;
             Heightmap.s_regions.RemoveAll(r => Mine(r.centre));
             WorldGenerator.s_forests.RemoveAll(f => Mine(f.centre));
@@ -39,26 +39,6 @@ namespace Tests
         private static Minimap.PinData PinAt(Vector3 pos) => Pins.FirstOrDefault(p => Vector3.Distance(p.m_pos, pos) < 1f);
         private static Vector3 V(float x, float z) => new Vector3(x, 0f, z);
         private static List<string> Center => MessageHud.instance.m_center;
-
-        // Takes Exploration in the Professions window and sets its level.
-        private void Take(int level)
-        {
-            if (!m_p.m_customData.ContainsKey("vp_prof_Exploration")) Window("Take Exploration");
-            m_p.GetSkills().CheatRaiseSkill("Exploration", level);
-        }
-
-        // Opens the Professions window, clicks the button and closes it; what that frame drew.
-        private static List<string> Window(string button)
-        {
-            EngineLoop.Press(KeyCode.F8);
-            Host.Frames(1);
-            EngineLoop.Click(button);
-            Host.Frames(1);
-            List<string> drawn = EngineLoop.Drawn.ToList();
-            EngineLoop.Click("Close");
-            Host.Frames(1);
-            return drawn;
-        }
 
         private Vector3 Stand(float x) => m_p.transform.position = V(x, 0f);
 
@@ -87,7 +67,7 @@ namespace Tests
             Make<Location>("Crypt4(Clone)", me + V(200f, 0f));
             Make<Location>("GDKing(Clone)", me + V(0f, -100f));
             Minimap.instance.AddPin(me + V(10f, -100f), Minimap.PinType.Icon0, "mine", true, false);
-            Take(25);
+            Host.Profession(Prof, 25);
             Host.Frames(8, 1f);
             Assert.Equal(("Troll cave", Minimap.PinType.Icon3), (PinAt(me + V(50f, 0f)).m_name, PinAt(me + V(50f, 0f)).m_type));
             Assert.Equal("Dungeon", PinAt(me + V(0f, 80f)).m_name);
@@ -105,7 +85,7 @@ namespace Tests
             try
             {
                 Stand(21000f);
-                Take(35);
+                Host.Profession(Prof, 35);
                 Weather("ThunderStorm");
                 ZNet.instance.SetTime(em.m_environmentDuration * 100 - 40);
                 Host.Frames(6, 1f);
@@ -147,7 +127,7 @@ namespace Tests
                 m_p.SetRun(false);
                 return s - m_p.GetStamina();
             }
-            Take(60);
+            Host.Profession(Prof, 60);
             Host.Frames(4, 1f);
             Assert.Equal(2.4f, m_p.m_swimSpeed, 3);
             Assert.Equal(1f, Drain(), 3);
@@ -157,7 +137,7 @@ namespace Tests
             Heightmap.s_regions.Add((me, 50f, Heightmap.Biome.Swamp));
             Assert.Equal(0.75f, Drain(), 3);
 
-            Take(59);
+            Host.Profession(Prof, 59);
             Host.Frames(4, 1f);
             Assert.Equal(1f, Drain(), 3);
             Assert.Equal(2f, m_p.m_swimSpeed, 3);
@@ -178,13 +158,13 @@ namespace Tests
             try
             {
                 ZDO mine = m_p.GetComponent<ZNetView>().GetZDO();
-                Take(75);
+                Host.Profession(Prof, 75);
                 Host.Frames(3, 1f);
                 Assert.Equal(Minimap.instance.m_exploreRadius, mine.GetFloat("vp_cart_r", -1f));
                 Assert.True(Minimap.instance.IsExplored(near.transform.position + V(15f, 0f)));
                 Assert.False(Minimap.instance.IsExplored(far.transform.position));
 
-                Take(74);
+                Host.Profession(Prof, 74);
                 Host.Frames(3, 1f);
                 Assert.Equal(0f, mine.GetFloat("vp_cart_r", -1f));
             }
@@ -205,21 +185,21 @@ namespace Tests
             Minimap.instance.AddPin(me + V(20f, 410f), Minimap.PinType.Icon0, "cave", true, false);
             try
             {
-                Take(100);
+                Host.Profession(Prof, 100);
                 Random.value = 0.3f;
-                Assert.Contains("You study the land...", Window("Pathfinder (once per day)"));
+                Assert.Contains("You study the land...", Host.Window("Pathfinder (once per day)"));
                 Random.InitState(Environment.TickCount);
                 Minimap.PinData pin = MyPins.Single(p => p.m_name.StartsWith("Pathfinder"));
                 Assert.Equal("Pathfinder: Burial chambers?", pin.m_name);
                 Assert.InRange(Vector3.Distance(pin.m_pos, me + V(600f, 0f)), 0f, 75f);
                 Assert.Contains("Pathfinder: a burial chambers lies to the east, about 0.6 km. Marked on your map.", Center);
 
-                Assert.Contains("Pathfinder can be used again tomorrow.", Window("Pathfinder (once per day)"));
+                Assert.Contains("Pathfinder can be used again tomorrow.", Host.Window("Pathfinder (once per day)"));
                 Assert.Equal(2, MyPins.Count);
 
                 ZNet.instance.SetTime(m_time + EnvMan.instance.m_dayLengthSec);
                 Heightmap.s_regions.Add((me, 100f, Heightmap.Biome.Mistlands));
-                Window("Pathfinder (once per day)");
+                Host.Window("Pathfinder (once per day)");
                 Assert.Equal("Pathfinder: nothing left to find in this land.", Center.Last());
             }
             finally { for (int k = 0; k < 4; k++) locs.Remove(new Vector2i(9000 + k, 0)); }
@@ -243,7 +223,7 @@ namespace Tests
             int had = inv.CountItems("$item_thistle");
             try
             {
-                Take(24);
+                Host.Profession(Prof, 24);
                 Assert.EndsWith("\n<color=#b04040>Explorer 25</color>", herb.GetHoverText());
                 Assert.False(herb.Interact(m_p, false, false));
                 Assert.Equal("Only an Explorer (25) knows how to take this without ruining it.", Center.Last());
@@ -251,7 +231,7 @@ namespace Tests
                 Assert.DoesNotContain("Explorer", never.GetHoverText() + plain.GetHoverText() + bush.GetHoverText());
                 Assert.True(never.Interact(m_p, false, false) && plain.Interact(m_p, false, false) && bush.Interact(m_p, false, false));
 
-                Take(25);
+                Host.Profession(Prof, 25);
                 Assert.EndsWith("\n<color=#c9a84c>Explorer 25</color>", herb.GetHoverText());
                 Assert.True(herb.Interact(m_p, false, false));
                 Assert.Equal(had + 3, inv.CountItems("$item_thistle"));
@@ -276,12 +256,10 @@ namespace Tests
             Plant("Pickable_EyeFar_T", me + V(0f, 70f));
             m_spawned.Add(World.Spawn("RaspberryBush", me + V(20f, 0f)));
             Inventory inv = m_p.GetInventory();
-            inv.AddItem(ZNetScene.instance.GetPrefab("SwordBronze"), 1);
-            inv.AddItem(ZNetScene.instance.GetPrefab("Hammer"), 1);
-            ItemDrop.ItemData sword = inv.GetItem("$item_swordbronze"), hammer = inv.GetItem("$item_hammer");
+            ItemDrop.ItemData sword = Host.Give("SwordBronze"), hammer = Host.Give("Hammer");
             try
             {
-                Take(45);
+                Host.Profession(Prof, 45);
                 m_p.UseItem(inv, hammer, false);      // a tool still counts as unarmed
                 Host.Frames(5, 1f);
                 Assert.Equal("$item_thistle", PinAt(herb.transform.position).m_name);
