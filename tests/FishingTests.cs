@@ -13,6 +13,7 @@ namespace Tests
     [Collection("Pack")]
     public class FishingTests : IDisposable
     {
+        private const string Prof = "Fishing";
         private static readonly Vector3 At = new Vector3(-3000f, 0f, 3000f);
         private readonly Player m_p = Player.m_localPlayer;
         private readonly Vector3 m_was;
@@ -40,7 +41,7 @@ namespace Tests
             m_p.m_blocking = false;
             foreach (GameObject go in m_made) if (go != null) UnityEngine.Object.Destroy(go);
             Mode("Hooked");
-            if (m_p.m_customData.ContainsKey("vp_prof_Fishing")) Window("Leave Fishing");
+            Host.Profession(Prof, 0);
             Xp.m_level = Xp.m_accumulator = 0f;
             m_p.m_customData.Remove("vf_log");
             foreach (ItemDrop.ItemData it in m_p.GetInventory().GetAllItems().Except(m_had).ToList()) { m_p.UnequipItem(it); m_p.GetInventory().RemoveItem(it); }
@@ -54,24 +55,6 @@ namespace Tests
         private List<string> Notes => MessageHud.instance.m_topLeft.Skip(m_notes).ToList();
         private Skills.Skill Xp => m_p.GetSkills().GetSkill(Skills.SkillType.Fishing);
         private List<ItemDrop.ItemData> Caught => m_p.GetInventory().GetAllItems().Where(i => i.m_shared.m_name == "$item_fish1").ToList();
-
-        // The Professions window (F8): one button clicked, what that frame drew.
-        private static List<string> Window(string button)
-        {
-            EngineLoop.Press(KeyCode.F8);
-            EngineLoop.Click(button);
-            Host.Frames(1);
-            List<string> drawn = EngineLoop.Drawn.ToList();
-            EngineLoop.Press(KeyCode.F8);
-            Host.Frames(1);
-            return drawn;
-        }
-
-        private void Angler(int level)
-        {
-            if (!m_p.m_customData.ContainsKey("vp_prof_Fishing")) Window("Take Fishing");
-            m_p.GetSkills().CheatRaiseSkill("Fishing", level);
-        }
 
         // WeldaVex's setting Minigame.Mode: Hooked, or Draravo (the plug-in's own fight).
         private static void Mode(string mode) => ((ConfigEntryBase)Host.Plugin("fentetor.vargheim.fishing").GetType().Assembly
@@ -127,7 +110,7 @@ namespace Tests
         private void Fill(int free)
         {
             Inventory inv = m_p.GetInventory();
-            while (inv.HaveEmptySlot()) inv.AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 50);
+            while (inv.HaveEmptySlot()) Host.Give("Wood", 50);
             for (int i = 0; i < free; i++) inv.RemoveItem(inv.GetAllItems().Last(it => it.m_shared.m_name == "$item_wood"));
         }
 
@@ -150,7 +133,7 @@ namespace Tests
         [Fact]
         public void Fight_ACrackHealsInHalfTheTimeAtSteadyHands_ABigOneWithOneSlipLandsClean()
         {
-            Angler(10);
+            Host.Profession(Prof, 10);
             Mode("Draravo");
             EnvMan.s_forceNight = true;
             Random.value = 0.1f;
@@ -187,7 +170,7 @@ namespace Tests
         [Fact]
         public void Catch_ACleanFightIsGradedLoggedAndPaysXp()
         {
-            Angler(10);
+            Host.Profession(Prof, 10);
             Mode("Draravo");
             Fish fish = Fish(6f);
             Hook(fish);
@@ -208,13 +191,13 @@ namespace Tests
             Assert.Contains("New species in your fish log: $item_fish1.", Notes);
             // lerp(1, 12, hook force 2 of 8) x (1 + one star x 0.5), then the perfect catch's 2
             Assert.Equal(3.75f * 1.5f + 2f, Xp.m_accumulator, 3);
-            Assert.Contains("$item_fish1: 1 caught, best \u2605, 1 perfect\n\n1 species, 1 fish, 1 perfect catches.", Window("Fish log"));
+            Assert.Contains("$item_fish1: 1 caught, best \u2605, 1 perfect\n\n1 species, 1 fish, 1 perfect catches.", Host.Window("Fish log"));
         }
 
         [Fact]
         public void Catch_FullBagStagesNothing_RefusedKeepsGrade_RetryNotGradedTwice()
         {
-            Angler(45);
+            Host.Profession(Prof, 45);
             Random.value = 0.1f;
             Fish fish = Fish(6f);
             ItemDrop.ItemData item = fish.GetComponent<ItemDrop>().m_itemData;
@@ -227,7 +210,7 @@ namespace Tests
             try
             {
                 Fill(1);
-                m_p.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Fish1"), 1);
+                Host.Give("Fish1");
                 Assert.False(fish.Pickup(m_p));
                 Assert.Equal(2, item.m_quality);
                 Fill(1);
@@ -241,7 +224,7 @@ namespace Tests
         [Fact]
         public void BigCatch_OneSizeBigger()
         {
-            Angler(45);
+            Host.Profession(Prof, 45);
             Random.value = 0.1f;
             Assert.True(Fish(6f).Pickup(m_p));
             Assert.Contains("Big catch!", Notes);
@@ -251,11 +234,11 @@ namespace Tests
         [Fact]
         public void DoubleCatch_MasterDoublesTheChance_NotIntoAFullBag()
         {
-            Angler(30);
+            Host.Profession(Prof, 30);
             Random.value = 0.4f;
             Assert.True(Fish(6f).Pickup(m_p));
             Assert.Single(Caught);
-            Angler(100);
+            Host.Profession(Prof, 100);
             Assert.True(Fish(8f, 3).Pickup(m_p));
             Assert.Equal(2, Caught.Count(i => i.m_quality == 3));
             Assert.Contains("Double catch: a second $item_fish1.", Notes);
@@ -268,7 +251,7 @@ namespace Tests
         [Fact]
         public void StrongLineAndBoatAngler_TuneTheFloat()
         {
-            Angler(55);
+            Host.Profession(Prof, 55);
             FishingFloat ff = Cast(6f);
             float[] got = { ff.m_pullStaminaUse, ff.m_hookedStaminaPerSec, ff.m_hookedStaminaPerSecMaxSkill, ff.m_maxDistance, ff.m_breakDistance, ff.m_range };
             Assert.Equal(new[] { 7f, 0.7f, 0.14f, 45f, 52.5f, 15f }, got.Select(v => (float)Math.Round(v, 4)));
@@ -279,10 +262,9 @@ namespace Tests
         [Fact]
         public void FishFinder_ListsFishAndBaits_ThenTheNibbler()
         {
-            Angler(10);
+            Host.Profession(Prof, 10);
             Mode("Draravo");
-            m_p.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("FishingRod"), 1);
-            m_p.EquipItem(m_p.GetInventory().GetItem("$item_fishingrod"));
+            m_p.EquipItem(Host.Give("FishingRod"));
             Host.Frames(30);
             Assert.Contains("nothing within 15 m", EngineLoop.Drawn);
             Fish(10f);
@@ -298,19 +280,19 @@ namespace Tests
         public void ReadTheWater_PinsFishForAMinute()
         {
             List<Minimap.PinData> pins = (List<Minimap.PinData>)typeof(Minimap).GetField("m_pins", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Minimap.instance);
-            Angler(50);
+            Host.Profession(Prof, 50);
             Fish(120f);
-            Assert.Contains("No fish within 80 m.", Window("Read the water"));
-            Angler(65);
+            Assert.Contains("No fish within 80 m.", Host.Window("Read the water"));
+            Host.Profession(Prof, 65);
             Fish(30f);
-            Assert.Contains("2 fish marked on the map for a minute.", Window("Read the water"));
+            Assert.Contains("2 fish marked on the map for a minute.", Host.Window("Read the water"));
             Assert.Equal(2, pins.Count(p => p.m_name == "$item_fish1"));
             Host.Frames(1, 61f);
             Assert.DoesNotContain(pins, p => p.m_name == "$item_fish1");
 
             Minimap map = Minimap.instance;
             Minimap.instance = null;
-            try { Assert.Contains("Not in game.", Window("Read the water")); }
+            try { Assert.Contains("Not in game.", Host.Window("Read the water")); }
             finally { Minimap.instance = map; }
         }
 
@@ -321,8 +303,8 @@ namespace Tests
             content.GetMethod("AddItem").Invoke(null, new object[] { "Resin", "VP_FishingT_Roe", "Roe oil", "", null });
             content.GetMethod("AddRecipe").Invoke(null, new object[] { "VP_FishingT_Roe", "piece_cauldron", 1, 1, "Resin:1", "Fishing", 75 });
             Recipe recipe = ObjectDB.instance.m_recipes.First(r => r.m_item != null && r.m_item.name == "VP_FishingT_Roe");
-            Angler(75);
-            m_p.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Resin"), 1);
+            Host.Profession(Prof, 75);
+            Host.Give("Resin");
             Random.value = 0.1f;
             InventoryGui.instance.Craft(m_p, recipe);
             Assert.Equal(2, m_p.GetInventory().CountItems("Roe oil"));
@@ -333,7 +315,7 @@ namespace Tests
         public void Hooked_SessionTunedByLevel_SkippedInTheOwnFight()
         {
             Type session = AppDomain.CurrentDomain.GetAssemblies().First(a => a.GetName().Name == "Hooked").GetType("Hooked.Fishing.FishingSession");
-            Angler(65);
+            Host.Profession(Prof, 65);
             Hook(Fish(6f));
             dynamic s = session.GetProperty("Active").GetValue(null);
             // level 65: speed x0.51 (floored at 15), thrash x0.38, bar +62.4 and Deep line's 16
