@@ -23,11 +23,7 @@ namespace Tests
             m_p.transform.rotation = Quaternion.identity;
             m_p.SetCrouch(false);
             m_p.m_customData.Remove("vp_day_felling");
-            foreach (ItemDrop.ItemData it in m_p.GetInventory().GetAllItems().ToArray())
-            {
-                m_p.UnequipItem(it);
-                m_p.GetInventory().RemoveItem(it);
-            }
+            Host.ClearInventory();
             foreach (Component c in UnityEngine.Object.FindObjectsOfType<Component>())
                 if (c != null && c.transform.position.x > 690f && c.transform.position.x < 790f) UnityEngine.Object.Destroy(c.gameObject);
             UnityEngine.Random.InitState(Environment.TickCount);
@@ -57,8 +53,7 @@ namespace Tests
 
         private void Hold(string item)
         {
-            m_p.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(item), 1);
-            m_p.EquipItem(m_p.GetInventory().GetItem("$item_" + item.ToLowerInvariant()));
+            m_p.EquipItem(Host.Give(item));
             m_p.AddStamina(1000f);
         }
 
@@ -109,8 +104,8 @@ namespace Tests
             Player p = Host.Profession(Prof, 44);
             Recipe recipe = ObjectDB.instance.m_recipes.Single(r => r.name == "Recipe_VP_SeasonedTimber");
             Assert.Equal(("$piece_workbench", 2), (recipe.m_craftingStation.m_name, recipe.m_minStationLevel));
-            p.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("FineWood"), 8);
-            p.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Resin"), 4);
+            Host.Give("FineWood", 8);
+            Host.Give("Resin", 4);
             InventoryGui.instance.Craft(p, recipe);
             Assert.Equal(0, p.GetInventory().CountItems("Seasoned Timber"));
             Host.Profession(Prof, 45);
@@ -155,7 +150,7 @@ namespace Tests
             Smelter kiln = Spawn<Smelter>("charcoal_kiln", 730f, 0f);
             kiln.m_secPerProduct = 0.01f;
             Vector3 outlet = kiln.transform.position + kiln.transform.forward;
-            p.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 2);
+            Host.Give("Wood", 2);
             kiln.OnAddOre(null, p, null);
             Host.Frames(1);
             Assert.Equal(2, Dropped("Coal", outlet, 0.1f));

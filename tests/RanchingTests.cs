@@ -184,7 +184,7 @@ namespace Tests
         {
             Host.Profession("Ranching", 50);
             NextDay();
-            Me.GetInventory().AddItem(ZNetScene.instance.GetPrefab("Stone"), 50 * 32);
+            Host.Give("Stone", 50 * 32);
             var boar = Beast("Boar", 3f);
             Host.Frames(1, 20.1f);
             Assert.Equal(0, Count("$item_rawmeat"));

@@ -137,8 +137,8 @@ namespace Tests
                 // The hammer (Wood 3, Bronze 1) is crafted at the bench from Sailing 25; so is the bench built.
                 Recipe recipe = db.m_recipes.Single(r => r.name == "Recipe_VP_ShipwrightHammer");
                 Assert.Same(station, recipe.m_craftingStation);
-                m_p.GetInventory().AddItem(db.GetItemPrefab("Wood"), 3);
-                m_p.GetInventory().AddItem(db.GetItemPrefab("Bronze"), 1);
+                Host.Give("Wood", 3);
+                Host.Give("Bronze", 1);
                 Host.Profession(Prof, 24);
                 InventoryGui.instance.Craft(m_p, recipe);
                 Assert.False(m_p.HaveRequirements(bench.GetComponent<Piece>(), Player.RequirementMode.CanBuild));
