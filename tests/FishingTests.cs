@@ -195,6 +195,28 @@ namespace Tests
         }
 
         [Fact]
+        public void Catch_TwoCracksCostAStar_NeverBelowOne()
+        {
+            Mode("Draravo");
+            foreach (int quality in new[] { 2, 1 })
+            {
+                Fish fish = Fish(6f, quality);
+                Hook(fish);
+                bool two = false;
+                // pulls on red till the second crack, then on green only
+                Fight(d =>
+                {
+                    two |= d.Any(t => t.StartsWith("2 of "));
+                    return !two || d.Contains("REEL") || d.Contains("LAND IT");
+                }, () => EngineLoop.Drawn.Contains("LAND IT"));
+                Assert.True(fish.Pickup(m_p));
+            }
+            Assert.Equal(new[] { 1, 1 }, Caught.Select(i => i.m_quality));
+            Assert.Contains("Sloppy catch - you pulled on red 2 times. The $item_fish1 lost a star.", Notes);
+            Assert.Contains("Sloppy catch - you pulled on red 2 times. Hold on red next time.", Notes);
+        }
+
+        [Fact]
         public void Catch_FullBagStagesNothing_RefusedKeepsGrade_RetryNotGradedTwice()
         {
             Host.Profession(Prof, 45);
