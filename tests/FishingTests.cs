@@ -240,7 +240,7 @@ namespace Tests
             }
             finally { item.m_shared.m_maxStackSize = 1; }
             Assert.Equal(2, Caught.Max(i => i.m_quality));
-            Assert.Single(Notes.Where(n => n == "Big catch!"));
+            Assert.Single(Notes, n => n == "Big catch!");
         }
 
         [Fact]
@@ -267,7 +267,7 @@ namespace Tests
 
             Fill(1);
             Assert.True(Fish(10f).Pickup(m_p));
-            Assert.Single(Notes.Where(n => n.StartsWith("Double catch")));
+            Assert.Single(Notes, n => n.StartsWith("Double catch"));
         }
 
         [Fact]

@@ -37,7 +37,7 @@ namespace Tests
             }
 
             // No plug-in skipped or failed, and no warning (SafePatch's go through each plug-in's Logger).
-            Assert.Empty(load.Where(l => l.StartsWith("[Warning") || l.StartsWith("[Error") || l.StartsWith("[Fatal")));
+            Assert.DoesNotContain(load, l => l.StartsWith("[Warning") || l.StartsWith("[Error") || l.StartsWith("[Fatal"));
         }
 
         // The bridges to other mods find nothing when those mods are absent: the start, run in its
