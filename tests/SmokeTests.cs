@@ -40,22 +40,37 @@ namespace Tests
             Assert.DoesNotContain(load, l => l.StartsWith("[Warning") || l.StartsWith("[Error") || l.StartsWith("[Fatal"));
         }
 
-        // The bridges to other mods find nothing when those mods are absent: the start, run in its
-        // own process on a plug-in folder without them.
+        // The bridges to other mods find nothing when those mods are absent.
         [Fact]
         public void WithoutTheFishingAndSailingModsTheirBridgesStandDown()
         {
-            var dir = Directory.CreateTempSubdirectory("vargheim-nomods").FullName;
+            string output = Start(0, "Hooked.dll", "Sailing.dll");
+            Assert.Contains("[Info   : WeldaVex] Hooked not loaded: minigame perks off.", output);
+            Assert.Contains("IncreaseHealth not found - nothing to guard.", output);
+        }
+
+        // Without the core, every plug-in of the pack is skipped with its reason; the mods still load.
+        [Fact]
+        public void WithoutTheCoreEveryPlugInIsSkippedWithItsReason()
+        {
+            string output = Start(1, "VargheimProfessions.dll");
+            Assert.Contains("Skipping [VargheimBlacksmithing 1.1.1] because it needs fentetor.vargheim.professions, which is missing.", output);
+            Assert.Contains("Chainloader startup complete: 5 of 17 plugins loaded.", output);
+        }
+
+        // The start, in its own process, on a copy of the plug-in folder without the files named.
+        private static string Start(int exitCode, params string[] leftOut)
+        {
+            var dir = Directory.CreateTempSubdirectory("vargheim-start").FullName;
             foreach (var f in Directory.GetFiles(Path.Combine(Host.Repo(), "plugins"), "*.dll"))
             {
-                if (Path.GetFileName(f) != "Hooked.dll" && Path.GetFileName(f) != "Sailing.dll") File.Copy(f, Path.Combine(dir, Path.GetFileName(f)));
+                if (!leftOut.Contains(Path.GetFileName(f))) File.Copy(f, Path.Combine(dir, Path.GetFileName(f)));
             }
             var run = Process.Start(new ProcessStartInfo("dotnet", new[] { "run", "--no-build", "--project", Path.Combine(Host.Repo(), "example"), "--", dir }) { RedirectStandardOutput = true });
             string output = run.StandardOutput.ReadToEnd();
             run.WaitForExit();
-            Assert.Equal(0, run.ExitCode);
-            Assert.Contains("[Info   : WeldaVex] Hooked not loaded: minigame perks off.", output);
-            Assert.Contains("IncreaseHealth not found - nothing to guard.", output);
+            Assert.Equal(exitCode, run.ExitCode);
+            return output;
         }
     }
 }
