@@ -13,7 +13,6 @@ public partial class EnvSetup
 
 public partial class EnvEntry
 {
-    public string m_environment = "";
     public EnvSetup m_env;
     public float m_weight = 1f;
 }
@@ -42,7 +41,7 @@ public partial class EnvMan : MonoBehaviour
         {
             EnvSetup clear = new EnvSetup { m_name = "Clear" };
             m_environments.Add(clear);
-            m_biomeEnvironments[Heightmap.Biome.Meadows] = new List<EnvEntry> { new EnvEntry { m_environment = "Clear", m_env = clear } };
+            m_biomeEnvironments[Heightmap.Biome.Meadows] = new List<EnvEntry> { new EnvEntry { m_env = clear } };
         }
         m_currentEnv = m_environments[0];
     }
@@ -139,7 +138,7 @@ public partial class Heightmap
     [System.Flags]
     public enum Biome
     {
-        None = 0, Meadows = 1, Swamp = 2, Mountain = 4, BlackForest = 8, Plains = 16, AshLands = 32, DeepNorth = 64, Ocean = 256, Mistlands = 512
+        Meadows = 1, Swamp = 2, Mountain = 4, BlackForest = 8, Plains = 16, AshLands = 32, Mistlands = 512
     }
 
     // stand-in: the world's biomes, the last added region containing a point wins, else s_defaultBiome
