@@ -6,23 +6,18 @@ namespace Splatform
 {
     public struct PlatformUserID
     {
-        public string m_id;
     }
 }
 
 public partial class Minimap : MonoBehaviour
 {
-    public enum PinType { Icon0, Icon1, Icon2, Icon3, Icon4 }
+    public enum PinType { Icon0, Icon3 = 3 }
 
     public partial class PinData
     {
         public string m_name;
         public PinType m_type;
         public Vector3 m_pos;
-        public bool m_save;
-        public bool m_checked;
-        public long m_ownerID;
-        public Splatform.PlatformUserID m_author;
     }
 
     public static Minimap instance;
@@ -37,7 +32,7 @@ public partial class Minimap : MonoBehaviour
 
     public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked, long ownerID = 0L, Splatform.PlatformUserID author = default(Splatform.PlatformUserID))
     {
-        PinData pin = new PinData { m_pos = pos, m_type = type, m_name = name, m_save = save, m_checked = isChecked, m_ownerID = ownerID, m_author = author };
+        PinData pin = new PinData { m_pos = pos, m_type = type, m_name = name };
         m_pins.Add(pin);
         return pin;
     }
