@@ -47,9 +47,7 @@ public partial class ZNet : MonoBehaviour
     }
 
     public bool IsServer() => true;
-    public bool IsDedicated() => false;
     public ZNetPeer GetServerPeer() => m_serverPeer;
-    public long GetUID() => s_localUid;
     public bool LocalPlayerIsAdminOrHost() => m_adminOrHost;
 }
 
@@ -82,30 +80,18 @@ public partial class ZDO
     public void Set(int hash, int value) => m_values[hash] = value;
     public void Set(int hash, float value) => m_values[hash] = value;
     public void Set(int hash, bool value) => m_values[hash] = value;
-    public void Set(int hash, string value) => m_values[hash] = value;
-    public void Set(int hash, long value) => m_values[hash] = value;
-    public void Set(int hash, Vector3 value) => m_values[hash] = value;
     public void Set(string name, int value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, float value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, bool value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, long value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, Vector3 value) => Set(name.GetStableHashCode(), value);
 
     private T Get<T>(int hash, T defaultValue) => m_values.TryGetValue(hash, out object v) && v is T t ? t : defaultValue;
 
     public int GetInt(int hash, int defaultValue = 0) => Get(hash, defaultValue);
     public float GetFloat(int hash, float defaultValue = 0f) => Get(hash, defaultValue);
     public bool GetBool(int hash, bool defaultValue = false) => Get(hash, defaultValue);
-    public string GetString(int hash, string defaultValue = "") => Get(hash, defaultValue);
-    public long GetLong(int hash, long defaultValue = 0L) => Get(hash, defaultValue);
-    public Vector3 GetVec3(int hash, Vector3 defaultValue) => Get(hash, defaultValue);
     public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
     public float GetFloat(string name, float defaultValue = 0f) => GetFloat(name.GetStableHashCode(), defaultValue);
     public bool GetBool(string name, bool defaultValue = false) => GetBool(name.GetStableHashCode(), defaultValue);
-    public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
-    public long GetLong(string name, long defaultValue = 0L) => GetLong(name.GetStableHashCode(), defaultValue);
-    public Vector3 GetVec3(string name, Vector3 defaultValue) => GetVec3(name.GetStableHashCode(), defaultValue);
 }
 
 public static partial class ZDOVars
@@ -155,27 +141,21 @@ public partial class ZNetView : MonoBehaviour
         return m_rpc;
     }
 
-    public void Register(string name, Action<long> f) => Rpc().Add(name, f);
-    public void Register<T>(string name, Action<long, T> f) => Rpc().Add(name, f);
     public void Register<T, U>(string name, Action<long, T, U> f) => Rpc().Add(name, f);
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => Rpc().Add(name, f);
     public void InvokeRPC(string method, params object[] parameters) => Rpc().Call(method, ZNet.s_localUid, parameters);
 }
 
 public partial class ZRoutedRpc
 {
     public static ZRoutedRpc instance;
-    public const long Everybody = 0L;
     private readonly RpcTable m_rpc = new RpcTable();
 
-    public void Register(string name, Action<long> f) => m_rpc.Add(name, f);
     public void Register<T>(string name, Action<long, T> f) => m_rpc.Add(name, f);
     public void Register<T, U>(string name, Action<long, T, U> f) => m_rpc.Add(name, f);
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_rpc.Add(name, f);
 
     // Every target is this process.
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters) => m_rpc.Call(methodName, ZNet.s_localUid, parameters);
-    public void InvokeRoutedRPC(string methodName, params object[] parameters) => m_rpc.Call(methodName, ZNet.s_localUid, parameters);
 }
 
 // Values kept in order; reads walk them from the start.
@@ -185,20 +165,12 @@ public partial class ZPackage
     private int m_read;
 
     public void Write(int data) => m_data.Add(data);
-    public void Write(float data) => m_data.Add(data);
-    public void Write(bool data) => m_data.Add(data);
     public void Write(string data) => m_data.Add(data);
-    public void Write(long data) => m_data.Add(data);
     public void Write(Vector3 data) => m_data.Add(data);
-    public void Write(ZPackage data) => m_data.Add(data);
 
     private T Read<T>() => (T)m_data[m_read++];
 
     public int ReadInt() => Read<int>();
-    public float ReadSingle() => Read<float>();
-    public bool ReadBool() => Read<bool>();
     public string ReadString() => Read<string>();
-    public long ReadLong() => Read<long>();
     public Vector3 ReadVector3() => Read<Vector3>();
-    public ZPackage ReadPackage() => Read<ZPackage>();
 }
