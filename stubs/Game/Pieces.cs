@@ -5,7 +5,7 @@ using UnityEngine;
 
 public partial class Piece : MonoBehaviour
 {
-    public enum PieceCategory { Misc, Crafting, Building, Furniture }
+    public enum PieceCategory { Misc }
 
     public class Requirement
     {
@@ -13,12 +13,6 @@ public partial class Piece : MonoBehaviour
         public int m_amount = 1;
         public int m_amountPerLevel = 1;
         public bool m_recover = true;
-
-        // What one craft or upgrade to that quality takes.
-        public int GetAmount(int qualityLevel)
-        {
-            return qualityLevel <= 1 ? m_amount : (qualityLevel - 1) * m_amountPerLevel;
-        }
     }
 
     public string m_name = "";
@@ -26,16 +20,12 @@ public partial class Piece : MonoBehaviour
     public Sprite m_icon;
     public PieceCategory m_category;
     public Requirement[] m_resources = new Requirement[0];
-    private long m_creator;
 
     // Called when a player places the piece.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetCreator(long uid)
     {
-        m_creator = uid;
     }
-
-    public long GetCreator() => m_creator;
 }
 
 // A tool's build menu.
