@@ -5,7 +5,7 @@ using UnityEngine;
 
 public partial class Player : Humanoid
 {
-    public enum RequirementMode { CanBuild, IsKnown, CanAlmostBuild }
+    public enum RequirementMode { CanBuild, IsKnown }
     public enum PlacementStatus { Valid, Invalid, WrongBiome }
 
     public class Food
@@ -36,7 +36,6 @@ public partial class Player : Humanoid
     private Piece m_selectedPiece;
     private GameObject m_placementGhost;
     private PlacementStatus m_placementStatus = PlacementStatus.Invalid;
-    private bool m_placementGhostValid;
 
     protected override void Awake()
     {
@@ -211,7 +210,7 @@ public partial class Player : Humanoid
         SetPlacementGhostValid(m_placementStatus == PlacementStatus.Valid);
     }
 
-    private void SetPlacementGhostValid(bool valid) { m_placementGhostValid = valid; }
+    private void SetPlacementGhostValid(bool valid) { }
 
     // Stand-in: selects the piece, puts its (inactive) ghost at pos, and builds it there when the
     // ghost is valid and the player has the resources. Returns the new piece, or null.
