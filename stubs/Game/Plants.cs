@@ -37,7 +37,7 @@ public partial class Pickable : MonoBehaviour
 // A sapling: healthy in its biomes, it grows into m_grownPrefabs[0] after the grow time.
 public partial class Plant : MonoBehaviour
 {
-    public enum Status { Healthy, NoSun, NotEnoughSpace, NotCultivated, WrongBiome, TooHot, TooCold }
+    public enum Status { Healthy, WrongBiome, TooHot, TooCold }
 
     public float m_growTime = 3000f;
     public GameObject[] m_grownPrefabs = new GameObject[0];
