@@ -9,7 +9,6 @@ public partial class Skills
 
     public class Skill
     {
-        public SkillType m_skill;
         public float m_level;
         public float m_accumulator;
     }
@@ -29,7 +28,7 @@ public partial class Skills
     public Skill GetSkill(SkillType skillType)
     {
         Skill s;
-        if (!m_skillData.TryGetValue(skillType, out s)) m_skillData[skillType] = s = new Skill { m_skill = skillType };
+        if (!m_skillData.TryGetValue(skillType, out s)) m_skillData[skillType] = s = new Skill();
         return s;
     }
 
