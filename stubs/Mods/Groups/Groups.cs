@@ -17,15 +17,12 @@ namespace Groups
 
     public struct PlayerReference
     {
-        public long peerId;
         public string name;
     }
 
     public static class API
     {
         private static readonly List<PlayerReference> s_group = new List<PlayerReference>();
-
-        public static bool IsLoaded() => true;
 
         /// <summary>
         /// Forms the local player's group from these names (the local player's own among them),
@@ -35,7 +32,7 @@ namespace Groups
         {
             s_group.Clear();
             foreach (string n in names)
-                if (!string.IsNullOrEmpty(n) && !s_group.Exists(r => r.name == n)) s_group.Add(new PlayerReference { peerId = s_group.Count + 1, name = n });
+                if (!string.IsNullOrEmpty(n) && !s_group.Exists(r => r.name == n)) s_group.Add(new PlayerReference { name = n });
         }
 
         public static void LeaveGroup() => s_group.Clear();
