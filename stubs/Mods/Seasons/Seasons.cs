@@ -46,7 +46,7 @@ namespace Seasons
         }
     }
 
-    public enum Season { Spring, Summer, Fall, Winter }
+    public enum Season { Summer, Winter }
 
     public class SeasonState
     {
