@@ -80,7 +80,7 @@ namespace UnityEngine
         }
     }
 
-    public enum LogType { Error, Assert, Warning, Log, Exception }
+    public enum LogType { Warning, Log, Exception }
 
     public static class Application
     {
@@ -98,7 +98,6 @@ namespace UnityEngine
     {
         public static void Log(object message) => Application.Log(message, LogType.Log);
         public static void LogWarning(object message) => Application.Log(message, LogType.Warning);
-        public static void LogError(object message) => Application.Log(message, LogType.Error);
         public static void LogException(Exception exception) => Application.Log(exception.GetType().Name + ": " + exception.Message, LogType.Exception, exception.StackTrace ?? "");
     }
 
