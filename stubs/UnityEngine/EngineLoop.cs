@@ -25,7 +25,7 @@ namespace UnityEngine
             else if (Input.s_held.Remove(key)) s_released.Add(key);
         }
 
-        // The next GUI.Button / GUILayout.Button drawn with exactly this text returns true once.
+        // The next GUILayout.Button drawn with exactly this text returns true once.
         public static void Click(string text)
         {
             s_clicks.Add(text);

@@ -1,11 +1,11 @@
 // Stand-in for the game engine's IMGUI (GUI, GUILayout, GUIStyle, GUISkin, Screen; UnityEngine); not the engine: draws nothing, records each frame's texts in EngineLoop.Drawn.
 namespace UnityEngine
 {
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum TextAnchor { UpperLeft, UpperCenter, MiddleLeft, MiddleCenter, MiddleRight }
 
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+    public enum FontStyle { Normal, Bold }
 
-    public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
+    public enum ScaleMode { StretchToFill }
 
     public static class Screen
     {
@@ -71,10 +71,8 @@ namespace UnityEngine
             return text != null && EngineLoop.s_clicks.Remove(text);
         }
 
-        public static void Label(Rect position, string text) => Draw(text);
         public static void Label(Rect position, string text, GUIStyle style) => Draw(text);
         public static void Box(Rect position, string text) => Draw(text);
-        public static bool Button(Rect position, string text) => Pressed(text);
         public static void DrawTexture(Rect position, Texture image) { }
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect, Color color, float borderWidth, float borderRadius) { }
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) { }
