@@ -1,13 +1,13 @@
 // Stand-in for the game engine's lights, textures, sprites, fonts, render settings and audio (UnityEngine); not the engine: renders and plays nothing.
 namespace UnityEngine
 {
-    public enum LightType { Spot, Directional, Point, Area }
+    public enum LightType { Point }
 
-    public enum LightShadows { None, Hard, Soft }
+    public enum LightShadows { None }
 
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+    public enum TextureWrapMode { Clamp }
 
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
+    public enum TextureFormat { RGBA32 = 4 }
 
     public class Light : Behaviour
     {
