@@ -113,11 +113,6 @@ namespace UnityEngine
             s_live.Remove(this);
         }
 
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets = false)
-        {
-            Destroy(obj);
-        }
-
         public static void DontDestroyOnLoad(Object target)
         {
         }
@@ -127,12 +122,6 @@ namespace UnityEngine
             List<T> r = new List<T>();
             foreach (Object o in s_live.ToArray()) if (o is T t && Enabled(o)) r.Add(t);
             return r.ToArray();
-        }
-
-        public static T FindObjectOfType<T>() where T : Object
-        {
-            foreach (Object o in s_live.ToArray()) if (o is T t && Enabled(o)) return t;
-            return null;
         }
 
         static bool Enabled(Object o)
@@ -155,11 +144,6 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
         {
             return (T)Clone(original, parent, true, new Pose(position, rotation));
-        }
-
-        public static T Instantiate<T>(T original, Transform parent) where T : Object
-        {
-            return (T)Clone(original, parent, false, null);
         }
 
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
@@ -319,7 +303,6 @@ namespace UnityEngine
         }
 
         public Transform transform => m_transform;
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public bool activeSelf => m_activeSelf;
         public bool activeInHierarchy => !m_destroyed && m_activeSelf && (m_transform.m_parent == null || m_transform.m_parent.gameObject.activeInHierarchy);
@@ -424,17 +407,6 @@ namespace UnityEngine
     public class Behaviour : Component
     {
         internal bool m_enabled = true;
-
-        public bool enabled
-        {
-            get { return m_enabled; }
-            set
-            {
-                if (value == m_enabled) return;
-                m_enabled = value;
-                if (m_gameObject != null && m_gameObject.activeInHierarchy && m_awoken) SendMessage(this, value ? "OnEnable" : "OnDisable");
-            }
-        }
 
         internal override bool IsEnabled => m_enabled;    }
 
