@@ -6,7 +6,6 @@ namespace UnityEngine
     public static class EngineLoop
     {
         static readonly HashSet<KeyCode> s_pressed = new HashSet<KeyCode>();
-        static readonly HashSet<KeyCode> s_released = new HashSet<KeyCode>();
         internal static readonly List<string> s_clicks = new List<string>();
 
         // Every text drawn (labels, buttons, boxes) during the last frame's OnGUI calls.
@@ -16,13 +15,6 @@ namespace UnityEngine
         public static void Press(KeyCode key)
         {
             s_pressed.Add(key);
-        }
-
-        // GetKey is true while held; releasing gives GetKeyUp for the next frame.
-        public static void Hold(KeyCode key, bool held)
-        {
-            if (held) Input.s_held.Add(key);
-            else if (Input.s_held.Remove(key)) s_released.Add(key);
         }
 
         // The next GUILayout.Button drawn with exactly this text returns true once.
@@ -36,11 +28,8 @@ namespace UnityEngine
             Time.deltaTime = deltaTime;
             Time.time += deltaTime;
             Input.s_down.Clear();
-            Input.s_up.Clear();
             Input.s_down.UnionWith(s_pressed);
-            Input.s_up.UnionWith(s_released);
             s_pressed.Clear();
-            s_released.Clear();
             List<MonoBehaviour> all = new List<MonoBehaviour>(Object.FindObjectsOfType<MonoBehaviour>());
             foreach (MonoBehaviour b in all)
             {
@@ -56,7 +45,6 @@ namespace UnityEngine
             Drawn.Clear();
             Run(all, "OnGUI");
             Input.s_down.Clear();
-            Input.s_up.Clear();
         }
 
         static bool Live(MonoBehaviour b)
