@@ -19,11 +19,6 @@ namespace UnityEngine
 
         public int childCount => m_children.Count;
 
-        public Transform GetChild(int index)
-        {
-            return m_children[index];
-        }
-
         public void SetParent(Transform p, bool worldPositionStays)
         {
             Vector3 pos = position;
