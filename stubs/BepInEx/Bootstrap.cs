@@ -15,7 +15,6 @@ namespace BepInEx.Bootstrap
     {
         public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
-        public string Location { get; internal set; }
         public IEnumerable<BepInDependency> Dependencies { get; internal set; }
         internal Type m_type;
 
@@ -50,7 +49,7 @@ namespace BepInEx.Bootstrap
                         s_log.LogWarning("Skipping [" + meta.Name + " " + meta.Version + "]: a plugin with GUID " + meta.GUID + " is already there.");
                         continue;
                     }
-                    found[meta.GUID] = new PluginInfo { Metadata = meta, Location = file, m_type = t, Dependencies = t.GetCustomAttributes<BepInDependency>().ToList() };
+                    found[meta.GUID] = new PluginInfo { Metadata = meta, m_type = t, Dependencies = t.GetCustomAttributes<BepInDependency>().ToList() };
                 }
             }
             s_log.LogInfo(found.Count + " plugins to load");
