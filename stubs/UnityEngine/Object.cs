@@ -290,10 +290,6 @@ namespace UnityEngine
         internal bool m_activeSelf = true;
         readonly Transform m_transform;
 
-        public GameObject() : this("New Game Object")
-        {
-        }
-
         public GameObject(string name)
         {
             m_name = name;
