@@ -14,12 +14,10 @@ public partial class Ship : MonoBehaviour
     public bool m_hasSail = true;
     public Speed m_speed;
     public Vector3 m_push;                  // stand-in: the push of the last FixedUpdate
-    private Rigidbody m_body;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake()
     {
-        m_body = GetComponent<Rigidbody>();
     }
 
     public Speed GetSpeedSetting() => m_speed;
@@ -32,7 +30,6 @@ public partial class Ship : MonoBehaviour
             : m_speed == Speed.Slow ? transform.forward * m_backwardForce
             : m_speed == Speed.Back ? -transform.forward * m_backwardForce
             : Vector3.zero;
-        if (m_body != null) m_body.AddForce(m_push);
     }
 
     // Full with the wind straight behind, half of it across, none against.

@@ -28,14 +28,6 @@ namespace UnityEngine
 
     public class Rigidbody : Component
     {
-        public Vector3 velocity { get; set; }
-        public float mass { get; set; } = 1f;
-
-        // Force mode only: a push over one physics step.
-        public void AddForce(Vector3 force)
-        {
-            velocity += force * (Time.fixedDeltaTime / mass);
-        }
     }
 
     public struct LayerMask
