@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum QueryTriggerInteraction { UseGlobal, Collide }
 
     public class Collider : Component
     {
@@ -28,14 +28,6 @@ namespace UnityEngine
 
     public class Rigidbody : Component
     {
-        public Vector3 velocity { get; set; }
-        public float mass { get; set; } = 1f;
-
-        // Force mode only: a push over one physics step.
-        public void AddForce(Vector3 force)
-        {
-            velocity += force * (Time.fixedDeltaTime / mass);
-        }
     }
 
     public struct LayerMask
