@@ -2,7 +2,6 @@ using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
 using System;
-using System.Collections.Generic;
 using UnityEngine;
 using VargheimProfessions;
 
@@ -37,14 +36,7 @@ namespace AltaRio
         [HarmonyPatch]
         internal static class Patches
         {
-            internal static bool IsRowboatName(string prefab)
-            {
-                foreach (string n in (RowboatNames.Value ?? string.Empty).Split(','))
-                {
-                    if (n.Trim().Length > 0 && n.Trim() == prefab) { return true; }
-                }
-                return false;
-            }
+            internal static bool IsRowboatName(string prefab) { return ShipSpeed.List(RowboatNames.Value).Contains(prefab); }
 
             // A rowboat at half or full speed gets the push it would get with the wind straight
             // behind: while its sail force is worked out, the wind blows where the ship points.

@@ -33,7 +33,7 @@ namespace AltaRio
             AutoRowboats = cfg.Bind("Rowboats", "AutoDetect", true, "Ships without a sail count as rowboats: half and full speed ignore the wind.");
         }
 
-        private static HashSet<string> List(string s)
+        internal static HashSet<string> List(string s)
         {
             // Names are case-sensitive and trimmed. Empty entries are dropped, and null gives an
             // empty set.
