@@ -169,14 +169,17 @@ namespace VargheimProfessions
         /// </summary>
         public static void Oops(string where, Exception e)
         {
-            try
-            {
-                string msg = e == null ? "(no exception)" : e.GetType().Name + ": " + e.Message;
-                lock (s_oops) if (!s_oops.Add(where + "|" + msg)) return;
-                string line = "[" + where + "] " + msg;
-                if (Plugin.s_log != null) Plugin.s_log.LogWarning(line); else Debug.LogWarning(line);
-            }
+            try { WarnOnce("[" + where + "] " + (e == null ? "(no exception)" : e.GetType().Name + ": " + e.Message)); }
             catch { }
+        }
+
+        /// <summary>
+        /// A warning through the core's log, once per text.
+        /// </summary>
+        internal static void WarnOnce(string line)
+        {
+            lock (s_oops) if (!s_oops.Add(line)) return;
+            if (Plugin.s_log != null) Plugin.s_log.LogWarning(line); else Debug.LogWarning(line);
         }
 
         /// <summary>

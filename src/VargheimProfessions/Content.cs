@@ -24,8 +24,9 @@ namespace VargheimProfessions
         private static readonly List<PieceDef> s_pieces = new List<PieceDef>();
         private static readonly List<RecipeDef> s_recipes = new List<RecipeDef>();
         private static readonly List<StatusEffect> s_effects = new List<StatusEffect>();
-        private static readonly HashSet<string> s_warned = new HashSet<string>();
         private static readonly MethodInfo s_memberwise = AccessTools.Method(typeof(object), "MemberwiseClone");
+        private static readonly MethodInfo s_updateRegisters = AccessTools.Method(typeof(ObjectDB), "UpdateRegisters");
+        private static readonly FieldInfo s_namedPrefabs = AccessTools.Field(typeof(ZNetScene), "m_namedPrefabs");
         internal static readonly List<Func<ItemDrop.ItemData, string>> s_tooltips = new List<Func<ItemDrop.ItemData, string>>();
         internal static readonly List<ActionDef> s_actions = new List<ActionDef>();
         internal static readonly Dictionary<string, Plugin.Gate> s_gates = new Dictionary<string, Plugin.Gate>(StringComparer.Ordinal);
@@ -167,13 +168,13 @@ namespace VargheimProfessions
                     if (d.Go == null) d.Go = MakeItem(db, d);
                     if (d.Go != null && Item(db, d.Prefab) == null) { db.m_items.Add(d.Go); added = true; }
                 }
-                if (added) AccessTools.Method(typeof(ObjectDB), "UpdateRegisters")?.Invoke(db, null);
+                if (added) s_updateRegisters?.Invoke(db, null);
                 foreach (PieceDef d in s_pieces)
                 {
                     if (d.Go == null) d.Go = MakePiece(db, zns, d);
                     if (d.Go == null) continue;
                     PieceTable table = Item(db, d.Tool)?.GetComponent<ItemDrop>()?.m_itemData.m_shared.m_buildPieces;
-                    if (table == null) Warn("AddPiece " + d.Prefab + ": no tool " + d.Tool + " with a piece table.");
+                    if (table == null) Api.WarnOnce("AddPiece " + d.Prefab + ": no tool " + d.Tool + " with a piece table.");
                     else if (!table.m_pieces.Contains(d.Go))
                     {
                         // a new database: the requirements point at its own items
@@ -188,7 +189,7 @@ namespace VargheimProfessions
                     if (go != null && !zns.m_prefabs.Exists(g => g != null && g.name == go.name))
                     {
                         zns.m_prefabs.Add(go);
-                        var named = AccessTools.Field(typeof(ZNetScene), "m_namedPrefabs")?.GetValue(zns) as Dictionary<int, GameObject>;
+                        var named = s_namedPrefabs?.GetValue(zns) as Dictionary<int, GameObject>;
                         if (named != null) named[go.name.GetStableHashCode()] = go;
                     }
         }
@@ -226,7 +227,7 @@ namespace VargheimProfessions
         private static GameObject MakeItem(ObjectDB db, ItemDef d)
         {
             GameObject b = Item(db, d.CloneOf);
-            if (b == null || b.GetComponent<ItemDrop>() == null) { Warn("AddItem " + d.Prefab + ": no item " + d.CloneOf + " to clone, skipped."); return null; }
+            if (b == null || b.GetComponent<ItemDrop>() == null) { Api.WarnOnce("AddItem " + d.Prefab + ": no item " + d.CloneOf + " to clone, skipped."); return null; }
             GameObject go = UnityEngine.Object.Instantiate(b, Holder().transform, false);
             go.name = d.Prefab;
             ItemDrop id = go.GetComponent<ItemDrop>();
@@ -246,7 +247,7 @@ namespace VargheimProfessions
             GameObject b = Piece(db, zns, d.CloneOf);
             if (b == null || b.GetComponent<Piece>() == null)
             {
-                if (zns != null) Warn("AddPiece " + d.Prefab + ": no piece " + d.CloneOf + " to clone, skipped.");
+                if (zns != null) Api.WarnOnce("AddPiece " + d.Prefab + ": no piece " + d.CloneOf + " to clone, skipped.");
                 return null;
             }
             GameObject go = UnityEngine.Object.Instantiate(b, Holder().transform, false);
@@ -268,7 +269,7 @@ namespace VargheimProfessions
             {
                 // The station may be a piece that comes with the prefab registry: only complain
                 // once that is up.
-                if (zns != null) Warn("AddRecipe " + d.Item + ": no " + (item == null ? "item " + d.Item : "station " + d.Station) + ", skipped.");
+                if (zns != null) Api.WarnOnce("AddRecipe " + d.Item + ": no " + (item == null ? "item " + d.Item : "station " + d.Station) + ", skipped.");
                 return;
             }
             var rec = ScriptableObject.CreateInstance<Recipe>();
@@ -297,14 +298,8 @@ namespace VargheimProfessions
                 if (it == null || !int.TryParse(kv[1].Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int n) || n <= 0) bad.Add(part.Trim());
                 else list.Add(new Piece.Requirement { m_resItem = it.GetComponent<ItemDrop>(), m_amount = n, m_amountPerLevel = n, m_recover = true });
             }
-            if (bad.Count > 0) Warn(forWhat + ": unknown requirement " + string.Join(", ", bad) + " skipped.");
+            if (bad.Count > 0) Api.WarnOnce(forWhat + ": unknown requirement " + string.Join(", ", bad) + " skipped.");
             return list.ToArray();
-        }
-
-        private static void Warn(string msg)
-        {
-            if (!s_warned.Add(msg)) return;
-            if (Plugin.s_log != null) Plugin.s_log.LogWarning(msg); else Debug.LogWarning(msg);
         }
     }
 }
