@@ -48,7 +48,7 @@ public partial class EnvMan : MonoBehaviour
 
     private void Update()
     {
-        long t = (long)Now();
+        long t = (long)World.Now();
         if (m_environmentDuration <= 0) return;
         Random.State save = Random.state;
         EnvSetup env = m_forceEnv;
@@ -69,8 +69,6 @@ public partial class EnvMan : MonoBehaviour
         float day = IsNight() ? 0f : 1f;
         SetEnv(env, day, 1f - day, 0f, 0f, Time.deltaTime);
     }
-
-    private static double Now() => ZNet.instance != null ? ZNet.instance.GetTimeSeconds() : Time.time;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetEnv(EnvSetup env, float dayInt, float nightInt, float morningInt, float eveningInt, float dt)
@@ -122,7 +120,7 @@ public partial class EnvMan : MonoBehaviour
     {
         if (s_forceNight.HasValue) return s_forceNight.Value;
         if (instance == null) return false;
-        double f = Now() % instance.m_dayLengthSec / instance.m_dayLengthSec;
+        double f = World.Now() % instance.m_dayLengthSec / instance.m_dayLengthSec;
         return f >= 0.75;
     }
 

@@ -9,7 +9,7 @@ using UnityEngine;
 public static class World
 {
     // Item prefabs by kind: m material, f food, c mead, t tool, r rod, p pickaxe, x axe,
-    // w sword, a/l/h chest/legs/helmet armour, s fish.
+    // w sword, a/l/h chest/legs/helmet armour, s fish, e staff.
     private static readonly (char kind, string names)[] s_itemTable =
     {
         ('m', "Wood FineWood RoundLog YggdrasilWood Blackwood Stone Flint Resin Coal Copper Tin Iron Bronze BronzeNails " +

@@ -49,7 +49,7 @@ namespace UnityEngine
 
         static bool Live(MonoBehaviour b)
         {
-            return b && b.m_enabled && b.m_gameObject.activeInHierarchy;
+            return b && b.m_gameObject.activeInHierarchy;
         }
 
         static void Run(List<MonoBehaviour> all, string message)

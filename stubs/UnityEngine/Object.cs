@@ -74,7 +74,7 @@ namespace UnityEngine
             return !IsNull(o);
         }
 
-        public static void Destroy(Object obj, float t = 0f)
+        public static void Destroy(Object obj)
         {
             if (IsNull(obj)) return;
             if (obj is GameObject go)
@@ -84,7 +84,7 @@ namespace UnityEngine
             }
             else if (obj is Component c && !(c is Transform))
             {
-                if (c.m_gameObject.activeInHierarchy && c is Behaviour b && b.m_enabled) SendMessage(c, "OnDisable");
+                if (c.m_gameObject.activeInHierarchy && c is Behaviour) SendMessage(c, "OnDisable");
                 if (c.m_awoken) SendMessage(c, "OnDestroy");
                 c.m_gameObject.m_components.Remove(c);
                 c.Kill();
@@ -100,7 +100,7 @@ namespace UnityEngine
             foreach (Transform child in go.transform.m_children.ToArray()) DestroyTree(child.gameObject, active && child.gameObject.m_activeSelf);
             foreach (Component c in go.m_components.ToArray())
             {
-                if (active && c is Behaviour b && b.m_enabled) SendMessage(c, "OnDisable");
+                if (active && c is Behaviour) SendMessage(c, "OnDisable");
                 if (c.m_awoken) SendMessage(c, "OnDestroy");
                 c.Kill();
             }
@@ -323,14 +323,14 @@ namespace UnityEngine
                     c.m_awoken = true;
                     SendMessage(c, "Awake");
                 }
-                if (c is Behaviour b && b.m_enabled && !c.m_destroyed) SendMessage(c, "OnEnable");
+                if (c is Behaviour && !c.m_destroyed) SendMessage(c, "OnEnable");
             }
             foreach (Transform t in m_transform.m_children.ToArray()) t.gameObject.Wake();
         }
 
         void Sleep()
         {
-            foreach (Component c in m_components.ToArray()) if (c is Behaviour b && b.m_enabled) SendMessage(c, "OnDisable");
+            foreach (Component c in m_components.ToArray()) if (c is Behaviour) SendMessage(c, "OnDisable");
             foreach (Transform t in m_transform.m_children.ToArray()) if (t.gameObject.m_activeSelf) t.gameObject.Sleep();
         }
 
@@ -348,7 +348,7 @@ namespace UnityEngine
             {
                 c.m_awoken = true;
                 SendMessage(c, "Awake");
-                if (c is Behaviour b && b.m_enabled && !c.m_destroyed) SendMessage(c, "OnEnable");
+                if (c is Behaviour && !c.m_destroyed) SendMessage(c, "OnEnable");
             }
             return c;
         }
@@ -402,9 +402,7 @@ namespace UnityEngine
 
     public class Behaviour : Component
     {
-        internal bool m_enabled = true;
-
-        internal override bool IsEnabled => m_enabled;    }
+    }
 
     public class MonoBehaviour : Behaviour
     {
