@@ -108,9 +108,7 @@ namespace BepInEx.Bootstrap
         {
             try
             {
-                var name = AssemblyName.GetAssemblyName(file).Name;
-                var asm = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == name) ?? Assembly.LoadFrom(file);
-                return asm.GetTypes();
+                return Load(AssemblyName.GetAssemblyName(file).Name, file).GetTypes();
             }
             catch (ReflectionTypeLoadException ex)
             {
@@ -128,9 +126,13 @@ namespace BepInEx.Bootstrap
         private static Assembly Resolve(object sender, ResolveEventArgs args)
         {
             var name = new AssemblyName(args.Name).Name;
-            var asm = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == name);
-            var file = Path.Combine(Paths.PluginPath, name + ".dll");
-            return asm ?? (File.Exists(file) ? Assembly.LoadFrom(file) : null);
+            return Load(name, Path.Combine(Paths.PluginPath, name + ".dll"));
+        }
+
+        // The assembly of that name if it is loaded already, else the file's, if there is one.
+        private static Assembly Load(string name, string file)
+        {
+            return AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == name) ?? (File.Exists(file) ? Assembly.LoadFrom(file) : null);
         }
     }
 }
