@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Runtime.CompilerServices;
 using BepInEx;
+using HarmonyLib;
 using UnityEngine;
 
 namespace Jewelcrafting
@@ -13,8 +14,8 @@ namespace Jewelcrafting
     public class Plugin : BaseUnityPlugin
     {
         private static readonly string[] s_items = { "Uncut_Red_Stone", "Simple_Red", "Advanced_Red", "Perfect_Red", "JC_Fusion_Box" };
-        private readonly List<GameObject> m_items = new List<GameObject>();
-        private GameObject m_furnace;
+        private static readonly List<GameObject> s_prefabs = new List<GameObject>();
+        private static GameObject s_furnace;
 
         // The prefabs are made now, under an inactive holder so they never run.
         private void Awake()
@@ -30,35 +31,38 @@ namespace Jewelcrafting
                 d.m_dropPrefab = go;
                 d.m_shared.m_name = "$jc_" + name.ToLowerInvariant();
                 d.m_shared.m_maxStackSize = name == "JC_Fusion_Box" ? 1 : 50;
-                m_items.Add(go);
+                s_prefabs.Add(go);
             }
-            m_furnace = new GameObject("JC_Gemstone_Furnace");
-            m_furnace.transform.SetParent(holder.transform, false);
-            m_furnace.AddComponent<ZNetView>();
-            m_furnace.AddComponent<Piece>().m_name = "$jc_gemstone_furnace";
-            Smelter s = m_furnace.AddComponent<Smelter>();
+            s_furnace = new GameObject("JC_Gemstone_Furnace");
+            s_furnace.transform.SetParent(holder.transform, false);
+            s_furnace.AddComponent<ZNetView>();
+            s_furnace.AddComponent<Piece>().m_name = "$jc_gemstone_furnace";
+            Smelter s = s_furnace.AddComponent<Smelter>();
             s.m_conversion.Add(new Smelter.ItemConversion { m_from = Item(2), m_to = Item(3) });
             s.m_conversion.Add(new Smelter.ItemConversion { m_from = Item(1), m_to = Item(2) });
+            var h = new Harmony("org.bepinex.plugins.jewelcrafting");
+            foreach (string wake in new[] { "ObjectDB:Awake", "ObjectDB:CopyOtherDB", "ZNetScene:Awake" })
+                h.Patch(AccessTools.Method(wake), postfix: new HarmonyMethod(typeof(Plugin), nameof(Register)));
             Logger.LogInfo("Jewelcrafting 1.5.0 loaded.");
         }
 
-        private ItemDrop Item(int i) => m_items[i].GetComponent<ItemDrop>();
+        private static ItemDrop Item(int i) => s_prefabs[i].GetComponent<ItemDrop>();
 
-        // Once the game's item database and prefab registry are up (again), the gems, their cutting
-        // recipes at the workbench and the furnace go in.
-        private void Update()
+        // When the game's item database and prefab registry are both up (again), the gems, their
+        // cutting recipes at the workbench and the furnace go in.
+        private static void Register()
         {
             ObjectDB db = ObjectDB.instance;
             ZNetScene zns = ZNetScene.instance;
-            if (db == null || zns == null || db.m_items.Contains(m_items[0])) return;
-            db.m_items.AddRange(m_items);
-            zns.m_prefabs.AddRange(m_items);
-            zns.m_prefabs.Add(m_furnace);
+            if (db == null || zns == null || db.m_items.Contains(s_prefabs[0])) return;
+            db.m_items.AddRange(s_prefabs);
+            zns.m_prefabs.AddRange(s_prefabs);
+            zns.m_prefabs.Add(s_furnace);
             GameObject bench = zns.GetPrefab("piece_workbench");
             for (int i = 1; i <= 3; i++)
             {
                 Recipe r = ScriptableObject.CreateInstance<Recipe>();
-                r.name = "Recipe_" + m_items[i].name;
+                r.name = "Recipe_" + s_prefabs[i].name;
                 r.m_item = Item(i);
                 r.m_craftingStation = bench != null ? bench.GetComponent<CraftingStation>() : null;
                 r.m_resources = new[] { new Piece.Requirement { m_resItem = Item(i - 1), m_amount = i == 1 ? 1 : 2 } };
