@@ -302,6 +302,8 @@ namespace Tests
         public void ReadTheWater_PinsFishForAMinute()
         {
             List<Minimap.PinData> pins = (List<Minimap.PinData>)typeof(Minimap).GetField("m_pins", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Minimap.instance);
+            Host.Profession(Prof, 65);
+            Assert.Contains("No fish within 160 m.", Host.Window("Read the water"));
             Host.Profession(Prof, 50);
             Fish(120f);
             Assert.Contains("No fish within 80 m.", Host.Window("Read the water"));

@@ -109,8 +109,8 @@ namespace VargheimProfessions
             foreach (Api.Ladder l in ladders)
             {
                 bool taken = Api.Has(l.Prof);
-                GUILayout.Label(l.Prof + " - " + l.Source);
-                GUILayout.Label(l.Summary);
+                GUILayout.Label(l.Prof + (string.IsNullOrEmpty(l.Source) ? "" : " - " + l.Source));
+                if (!string.IsNullOrEmpty(l.Summary)) GUILayout.Label(l.Summary);
                 GUILayout.BeginHorizontal();
                 GUILayout.Label("Level " + Api.SkillLevel(p, l.Prof) + (taken ? ", taken" : ", not taken"));
                 if (p != null && GUILayout.Button((taken ? "Leave " : "Take ") + l.Prof))
@@ -130,7 +130,7 @@ namespace VargheimProfessions
                     {
                         try { a.Last = a.Run?.Invoke(); } catch (Exception e) { Api.Oops("VargheimProfessions/" + a.Label, e); }
                     }
-                    string said = can ? a.Last : "needs " + l.Prof + " " + a.Level;
+                    string said = can ? a.Last : "needs " + l.Prof + (a.Level > 0 ? " " + a.Level : "");
                     if (!string.IsNullOrEmpty(said)) GUILayout.Label(said);
                     GUILayout.EndHorizontal();
                 }

@@ -21,8 +21,8 @@ namespace VargheimProfessions
         }
 
         /// <summary>
-        /// Reads the class's and each method's HarmonyPatch, HarmonyPriority, Before/After and
-        /// Prefix/Postfix/Finalizer/Transpiler attributes (or those method names). A prefix and a
+        /// Reads the class's and each method's HarmonyPatch, HarmonyPriority and
+        /// Prefix/Postfix/Finalizer attributes (or those method names). A prefix and a
         /// postfix or finalizer of the same target that share __state go in one Patch call. The
         /// last argument is not used; callers pass null.
         /// </summary>
@@ -42,7 +42,7 @@ namespace VargheimProfessions
                     MethodBase target = Target(info);
                     if (target == null)
                     {
-                        Warn(warn, where + ": target " + (info.declaringType != null ? info.declaringType.Name : "?") + "." + (info.methodName ?? info.methodType?.ToString() ?? "?")
+                        Warn(warn, where + ": target " + (info.declaringType != null ? info.declaringType.Name : "?") + "." + (info.methodName ?? "?")
                             + (info.argumentTypes != null ? "(" + string.Join(", ", info.argumentTypes.Select(t => t?.Name)) + ")" : "") + " not found, skipped.");
                         continue;
                     }
@@ -68,23 +68,14 @@ namespace VargheimProfessions
 
         private static string KindOf(MethodInfo m)
         {
-            foreach (string k in new[] { "Prefix", "Postfix", "Finalizer", "Transpiler" })
+            foreach (string k in new[] { "Prefix", "Postfix", "Finalizer" })
                 if (m.Name == k || m.GetCustomAttributes(true).Any(a => a.GetType().Name == "Harmony" + k)) return k;
             return null;
         }
 
         private static MethodBase Target(HarmonyMethod info)
         {
-            Type t = info.declaringType;
-            if (t == null) return null;
-            switch (info.methodType ?? MethodType.Normal)
-            {
-                case MethodType.Getter: return AccessTools.DeclaredPropertyGetter(t, info.methodName);
-                case MethodType.Setter: return AccessTools.DeclaredPropertySetter(t, info.methodName);
-                case MethodType.Constructor: return AccessTools.DeclaredConstructor(t, info.argumentTypes);
-                case MethodType.StaticConstructor: return AccessTools.GetDeclaredConstructors(t).FirstOrDefault(c => c.IsStatic);
-                default: return info.methodName == null ? null : AccessTools.DeclaredMethod(t, info.methodName, info.argumentTypes);
-            }
+            return info.declaringType == null || info.methodName == null ? null : AccessTools.DeclaredMethod(info.declaringType, info.methodName, info.argumentTypes);
         }
 
         private static void Patch(Harmony h, MethodBase target, List<Fix> fixes, Action<string> warn)
@@ -95,11 +86,9 @@ namespace VargheimProfessions
                 if (f == null) return null;
                 var hm = new HarmonyMethod(f.Method);
                 if (hm.priority < 0) hm.priority = f.Info.priority;
-                hm.before = hm.before ?? f.Info.before;
-                hm.after = hm.after ?? f.Info.after;
                 return hm;
             }
-            try { h.Patch(target, Of("Prefix"), Of("Postfix"), Of("Transpiler"), Of("Finalizer")); }
+            try { h.Patch(target, Of("Prefix"), Of("Postfix"), null, Of("Finalizer")); }
             catch (Exception e)
             {
                 Warn(warn, string.Join(" + ", fixes.Select(f => f.Method.DeclaringType.Name + "." + f.Method.Name)) + " on "

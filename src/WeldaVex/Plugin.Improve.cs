@@ -174,7 +174,7 @@ public class Plugin : BaseUnityPlugin
         }
         // Each press restarts the one-minute window. Update removes all pins once it has passed.
         s_senseUntil = Time.time + 60f;
-        return found > 0 ? found + " fish marked on the map for a minute." : ("No fish within " + Mathf.RoundToInt(SenseRange.Value) + " m.");
+        return found > 0 ? found + " fish marked on the map for a minute." : ("No fish within " + Mathf.RoundToInt(SenseRange.Value * (Api.HasPerk(Prof, DeepLevel.Value) ? DeepSense.Value : 1f)) + " m.");
     }
 
     private static void ClearSense()
