@@ -34,6 +34,8 @@ namespace Tests
         public void BrewsAreGatedStampedAndTrainTheSkill()
         {
             Host.Give("LeatherScraps", 8);
+            Host.Give("VP_FishingT0");
+            Host.Give("VP_FarmingT0");
             Host.Profession(Alch.Prof, 9);
             Alch.Craft("VP_FieldDressing");
             Assert.Equal(0, Alch.Count("VP_FieldDressing"));
@@ -43,12 +45,15 @@ namespace Tests
             Assert.Equal("10", Alch.Inv.GetAllItems().Find(i => i.m_dropPrefab.name == "VP_FieldDressing").m_customData["vp_brew"]);
             Assert.Equal(5f, Alch.P.GetSkills().GetSkill((Skills.SkillType)Math.Abs(Alch.Prof.GetStableHashCode())).m_accumulator);
             Assert.Equal(4, Alch.Count("LeatherScraps"));
+            Assert.Equal(0, Alch.Count("VP_FishingT0") + Alch.Count("VP_FarmingT0"));
         }
 
         [Fact]
         public void SteadyBrewAddsOneAndPanaceaRefundsOnceADay()
         {
             Host.Give("LeatherScraps", 8);
+            Host.Give("VP_FishingT0", 2);
+            Host.Give("VP_FarmingT0", 2);
             Host.Profession(Alch.Prof, 90);
             UnityEngine.Random.value = 0.2f;
             Alch.Craft("VP_FieldDressing");

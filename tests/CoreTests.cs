@@ -96,6 +96,28 @@ namespace Tests
         }
 
         [Fact]
+        public void TierMaterialIsRefusedBelowItsTierLevelAndMadeAtIt()
+        {
+            try
+            {
+                Host.Give("CopperOre", 2);
+                Host.Give("Coal", 1);
+                Host.Profession("Mining", 24);
+                CoreUse.Craft("VP_MiningT1");
+                Assert.Equal(0, P.GetInventory().CountItems("Copper Flux"));
+                Host.Profession("Mining", 25);
+                CoreUse.Craft("VP_MiningT1");
+                Assert.Equal(1, P.GetInventory().CountItems("Copper Flux"));
+                Assert.Equal(0, P.GetInventory().CountItems("$item_copperore") + P.GetInventory().CountItems("$item_coal"));
+            }
+            finally
+            {
+                Host.Profession("Mining", 0);
+                Host.ClearInventory();
+            }
+        }
+
+        [Fact]
         public void AddedItemHasItsOwnSharedDataAndTheBaseIsUnchanged()
         {
             GameObject kit = ObjectDB.instance.GetItemPrefab("VP_RepairKit");

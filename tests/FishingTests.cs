@@ -323,15 +323,12 @@ namespace Tests
         [Fact]
         public void RoeKeeper_OneExtra()
         {
-            Type content = Host.Plugin("fentetor.vargheim.professions").GetType().Assembly.GetType("VargheimProfessions.Content");
-            content.GetMethod("AddItem").Invoke(null, new object[] { "Resin", "VP_FishingT_Roe", "Roe oil", "", null });
-            content.GetMethod("AddRecipe").Invoke(null, new object[] { "VP_FishingT_Roe", "piece_cauldron", 1, 1, "Resin:1", "Fishing", 75 });
-            Recipe recipe = ObjectDB.instance.m_recipes.First(r => r.m_item != null && r.m_item.name == "VP_FishingT_Roe");
+            Recipe recipe = ObjectDB.instance.m_recipes.First(r => r.name == "Recipe_VP_FishingT0");
             Host.Profession(Prof, 75);
-            Host.Give("Resin");
+            Host.Give("Fish1", 2);
             Random.value = 0.1f;
             InventoryGui.instance.Craft(m_p, recipe);
-            Assert.Equal(2, m_p.GetInventory().CountItems("Roe oil"));
+            Assert.Equal(2, m_p.GetInventory().CountItems("Fish Oil"));
             Assert.Contains("Roe keeper: one extra.", Notes);
         }
 

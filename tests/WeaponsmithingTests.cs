@@ -149,33 +149,29 @@ namespace Tests
         public void TemperedEdgeReturnsOneFluxOnAThirdLevelUpgrade()
         {
             Host.Profession(Prof, 60);
-            ItemDrop flux = Made("VP_MiningT2_Flux", ItemDrop.ItemData.ItemType.Material, 50);
-            flux.m_itemData.m_shared.m_name = "Miner's flux";
             ItemDrop.ItemData sword = Host.Give("SwordBronze");
             sword.m_quality = 2;
-            m_player.GetInventory().AddItem(m_made, 2);
-            InventoryGui.instance.Craft(m_player, Make(Item("SwordBronze"), flux), sword);
+            Host.Give("VP_MiningT2", 2);
+            InventoryGui.instance.Craft(m_player, Make(Item("SwordBronze"), Item("VP_MiningT2")), sword);
             Assert.Equal(3, sword.m_quality);
-            Assert.Equal(1, m_player.GetInventory().CountItems("Miner's flux"));
-            Assert.Equal("Tempered edge: one Miner's flux returned.", Note);
+            Assert.Equal(1, m_player.GetInventory().CountItems("Bog Iron Flux"));
+            Assert.Equal("Tempered edge: one Bog Iron Flux returned.", Note);
         }
 
         [Fact]
         public void TemperedEdgeReturnsNothingToAFullInventory()
         {
             Host.Profession(Prof, 60);
-            ItemDrop flux = Made("VP_MiningT2_Flux", ItemDrop.ItemData.ItemType.Material, 50);
             ItemDrop.ItemData sword = Host.Give("SwordBronze");
             sword.m_quality = 2;
-            m_player.GetInventory().AddItem(m_made, 3);
             // flux from a higher world level: the one left after the upgrade takes no returned one on its stack
-            m_player.GetInventory().GetItem("VP_MiningT2_Flux").m_worldLevel = 1;
+            Host.Give("VP_MiningT2", 3).m_worldLevel = 1;
             Host.Give("Stone", 50 * 30);
             Assert.False(m_player.GetInventory().HaveEmptySlot());
             int notes = MessageHud.instance.m_topLeft.Count;
-            InventoryGui.instance.Craft(m_player, Make(Item("SwordBronze"), flux), sword);
+            InventoryGui.instance.Craft(m_player, Make(Item("SwordBronze"), Item("VP_MiningT2")), sword);
             Assert.Equal(3, sword.m_quality);
-            Assert.Equal(1, m_player.GetInventory().CountItems("VP_MiningT2_Flux", -1, false));
+            Assert.Equal(1, m_player.GetInventory().CountItems("Bog Iron Flux", -1, false));
             Assert.Equal(notes, MessageHud.instance.m_topLeft.Count);
         }
     }

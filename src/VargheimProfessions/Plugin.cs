@@ -46,6 +46,22 @@ namespace VargheimProfessions
 
         internal static string LevelKey(string prof) => "vp_lvl_" + prof;
 
+        // The tier materials VP_<Prof>T<n>, one per biome in Api.BiomeTier's order: the plain
+        // material each is cloned from, then each tier's source item and name. Mining adds Coal.
+        private static readonly (string prof, string cloneOf, string sources, string names)[] s_tierMaterials =
+        {
+            ("Farming", "Thistle", "Raspberry Thistle Turnip Onion Barley MushroomMagecap Vineberry",
+                "Raspberry Mash,Thistle Bundle,Turnip Mash,Onion Mash,Barley Mash,Magecap Mycelium,Vineberry Mash"),
+            ("Fishing", "Resin", "Fish1 Fish2 Fish5 Fish4_cave Fish7 Fish9 Fish11",
+                "Fish Oil,Pike Glue,Trollfish Pitch,Frost Roe,Sea Salt,Glowfish Essence,Magma-fish Oil"),
+            ("Lumberjacking", "FineWood", "Wood RoundLog ElderBark Wood FineWood YggdrasilWood Blackwood",
+                "Seasoned Wood,Core Timber,Ancient Bark Plank,Fir Plank,Birch Plank,Yggdrasil Plank,Blackwood Plank"),
+            ("Mining", "Coal", "Flint CopperOre IronScrap SilverOre BlackMetalScrap CopperScrap FlametalOre",
+                "Flint Grit,Copper Flux,Bog Iron Flux,Silver Dust,Black Metal Flux,Dvergr Flux,Flametal Flux"),
+            ("Ranching", "DeerHide", "DeerHide TrollHide Entrails WolfPelt LoxPelt Carapace AskHide",
+                "Deer Leather,Troll Leather,Draugr Sinew,Frost Pelt,Lox Leather,Carapace Leather,Ask Leather"),
+        };
+
         private void Awake()
         {
             s_log = Logger;
@@ -53,6 +69,16 @@ namespace VargheimProfessions
             s_bypass = Config.Bind("General", "AdminBypass", true, "Admins and the host pass every profession gate as if they were level 100. No perk comes with it.");
             s_key = Config.Bind("Keys", "ProfessionsWindow", new KeyboardShortcut(KeyCode.F8), "Opens and closes the Professions window.");
             SafePatch.Apply(new Harmony(Guid), typeof(Hooks), msg => Logger.LogWarning(msg));
+            foreach (var (prof, cloneOf, sources, names) in s_tierMaterials)
+            {
+                string[] from = sources.Split(' '), name = names.Split(',');
+                for (int n = 0; n < name.Length; n++)
+                {
+                    string prefab = "VP_" + prof + "T" + n;
+                    Content.AddItem(cloneOf, prefab, name[n], "A tier " + n + " material. Only " + prof + " at " + Api.TierLevel(n) + " can make it, at a workbench.", null);
+                    Content.AddRecipe(prefab, "piece_workbench", 1, 1, from[n] + ":2" + (prof == "Mining" ? ",Coal:1" : ""), prof, Api.TierLevel(n));
+                }
+            }
             // A database or registry already up (a late load) gets the snapshot now.
             Content.Sync();
             Logger.LogInfo("VargheimProfessions " + Version + " loaded.");

@@ -14,12 +14,13 @@ public static class World
     {
         ('m', "Wood FineWood RoundLog YggdrasilWood Blackwood Stone Flint Resin Coal Copper Tin Iron Bronze BronzeNails " +
               "CopperOre TinOre IronOre IronScrap LeatherScraps DeerHide Honey Crystal SurtlingCore Bloodbag Guck Tar Sap " +
-              "Softtissue CharcoalResin RawMeat TrophyBoar CarrotSeeds FishingBait Thistle Mushroom MushroomMagecap Dandelion"),
-        ('f', "Carrot Raspberry Blueberries Cloudberry LoxMeat CookedMeat QueensJam"),
+              "Softtissue CharcoalResin RawMeat TrophyBoar CarrotSeeds FishingBait Thistle Mushroom MushroomMagecap Dandelion " +
+              "TurnipSeeds OnionSeeds Barley ElderBark SilverOre BlackMetalScrap CopperScrap FlametalOre TrollHide Entrails WolfPelt LoxPelt Carapace AskHide"),
+        ('f', "Carrot Raspberry Blueberries Cloudberry LoxMeat CookedMeat QueensJam Turnip Onion Vineberry"),
         ('c', "MeadHealthMinor MeadHealthMedium MeadHealthMajor MeadHealthLingering MeadStaminaMinor MeadStaminaMedium " +
               "MeadStaminaLingering MeadPoisonResist MeadFrostResist MeadTasty MeadEitrMinor BarleyWine"),
         ('t', "Hammer Cultivator"), ('r', "FishingRod"), ('p', "PickaxeAntler"), ('x', "AxeBronze"), ('w', "SwordBronze"),
-        ('a', "ArmorBronzeChest"), ('l', "ArmorBronzeLegs"), ('h', "HelmetBronze"), ('s', "Fish1"),
+        ('a', "ArmorBronzeChest"), ('l', "ArmorBronzeLegs"), ('h', "HelmetBronze"), ('s', "Fish1 Fish2 Fish4_cave Fish5 Fish7 Fish9 Fish11"),
         ('e', "StaffFireball"),
     };
 
