@@ -108,37 +108,39 @@ namespace Tests
         [Fact]
         public void ShipwrightBenchBecomesAStationWhereSailorsCraftTheHammer()
         {
-            // The dock kit's pieces in the Hammer, as that mod would place them, and a station
-            // whose recipes move to the bench.
+            // The dock kit's bench and dock (put in the Hammer at boot), a modded ship among its
+            // pieces and a station whose recipes move to the bench.
             ObjectDB db = ObjectDB.instance;
             var hammer = db.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
-            GameObject bench = Piece("VRH_vd_shipwright_bench", m_mod.transform);
-            GameObject dock = Piece("VRH_vd_dock", m_mod.transform);
+            var own = db.GetItemPrefab("VP_ShipwrightHammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
+            GameObject bench = hammer.m_pieces.Single(g => g.name == "VRH_vd_shipwright_bench");
+            GameObject dock = own.m_pieces.Single(g => g.name == "VRH_vd_dock");
             GameObject boat = Piece("VRH_vd_longboat", m_mod.transform, typeof(Ship));
             GameObject carpenter = Piece("CarpentersTable", m_mod.transform, typeof(CraftingStation));
             Recipe nails = ScriptableObject.CreateInstance<Recipe>();
             nails.name = "Recipe_BronzeNails";
             nails.m_item = db.GetItemPrefab("BronzeNails").GetComponent<ItemDrop>();
             nails.m_craftingStation = carpenter.GetComponent<CraftingStation>();
-            hammer.m_pieces.AddRange(new[] { bench, dock, boat, carpenter });
+            hammer.m_pieces.AddRange(new[] { boat, carpenter });
             db.m_recipes.Add(nails);
             try
             {
                 db.CopyOtherDB(db);
                 CraftingStation station = bench.GetComponent<CraftingStation>();
                 Assert.Equal("Shipwright bench", station.m_name);
-                var own = db.GetItemPrefab("VP_ShipwrightHammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
                 Assert.Equal(new[] { bench, dock }, own.m_pieces);
                 Assert.True(hammer.m_pieces.Contains(bench) && hammer.m_pieces.Contains(boat));
                 Assert.False(hammer.m_pieces.Contains(dock) || hammer.m_pieces.Contains(carpenter));
                 Assert.Same(station, nails.m_craftingStation);
-                Assert.Contains(Host.Log, l => l.EndsWith("Shipwright: bench VRH_vd_shipwright_bench is the 'Shipwright bench' station (Sailing 25); hammer shows 2 parts (removed from the vanilla Hammer); 1 recipe(s) moved to the bench; 0 Weaponsmith boat item(s) at forge; 1 station(s) taken out of the build menu."));
+                Assert.Contains(Host.Log, l => l.EndsWith("Shipwright: bench VRH_vd_shipwright_bench is the 'Shipwright bench' station (Sailing 25); hammer shows 2 parts (removed from the vanilla Hammer); 0 recipe(s) moved to the bench; 0 Weaponsmith boat item(s) at forge; 0 station(s) taken out of the build menu."));
 
-                // The hammer (Wood 3, Bronze 1) is crafted at the bench from Sailing 25; so is the bench built.
+                // The hammer (Wood 3, Bronze 1) is crafted at the bench from Sailing 25; so is the
+                // bench (FineWood 10) built.
                 Recipe recipe = db.m_recipes.Single(r => r.name == "Recipe_VP_ShipwrightHammer");
                 Assert.Same(station, recipe.m_craftingStation);
                 Host.Give("Wood", 3);
                 Host.Give("Bronze", 1);
+                Host.Give("FineWood", 10);
                 Host.Profession(Prof, 24);
                 InventoryGui.instance.Craft(m_p, recipe);
                 Assert.False(m_p.HaveRequirements(bench.GetComponent<Piece>(), Player.RequirementMode.CanBuild));
@@ -150,16 +152,23 @@ namespace Tests
             }
             finally
             {
-                hammer.m_pieces.RemoveAll(g => g == bench || g == dock || g == boat || g == carpenter);
+                hammer.m_pieces.RemoveAll(g => g == boat || g == carpenter);
                 db.m_recipes.Remove(nails);
-                foreach (string item in new[] { "Shipwright hammer", "$item_wood", "$item_bronze" }) m_p.GetInventory().RemoveItem(item, 3);
+                Host.ClearInventory();
             }
         }
 
         [Fact]
         public void ShipwrightWithNoBenchPieceSaysSoOnce()
         {
-            Assert.Single(Host.Log, l => l.Contains("Shipwright: bench piece VRH_vd_shipwright_bench not found (is DraravoRoundhouse installed?)"));
+            var benchPiece = Host.Plugin("fentetor.vargheim.sailing").Config.Bind("Shipwright", "BenchPiece", "", "");
+            try
+            {
+                benchPiece.Value = "NoSuchBench";
+                ObjectDB.instance.CopyOtherDB(ObjectDB.instance);
+                Assert.Single(Host.Log, l => l.Contains("Shipwright: bench piece NoSuchBench not found (is DraravoRoundhouse installed?)"));
+            }
+            finally { benchPiece.Value = "VRH_vd_shipwright_bench"; }
         }
 
         [Fact]

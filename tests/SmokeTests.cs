@@ -55,7 +55,7 @@ namespace Tests
         {
             string output = Start(1, "VargheimProfessions.dll");
             Assert.Contains("Skipping [VargheimBlacksmithing 1.1.1] because it needs fentetor.vargheim.professions, which is missing.", output);
-            Assert.Contains("Chainloader startup complete: 5 of 17 plugins loaded.", output);
+            Assert.Contains("Chainloader startup complete: 6 of 18 plugins loaded.", output);
         }
 
         // The start, in its own process, on a copy of the plug-in folder without the files named.
