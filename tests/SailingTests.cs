@@ -132,7 +132,9 @@ namespace Tests
                 Assert.True(hammer.m_pieces.Contains(bench) && hammer.m_pieces.Contains(boat));
                 Assert.False(hammer.m_pieces.Contains(dock) || hammer.m_pieces.Contains(carpenter));
                 Assert.Same(station, nails.m_craftingStation);
-                Assert.Contains(Host.Log, l => l.EndsWith("Shipwright: bench VRH_vd_shipwright_bench is the 'Shipwright bench' station (Sailing 25); hammer shows 2 parts (removed from the vanilla Hammer); 0 recipe(s) moved to the bench; 0 Weaponsmith boat item(s) at forge; 0 station(s) taken out of the build menu."));
+                // The ship ballista bolt is the Weaponsmith's: it is made at the forge.
+                Assert.Equal("forge", db.m_recipes.Single(r => r.name == "Recipe_BoltIron_OdinShip").m_craftingStation.name);
+                Assert.Contains(Host.Log, l => l.EndsWith("Shipwright: bench VRH_vd_shipwright_bench is the 'Shipwright bench' station (Sailing 25); hammer shows 2 parts (removed from the vanilla Hammer); 0 recipe(s) moved to the bench; 1 Weaponsmith boat item(s) at forge; 0 station(s) taken out of the build menu."));
 
                 // The hammer (Wood 3, Bronze 1) is crafted at the bench from Sailing 25; so is the
                 // bench (FineWood 10) built.

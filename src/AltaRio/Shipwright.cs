@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
@@ -52,7 +53,7 @@ namespace AltaRio
                 "Materials for the Shipwright hammer (crafted at the Shipwright bench).");
             Parts = cfg.Bind("Shipwright", "HammerParts",
                 "VRH_vd_*,VRH_village_boat_shed,ShipyardStation,ShipConstruction",
-                "Build pieces the Shipwright hammer shows (prefab names, * at the end = starts with). " +
+                "Build pieces the Shipwright hammer shows (prefab names, * = any characters). " +
                 "Ships are always left out.");
             Exclusive = cfg.Bind("Shipwright", "ExclusiveParts", true,
                 "true = the Shipwright hammer's parts leave the vanilla Hammer, so only Sailors with the Shipwright hammer can place them.");
@@ -62,7 +63,7 @@ namespace AltaRio
             BenchStations = cfg.Bind("Shipwright", "BenchStations", "piece_scribetable,CarpentersTable",
                 "Stations (prefab names, ',') whose every recipe moves to the Shipwright bench: the boat items (ship plans, sail ink, sail canvas, rope, caulked wood). WeaponsmithItems are left out.");
             SmithItems = cfg.Bind("Shipwright", "WeaponsmithItems", "Bolt*_OdinShip",
-                "Boat items that are the Weaponsmith's, not the Sailor's (prefab names, * at the end = starts with): made at WeaponsmithStation instead of the bench. Default: the ship ballista bolts.");
+                "Boat items that are the Weaponsmith's, not the Sailor's (prefab names, * = any characters): made at WeaponsmithStation instead of the bench. Default: the ship ballista bolts.");
             SmithStation = cfg.Bind("Shipwright", "WeaponsmithStation", "FletcherTable_TW,forge",
                 "Where WeaponsmithItems are made: the first of these stations that exists (Therzie's Fletcher table, where all other bolts and arrows are made; else the forge).");
             HiddenStations = cfg.Bind("Shipwright", "HiddenStations",
@@ -112,8 +113,8 @@ namespace AltaRio
         }
 
         /// <summary>
-        /// Ordinal and case-sensitive. A trailing * means prefix, so "VRH_vd_*" matches
-        /// "VRH_vd_dock". Blank entries, as from ",,", are skipped.
+        /// Case-sensitive. A * stands for any characters, so "VRH_vd_*" matches "VRH_vd_dock" and
+        /// "Bolt*_OdinShip" matches "BoltIron_OdinShip". Blank entries, as from ",,", are skipped.
         /// </summary>
         private static bool Matches(string name, string[] pats)
         {
@@ -121,9 +122,7 @@ namespace AltaRio
             {
                 string p = raw.Trim();
                 if (p.Length == 0) continue;
-                if (p.EndsWith("*", StringComparison.Ordinal)
-                    ? name.StartsWith(p.Substring(0, p.Length - 1), StringComparison.Ordinal)
-                    : name == p)
+                if (Regex.IsMatch(name, "^" + Regex.Escape(p).Replace(@"\*", ".*") + "$"))
                     return true;
             }
             return false;

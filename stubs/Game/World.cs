@@ -9,7 +9,7 @@ using UnityEngine;
 public static class World
 {
     // Item prefabs by kind: m material, f food, c mead, t tool, r rod, p pickaxe, x axe,
-    // w sword, a/l/h chest/legs/helmet armour, s fish, e staff.
+    // w sword, a/l/h chest/legs/helmet armour, s fish, e staff, b ship ballista bolt.
     private static readonly (char kind, string names)[] s_itemTable =
     {
         ('m', "Wood FineWood RoundLog YggdrasilWood Blackwood Stone Flint Resin Coal Copper Tin Iron Bronze BronzeNails " +
@@ -21,6 +21,7 @@ public static class World
         ('t', "Hammer Cultivator"), ('r', "FishingRod"), ('p', "PickaxeAntler"), ('x', "AxeBronze"), ('w', "SwordBronze"),
         ('a', "ArmorBronzeChest"), ('l', "ArmorBronzeLegs"), ('h', "HelmetBronze"), ('s', "Fish1"),
         ('e', "StaffFireball"),
+        ('b', "BoltIron_OdinShip"),
     };
 
     private static GameObject s_root;
@@ -45,7 +46,8 @@ public static class World
         {
             db.m_items = items;
             db.m_StatusEffects = effects;
-            db.m_recipes = new List<Recipe> { MakeRecipe("SwordBronze", "forge", "Bronze:8,Wood:2"), MakeRecipe("QueensJam", "piece_cauldron", "Raspberry:8,Blueberries:6") };
+            db.m_recipes = new List<Recipe> { MakeRecipe("SwordBronze", "forge", "Bronze:8,Wood:2"), MakeRecipe("QueensJam", "piece_cauldron", "Raspberry:8,Blueberries:6"),
+                MakeRecipe("BoltIron_OdinShip", "piece_workbench", "Wood:2,Iron:1") };
         });
         Make<ZNetScene>(zs => zs.m_prefabs = new List<GameObject>(s_prefabs.Values));
         Make<ZNet>();
