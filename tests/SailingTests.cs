@@ -79,15 +79,16 @@ namespace Tests
             try
             {
                 env.m_windFixed = true;
-                env.m_windIntensity = 1f;
                 names.Value = "NamedRowboat";
                 Ship[] row = { Boat("Rowboat", 8f, false), Boat("NamedRowboat", 15f, true) };
                 Ship sailer = Boat("Sailer", 15f, true);
                 Assert.All(row, s => Assert.Equal((0.5f, 5f), (s.m_sailForceFactor, s.m_backwardForce)));
                 foreach (Ship s in row.Append(sailer)) s.m_speed = Ship.Speed.Full;
-                foreach (Vector3 wind in new[] { Vector3.forward, -Vector3.forward, new Vector3(1f, 0f, 0f) })
+                // A calm, a full head wind and a light side wind: the rowboats get the same push.
+                foreach ((Vector3 wind, float strength) in new[] { (Vector3.forward, 0f), (-Vector3.forward, 1f), (new Vector3(1f, 0f, 0f), 0.3f) })
                 {
                     env.m_windDir = wind;
+                    env.m_windIntensity = strength;
                     Host.Frames(1);
                     Assert.All(row, s => Assert.True(s.m_push == Vector3.forward * 0.5f));
                     // Against the wind a sailing ship gets no push.

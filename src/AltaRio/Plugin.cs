@@ -38,8 +38,9 @@ namespace AltaRio
         {
             internal static bool IsRowboatName(string prefab) { return ShipSpeed.List(RowboatNames.Value).Contains(prefab); }
 
-            // A rowboat at half or full speed gets the push it would get with the wind straight
-            // behind: while its sail force is worked out, the wind blows where the ship points.
+            // A rowboat at half or full speed gets the push it would get with a full wind straight
+            // behind: while its sail force is worked out, the wind blows at full strength where
+            // the ship points.
             private static Ship s_rowing;
 
             [HarmonyPatch(typeof(Ship), "GetSailForce"), HarmonyPrefix]
@@ -60,6 +61,12 @@ namespace AltaRio
             private static void WindDir(ref Vector3 __result)
             {
                 if (s_rowing != null) { __result = s_rowing.transform.forward; }
+            }
+
+            [HarmonyPatch(typeof(EnvMan), "GetWindIntensity"), HarmonyPostfix]
+            private static void WindIntensity(ref float __result)
+            {
+                if (s_rowing != null) { __result = 1f; }
             }
         }
     }

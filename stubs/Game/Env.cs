@@ -113,6 +113,7 @@ public partial class EnvMan : MonoBehaviour
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public Vector3 GetWindDir() => m_windDir;
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public float GetWindIntensity() => m_windIntensity;
 
     // The day starts at dawn; its last quarter is night.
