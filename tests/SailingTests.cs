@@ -146,12 +146,13 @@ namespace Tests
                 Host.Give("FineWood", 10);
                 Host.Profession(Prof, 24);
                 InventoryGui.instance.Craft(m_p, recipe);
-                Assert.False(m_p.HaveRequirements(bench.GetComponent<Piece>(), Player.RequirementMode.CanBuild));
+                Assert.Null(m_p.PlacePiece(bench.GetComponent<Piece>(), new Vector3(450f, 0f, 0f), Quaternion.identity));
                 Host.Profession(Prof, 25);
                 InventoryGui.instance.Craft(m_p, recipe);
-                Assert.True(m_p.HaveRequirements(bench.GetComponent<Piece>(), Player.RequirementMode.CanBuild));
+                Piece placed = m_p.PlacePiece(bench.GetComponent<Piece>(), new Vector3(450f, 0f, 0f), Quaternion.identity);
+                UnityEngine.Object.Destroy(placed.gameObject);
                 Assert.Equal(1, m_p.GetInventory().CountItems("Shipwright hammer"));
-                Assert.Equal(0, m_p.GetInventory().CountItems("$item_wood") + m_p.GetInventory().CountItems("$item_bronze"));
+                Assert.Equal(0, m_p.GetInventory().CountItems("$item_wood") + m_p.GetInventory().CountItems("$item_bronze") + m_p.GetInventory().CountItems("$item_finewood"));
             }
             finally
             {
