@@ -168,6 +168,20 @@ namespace Tests
         }
 
         [Fact]
+        public void Fight_AFishLostPastTheBreakDistanceEndsIt_ItsPickupIsNotGraded()
+        {
+            Mode("Draravo");
+            Fish fish = Fish(30f);
+            FishingFloat ff = Hook(fish);
+            Fight(d => false, () => ff == null);
+            Assert.Equal("$msg_fishing_linebroke", MessageHud.instance.m_center.Last());
+            Assert.True(fish.Pickup(m_p));
+            Assert.Equal(1, Caught.Single().m_quality);
+            Assert.Empty(Notes);
+            Assert.Equal(0f, Xp.m_accumulator);
+        }
+
+        [Fact]
         public void Catch_ACleanFightIsGradedLoggedAndPaysXp()
         {
             Host.Profession(Prof, 10);

@@ -176,6 +176,7 @@ namespace Tests
             TreeLog log = Spawn<TreeLog>("Birch_log", 740f, 1f, 1000f);
             Hold("AxeBronze");
             Assert.True(m_p.StartAttack(null, false));
+            Host.Frames(1);
             Assert.True(stump == null && log == null);
         }
 
@@ -214,6 +215,7 @@ namespace Tests
             TreeBase far = Spawn<TreeBase>("Birch1", 775f, 0f);
             Hold("AxeBronze");
             p.StartAttack(null, false);
+            Host.Frames(1);
             Assert.True(near.All(t => t == null));
             Assert.True(hit != null && far != null && hit.m_health < 1000f);
             Assert.Equal("Felling crew! 2 trees come down. (Once per day.)", MessageHud.instance.m_center.Last());

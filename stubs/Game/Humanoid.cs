@@ -1,5 +1,4 @@
 // Stand-in for the game's Humanoid: plain members for the plug-ins, not the game.
-using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -11,20 +10,11 @@ public partial class Humanoid : Character
     protected ItemDrop.ItemData m_rightItem;
     private Attack m_currentAttack;
     private Attack m_previousAttack;
-    private readonly List<GameObject> m_pickedUp = new List<GameObject>();   // drops taken, gone at the next frame
 
     protected override void Awake()
     {
         base.Awake();
         m_inventory = new Inventory("Inventory", null, 8, 4);
-    }
-
-    // The engine removes a destroyed object at the end of the frame: a picked-up drop goes here.
-    protected override void Update()
-    {
-        base.Update();
-        foreach (GameObject go in m_pickedUp) Destroy(go);
-        m_pickedUp.Clear();
     }
 
     public Inventory GetInventory() => m_inventory;
@@ -77,7 +67,7 @@ public partial class Humanoid : Character
     {
         ItemDrop drop = go != null ? go.GetComponent<ItemDrop>() : null;
         if (drop == null || !m_inventory.AddItem(drop.m_itemData)) return false;
-        m_pickedUp.Add(go);
+        Destroy(go);
         return true;
     }
 

@@ -38,7 +38,8 @@ public partial class ItemDrop : MonoBehaviour
             int n = Mathf.Min(room, other.m_itemData.m_stack);
             m_itemData.m_stack += n;
             other.m_itemData.m_stack -= n;
-            if (other.m_itemData.m_stack <= 0) Destroy(other.gameObject);
+            // an emptied drop stacks nothing more in the frame it goes
+            if (other.m_itemData.m_stack <= 0) { other.m_haveAutoStacked = true; Destroy(other.gameObject); }
         }
     }
 

@@ -30,6 +30,7 @@ namespace UnityEngine
             Input.s_down.Clear();
             Input.s_down.UnionWith(s_pressed);
             s_pressed.Clear();
+            Object.DestroyDoomed();
             List<MonoBehaviour> all = new List<MonoBehaviour>(Object.FindObjectsOfType<MonoBehaviour>());
             foreach (MonoBehaviour b in all)
             {
@@ -42,6 +43,7 @@ namespace UnityEngine
             Run(all, "Update");
             Run(all, "FixedUpdate");
             Run(all, "LateUpdate");
+            Object.DestroyDoomed();
             Drawn.Clear();
             Run(all, "OnGUI");
             Input.s_down.Clear();

@@ -9,6 +9,7 @@ namespace UnityEngine
     public class Object
     {
         internal static readonly List<Object> s_live = new List<Object>();
+        static readonly List<Object> s_doomed = new List<Object>();   // destroyed, gone at the end of the frame
         static readonly Dictionary<(Type, string), MethodInfo> s_messages = new Dictionary<(Type, string), MethodInfo>();
         static int s_nextId;
         internal int m_id;
@@ -74,7 +75,25 @@ namespace UnityEngine
             return !IsNull(o);
         }
 
+        // The object still answers as alive until the end of the frame's update loop (EngineLoop);
+        // what is destroyed between frames goes before the next one starts.
         public static void Destroy(Object obj)
+        {
+            if (!IsNull(obj) && !s_doomed.Contains(obj)) s_doomed.Add(obj);
+        }
+
+        // The end of the frame: what was destroyed goes, and so does what its OnDestroy destroys.
+        internal static void DestroyDoomed()
+        {
+            while (s_doomed.Count > 0)
+            {
+                Object obj = s_doomed[0];
+                s_doomed.RemoveAt(0);
+                Remove(obj);
+            }
+        }
+
+        static void Remove(Object obj)
         {
             if (IsNull(obj)) return;
             if (obj is GameObject go)
