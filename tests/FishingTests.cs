@@ -352,14 +352,18 @@ namespace Tests
         {
             Type session = AppDomain.CurrentDomain.GetAssemblies().First(a => a.GetName().Name == "Hooked").GetType("Hooked.Fishing.FishingSession");
             Host.Profession(Prof, 65);
-            Hook(Fish(6f));
+            Fish fish = Fish(6f);
+            Hook(fish);
             dynamic s = session.GetProperty("Active").GetValue(null);
             // level 65: speed x0.51 (floored at 15), thrash x0.38, bar +62.4 and Deep line's 16
             float[] got = { s.baseDifficulty, s.Bar.Difficulty, s.Bar.BarHeight, s.Bar.WanderScale, s.preset.Escape };
             Assert.Equal(new[] { 10.2f, 15f, 96f + 65f + 62.4f + 16f, 0.51f, 0.38f }, got.Select(v => (float)Math.Round(v, 3)));
+            // landed, its session is over: the own fight's bite starts none and leaves it as it was
+            Assert.True(fish.Pickup(m_p));
             Mode("Draravo");
             Hook(Fish(40f));
-            Assert.Same(s, session.GetProperty("Active").GetValue(null));
+            Assert.Null(session.GetProperty("Active").GetValue(null));
+            Assert.Equal(96f + 65f + 62.4f + 16f, (float)s.Bar.BarHeight, 3);
         }
     }
 }
