@@ -20,7 +20,7 @@ namespace Tests
 
         public static int Count(string prefab) => Inv.GetAllItems().Where(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab).Sum(i => i.m_stack);
 
-        public static void Craft(string item, Recipe r = null) => InventoryGui.instance.Craft(P, r ?? ObjectDB.instance.m_recipes.Find(x => x.name == "Recipe_" + item));
+        public static void Craft(string item) => InventoryGui.instance.Craft(P, ObjectDB.instance.m_recipes.Find(x => x.name == "Recipe_" + item));
 
         // Calls the jewelcrafting mod the way its own UI would.
         public static object Jc(string type, string method, params object[] args) => AccessTools.Method(AccessTools.TypeByName("Jewelcrafting." + type), method).Invoke(null, args);
@@ -129,12 +129,12 @@ namespace Tests
         [Fact]
         public void AttunedStaffsCostLessEitrAndSaySo()
         {
-            Recipe recipe = ScriptableObject.CreateInstance<Recipe>();
-            recipe.m_item = ObjectDB.instance.GetItemPrefab("StaffFireball").GetComponent<ItemDrop>();
+            Host.Give("YggdrasilWood", 40);
+            Host.Give("SurtlingCore", 32);
             Host.Profession(Alch.Prof, 59);
-            Alch.Craft(null, recipe);
+            Alch.Craft("StaffFireball");
             Host.Profession(Alch.Prof, 60);
-            Alch.Craft(null, recipe);
+            Alch.Craft("StaffFireball");
             var staffs = Alch.Inv.GetAllItems().Where(i => i.m_dropPrefab.name == "StaffFireball").ToList();
             Assert.False(staffs[0].m_customData.ContainsKey("vp_attuned"));
             ItemDrop.ItemData staff = staffs[1];

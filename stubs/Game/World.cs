@@ -45,7 +45,8 @@ public static class World
         {
             db.m_items = items;
             db.m_StatusEffects = effects;
-            db.m_recipes = new List<Recipe> { MakeRecipe("SwordBronze", "forge", "Bronze:8,Wood:2"), MakeRecipe("QueensJam", "piece_cauldron", "Raspberry:8,Blueberries:6") };
+            db.m_recipes = new List<Recipe> { MakeRecipe("SwordBronze", "forge", "Bronze:8,Wood:2"), MakeRecipe("QueensJam", "piece_cauldron", "Raspberry:8,Blueberries:6"),
+                MakeRecipe("StaffFireball", "piece_magetable", "YggdrasilWood:20,SurtlingCore:16") };
         });
         Make<ZNetScene>(zs => zs.m_prefabs = new List<GameObject>(s_prefabs.Values));
         Make<ZNet>();
@@ -186,7 +187,7 @@ public static class World
         foreach (string spec in ("piece_workbench:Wood:10 forge:Stone:4,Copper:6 piece_cauldron:Tin:10 piece_banner01:FineWood:2 " +
             "piece_groundtorch_green:Wood:4,Resin:2 woodwall:Wood:2 piece_cookingstation:Wood:2 smelter:Stone:20,SurtlingCore:5 " +
             "blastfurnace:Stone:20,SurtlingCore:5 charcoal_kiln:Stone:20,SurtlingCore:5 Raft:Wood:20 Karve:FineWood:30 " +
-            "VikingShip:FineWood:40 VikingShip_Ashlands:Blackwood:40").Split(' '))
+            "VikingShip:FineWood:40 VikingShip_Ashlands:Blackwood:40 piece_magetable:YggdrasilWood:15").Split(' '))
         {
             int colon = spec.IndexOf(':');
             GameObject go = Prefab(spec.Substring(0, colon), typeof(Piece), typeof(WearNTear), typeof(BoxCollider));
@@ -194,7 +195,7 @@ public static class World
             go.GetComponent<Piece>().m_resources = Reqs(spec.Substring(colon + 1));
             hammer.m_pieces.Add(go);
         }
-        foreach (string st in "piece_workbench forge piece_cauldron".Split(' '))
+        foreach (string st in "piece_workbench forge piece_cauldron piece_magetable".Split(' '))
             s_prefabs[st].AddComponent<CraftingStation>().m_name = "$piece_" + st.Replace("piece_", "");
         s_prefabs["piece_cookingstation"].AddComponent<CookingStation>().m_conversion.Add(new CookingStation.ItemConversion { m_from = Item("RawMeat"), m_to = Item("CookedMeat") });
         Smelt("smelter", "CopperOre>Copper TinOre>Tin");
