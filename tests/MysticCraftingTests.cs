@@ -51,7 +51,7 @@ namespace Tests
         public void Dispose() => Alch.Reset();
 
         [Fact]
-        public void GemGatesHoldAdvancedCutsBelow35ButNotDiscoveryOrBypass()
+        public void GemGatesHoldAdvancedCutsBelow35AndMergedGemsBelow50ButNotDiscoveryOrBypass()
         {
             Host.Give("Simple_Red", 4);
             Host.Profession(Alch.Prof, 34);
@@ -68,6 +68,14 @@ namespace Tests
             Alch.Craft("Advanced_Red");
             Assert.Equal(2, Alch.Count("Advanced_Red"));
             Assert.Equal(0, Alch.Count("Simple_Red"));
+
+            Host.Give("Perfect_Red", 2);
+            Host.Profession(Alch.Prof, 49);
+            Alch.Craft("Merged_Red");
+            Assert.Equal(0, Alch.Count("Merged_Red"));
+            Host.Profession(Alch.Prof, 50);
+            Alch.Craft("Merged_Red");
+            Assert.Equal(1, Alch.Count("Merged_Red"));
         }
 
         [Fact]

@@ -1,6 +1,6 @@
 // Stand-in for the jewelcrafting mod (Jewelcrafting) that VargheimMysticCrafting patches by
-// reflection; not the mod, just a red gem in three cuts, the gem furnace, sockets kept on items
-// and fusion boxes that fill.
+// reflection; not the mod, just a red gem in three cuts and merged (two perfect ones), the gem
+// furnace, sockets kept on items and fusion boxes that fill.
 using System.Collections.Generic;
 using System.Globalization;
 using System.Runtime.CompilerServices;
@@ -13,7 +13,7 @@ namespace Jewelcrafting
     [BepInPlugin("org.bepinex.plugins.jewelcrafting", "Jewelcrafting", "1.5.0")]
     public class Plugin : BaseUnityPlugin
     {
-        private static readonly string[] s_items = { "Uncut_Red_Stone", "Simple_Red", "Advanced_Red", "Perfect_Red", "JC_Fusion_Box" };
+        private static readonly string[] s_items = { "Uncut_Red_Stone", "Simple_Red", "Advanced_Red", "Perfect_Red", "Merged_Red", "JC_Fusion_Box" };
         private static readonly List<GameObject> s_prefabs = new List<GameObject>();
         private static GameObject s_furnace;
 
@@ -49,7 +49,7 @@ namespace Jewelcrafting
         private static ItemDrop Item(int i) => s_prefabs[i].GetComponent<ItemDrop>();
 
         // When the game's item database and prefab registry are both up (again), the gems, their
-        // cutting recipes at the workbench and the furnace go in.
+        // cutting and merging recipes at the workbench and the furnace go in.
         private static void Register()
         {
             ObjectDB db = ObjectDB.instance;
@@ -59,7 +59,7 @@ namespace Jewelcrafting
             zns.m_prefabs.AddRange(s_prefabs);
             zns.m_prefabs.Add(s_furnace);
             GameObject bench = zns.GetPrefab("piece_workbench");
-            for (int i = 1; i <= 3; i++)
+            for (int i = 1; i <= 4; i++)
             {
                 Recipe r = ScriptableObject.CreateInstance<Recipe>();
                 r.name = "Recipe_" + s_prefabs[i].name;
