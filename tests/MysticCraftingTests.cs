@@ -20,7 +20,7 @@ namespace Tests
 
         public static int Count(string prefab) => Inv.GetAllItems().Where(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab).Sum(i => i.m_stack);
 
-        public static void Craft(string item, Recipe r = null) => InventoryGui.instance.Craft(P, r ?? ObjectDB.instance.m_recipes.Find(x => x.name == "Recipe_" + item));
+        public static void Craft(string item) => InventoryGui.instance.Craft(P, ObjectDB.instance.m_recipes.Find(x => x.name == "Recipe_" + item));
 
         // Calls the jewelcrafting mod the way its own UI would.
         public static object Jc(string type, string method, params object[] args) => AccessTools.Method(AccessTools.TypeByName("Jewelcrafting." + type), method).Invoke(null, args);
@@ -51,7 +51,7 @@ namespace Tests
         public void Dispose() => Alch.Reset();
 
         [Fact]
-        public void GemGatesHoldAdvancedCutsBelow35ButNotDiscoveryOrBypass()
+        public void GemGatesHoldAdvancedCutsBelow35AndMergedGemsBelow50ButNotDiscoveryOrBypass()
         {
             Host.Give("Simple_Red", 4);
             Host.Profession(Alch.Prof, 34);
@@ -68,6 +68,14 @@ namespace Tests
             Alch.Craft("Advanced_Red");
             Assert.Equal(2, Alch.Count("Advanced_Red"));
             Assert.Equal(0, Alch.Count("Simple_Red"));
+
+            Host.Give("Perfect_Red", 2);
+            Host.Profession(Alch.Prof, 49);
+            Alch.Craft("Merged_Red");
+            Assert.Equal(0, Alch.Count("Merged_Red"));
+            Host.Profession(Alch.Prof, 50);
+            Alch.Craft("Merged_Red");
+            Assert.Equal(1, Alch.Count("Merged_Red"));
         }
 
         [Fact]
@@ -129,12 +137,12 @@ namespace Tests
         [Fact]
         public void AttunedStaffsCostLessEitrAndSaySo()
         {
-            Recipe recipe = ScriptableObject.CreateInstance<Recipe>();
-            recipe.m_item = ObjectDB.instance.GetItemPrefab("StaffFireball").GetComponent<ItemDrop>();
+            Host.Give("YggdrasilWood", 40);
+            Host.Give("SurtlingCore", 32);
             Host.Profession(Alch.Prof, 59);
-            Alch.Craft(null, recipe);
+            Alch.Craft("StaffFireball");
             Host.Profession(Alch.Prof, 60);
-            Alch.Craft(null, recipe);
+            Alch.Craft("StaffFireball");
             var staffs = Alch.Inv.GetAllItems().Where(i => i.m_dropPrefab.name == "StaffFireball").ToList();
             Assert.False(staffs[0].m_customData.ContainsKey("vp_attuned"));
             ItemDrop.ItemData staff = staffs[1];
