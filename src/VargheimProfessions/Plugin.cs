@@ -8,8 +8,8 @@ using UnityEngine;
 
 namespace VargheimProfessions
 {
-    // The professions core: the settings, the gates on crafting and building, the published
-    // levels and the Professions window. Api and Content are what the plug-ins call.
+    // The professions core: the settings, the tier materials, the gates on crafting and building,
+    // the published levels and the Professions window. Api and Content are what the plug-ins call.
     [BepInPlugin(Guid, "VargheimProfessions", Version)]
     [BepInDependency("org.bepinex.plugins.groups", BepInDependency.DependencyFlags.SoftDependency)]
     public class Plugin : BaseUnityPlugin
