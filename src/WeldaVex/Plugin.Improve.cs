@@ -161,12 +161,13 @@ public class Plugin : BaseUnityPlugin
         // stacking them.
         ClearSense();
         int found = 0;
+        // With Deep line, the search radius is SenseRange times DeepSense; 80 and 2 give 160.
+        float range = SenseRange.Value * (Api.HasPerk(Prof, DeepLevel.Value) ? DeepSense.Value : 1f);
         foreach (IMonoUpdater u in Fish.Instances)
         {
             Fish fish = (Fish)u;
             if (fish == null) continue;
-            // With Deep line, the search radius is SenseRange times DeepSense; 80 and 2 give 160.
-            if (Vector3.Distance(fish.transform.position, p.transform.position) > SenseRange.Value * (Api.HasPerk(Prof, DeepLevel.Value) ? DeepSense.Value : 1f)) continue;
+            if (Vector3.Distance(fish.transform.position, p.transform.position) > range) continue;
             string name = ItemOf(fish) != null && ItemOf(fish).m_itemData != null ? Localization.instance.Localize(ItemOf(fish).m_itemData.m_shared.m_name) : "Fish";
             Minimap.PinData pin = Minimap.instance.AddPin(fish.transform.position, Minimap.PinType.Icon3, name, false, false);
             // Only pins the minimap actually created are kept for removal and counted.
@@ -174,7 +175,7 @@ public class Plugin : BaseUnityPlugin
         }
         // Each press restarts the one-minute window. Update removes all pins once it has passed.
         s_senseUntil = Time.time + 60f;
-        return found > 0 ? found + " fish marked on the map for a minute." : ("No fish within " + Mathf.RoundToInt(SenseRange.Value * (Api.HasPerk(Prof, DeepLevel.Value) ? DeepSense.Value : 1f)) + " m.");
+        return found > 0 ? found + " fish marked on the map for a minute." : ("No fish within " + Mathf.RoundToInt(range) + " m.");
     }
 
     private static void ClearSense()
