@@ -120,9 +120,16 @@ namespace Tests
             Mode("Draravo");
             Fish fish = Fish(6f, 5);
             FishingFloat ff = Hook(fish);
-            List<string> line = new List<string>();
-            List<string> seen = Fight(d => { line.AddRange(d.Where(t => t.EndsWith(" cracks") || t == "snaps next!").Except(line)); return true; }, () => ff == null);
+            List<string> line = new List<string>(), creaks = new List<string>();
+            List<string> seen = Fight(d =>
+            {
+                line.AddRange(d.Where(t => t.EndsWith(" cracks") || t == "snaps next!").Except(line));
+                // the line's creak loops while pulling on red, and stops when the fish rests
+                if (Resources.FindObjectsOfTypeAll<AudioSource>().Any(a => a.isPlaying && a.loop)) creaks.AddRange(new[] { "REEL", "HOLD!" }.Where(d.Contains).Except(creaks));
+                return true;
+            }, () => ff == null);
             Assert.Equal(new[] { "REEL", "GET READY", "HOLD!", "REEL", "GET READY", "HOLD!" }, seen);
+            Assert.Equal(new[] { "HOLD!" }, creaks);
             Assert.Equal(new[] { "0 of 4 cracks", "1 of 4 cracks", "2 of 4 cracks", "snaps next!" }, line);
             Assert.Contains("$msg_fishing_linebroke", MessageHud.instance.m_center);
             Assert.Contains("It got away, but you learned from the fight.", Notes);

@@ -355,8 +355,9 @@ namespace WeldaVex
                 if (s_cracks > 0 && heal > 0f && Time.time - s_cleanSince >= heal)
                 { s_cracks--; s_cleanSince = Time.time; s_flash = -0.6f; Sound("heal"); }
             }
-            // This stops only the looping creak. The "stop" sound leaves one-shots playing.
-            if (fighting && !reel) Sound("stop");
+            // This stops only the looping creak, whenever the player is not pulling on red, so it
+            // never plays on into a rest. The "stop" sound leaves one-shots playing.
+            if (!fighting || !reel) Sound("stop");
 
             // the fish icon: drifts with the run, holds through the tense beat, settles at rest
             float target = fighting ? (s_runDir == 0 ? 0f : s_runDir * 0.8f)

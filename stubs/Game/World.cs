@@ -57,6 +57,8 @@ public static class World
         Make<Minimap>();
         Make<MessageHud>();
         Make<InventoryGui>();
+        // the game's sounds: only the rope creak the fishing fight loops (a clip is just a name here)
+        new AudioClip().name = "rope_creak";
         Player p = SpawnPlayer("Player", Vector3.zero);
         p.SetLocalPlayer();
         p.OnSpawned();
