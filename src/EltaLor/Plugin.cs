@@ -155,7 +155,7 @@ namespace EltaLor
 
         // ---------- weather eye: warnings before the bad stuff ----------
 
-        private static string s_warned = "";
+        private static string s_warned = "", s_windWarned = "";
 
         private static void Weather()
         {
@@ -180,9 +180,9 @@ namespace EltaLor
             {
                 float turn = Mathf.Abs(Mathf.DeltaAngle(a0 * Mathf.Rad2Deg, a1 * Mathf.Rad2Deg));
                 string key = "wind" + (t / 120);
-                if (turn >= 60f && s_warned != key && !s_warned.StartsWith("wind" + (t / 120 - 1), StringComparison.Ordinal))
+                if (turn >= 60f && s_windWarned != key && !s_windWarned.StartsWith("wind" + (t / 120 - 1), StringComparison.Ordinal))
                 {
-                    s_warned = key;
+                    s_windWarned = key;
                     Vector3 dir = new Vector3(Mathf.Sin(a1), 0f, Mathf.Cos(a1));
                     Api.Message("Weather eye: the wind will turn soon - it will blow toward the " + Compass(dir) + ".");
                 }

@@ -307,10 +307,10 @@ namespace VargheimMysticCrafting {
           if (perfectPrefab == null || simplePrefab == null) return;
           string gem = simplePrefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
           // One simple gem is removed before a perfect one is added, so the total count stays the
-          // same.
+          // same; with no room for the perfect gem the simple one goes back.
           if (inv.CountItems(gem) <= 0) return;
           inv.RemoveItem(gem, 1);
-          inv.AddItem(perfectPrefab, 1);
+          if (!inv.AddItem(perfectPrefab, 1)) { inv.AddItem(simplePrefab, 1); return; }
           Api.Message("Master cutter: a perfect gem!");
         } catch (Exception e) { Api.Oops("VargheimMysticCrafting/MysticCrafting.cs", e); }
       }
