@@ -347,6 +347,9 @@ namespace WeldaVex
             }
             else
             {
+                // This stops only the looping creak, whenever the player is not pulling on red, so
+                // it never plays on into a rest. The "stop" sound leaves one-shots playing.
+                Sound("stop");
                 // letting go heals a scrape or two while you wait - if you wait
                 s_fray = Mathf.Max(0f, s_fray - dt * 0.5f);
                 // With the default 6 s, a player at the steady level heals a crack every 3 s.
@@ -355,9 +358,6 @@ namespace WeldaVex
                 if (s_cracks > 0 && heal > 0f && Time.time - s_cleanSince >= heal)
                 { s_cracks--; s_cleanSince = Time.time; s_flash = -0.6f; Sound("heal"); }
             }
-            // This stops only the looping creak, whenever the player is not pulling on red, so it
-            // never plays on into a rest. The "stop" sound leaves one-shots playing.
-            if (!fighting || !reel) Sound("stop");
 
             // the fish icon: drifts with the run, holds through the tense beat, settles at rest
             float target = fighting ? (s_runDir == 0 ? 0f : s_runDir * 0.8f)
