@@ -176,6 +176,29 @@ namespace Tests
             finally { UnityEngine.Object.Destroy(st.gameObject); }
         });
 
+        // Putting raw food on takes no dish off, so food picked up after it is not the cook's.
+        [Fact]
+        public void RawFoodPutOnAStationTagsAndDoublesNoDishPickedUpAfter() => Run(90, () =>
+        {
+            CookingStation st = World.Spawn("piece_cookingstation", Far).GetComponent<CookingStation>();
+            ItemDrop.ItemData other = ObjectDB.instance.GetItemPrefab("CookedMeat").GetComponent<ItemDrop>().m_itemData.Clone();
+            other.m_dropPrefab = ObjectDB.instance.GetItemPrefab("CookedMeat");
+            ItemDrop lying = ItemDrop.DropItem(other, 1, Far, Quaternion.identity);
+            try
+            {
+                Host.Give("RawMeat", 1);
+                Assert.True(st.Interact(P, false, false));
+                Assert.True(P.Pickup(lying.gameObject));
+                Assert.Equal(1, Inv.CountItems(Meat));
+                Assert.Null(Tag(Inv.GetItem(Meat)));
+            }
+            finally
+            {
+                UnityEngine.Object.Destroy(st.gameObject);
+                UnityEngine.Object.Destroy(lying.gameObject);
+            }
+        });
+
         [Fact]
         public void FeastGivesNoSecondDishForAFailedCraftOrAFullInventory() => Run(90, () =>
         {

@@ -96,7 +96,7 @@ namespace ZalteNor
         [HarmonyPatch]
         static class Patches
         {
-            // Station dishes: when the local player interacts with a cooking station, the foods
+            // Station dishes: when the local player takes a dish off a cooking station, the foods
             // it can produce are noted with the cook's tag for a short window. The next matching
             // food added to an inventory gets the tag, and with Feast a second one is given.
             const float StationWindow = 5f;
@@ -116,9 +116,11 @@ namespace ZalteNor
                 try
                 {
                     Player p = user as Player;
-                    // Hold interactions and other players are ignored, so only the local player's
-                    // own single take arms the window.
-                    if (hold || p == null || p != Player.m_localPlayer || __instance == null || __instance.m_conversion == null) return;
+                    // Hold interactions, other players and an interaction with no cooked dish to
+                    // take (one that puts raw food on) are ignored, so only the local player's own
+                    // single take arms the window.
+                    if (hold || p == null || p != Player.m_localPlayer || __instance == null || __instance.m_conversion == null
+                        || !Traverse.Create(__instance).Method("HaveDoneItem").GetValue<bool>()) return;
                     HashSet<string> foods = new HashSet<string>(StringComparer.Ordinal);
                     foreach (CookingStation.ItemConversion c in __instance.m_conversion)
                         if (c != null && c.m_to != null && IsFood(c.m_to.m_itemData.m_shared)) foods.Add(c.m_to.m_itemData.m_shared.m_name);

@@ -41,6 +41,9 @@ public partial class CookingStation : MonoBehaviour
         m_slots = new List<KeyValuePair<ItemConversion, double>>();
     }
 
+    // A slot whose food has cooked, for the next Interact to take off.
+    private bool HaveDoneItem() => m_slots.Exists(s => World.Now() - s.Value >= s.Key.m_cookTime);
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
