@@ -434,7 +434,7 @@ namespace EltaLor
                 {
                     Player p = Player.m_localPlayer;
                     if (p == null || Traverse.Create(__instance).Field("m_character").GetValue<Character>() != p
-                        || !Api.HasPerk("Exploration", Plugin.TrailLevel.Value)) return;
+                        || !Api.HasPerk(Prof, Plugin.TrailLevel.Value)) return;
                     if (p.GetCurrentBiome() == Heightmap.Biome.Swamp || WorldGenerator.InForest(p.transform.position))
                         drain *= 1f - Plugin.TrailStamina.Value;
                 }

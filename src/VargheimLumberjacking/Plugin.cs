@@ -8,7 +8,7 @@ using VargheimProfessions;
 
 namespace VargheimLumberjacking
 {
-    [BepInPlugin(Guid, "VargheimLumberjacking", "1.1.0")]
+    [BepInPlugin(Guid, "VargheimLumberjacking", Version)]
     [BepInDependency("fentetor.vargheim.professions", "0.4.0")]
     public class Plugin : BaseUnityPlugin
     {
