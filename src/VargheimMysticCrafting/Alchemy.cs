@@ -102,9 +102,6 @@ namespace VargheimMysticCrafting
 
             foreach (var brew in Brews)
             {
-                // A local copy is taken so the setup callback captures this brew, not the loop
-                // variable.
-                var bb = brew;
                 Content.AddItem(brew.Base, brew.Prefab, brew.Name,
                     brew.Flavor + (brew.Kit
                         ? "\nHeals " + Mathf.RoundToInt(brew.Heal * KitHealScale.Value) + " over " + brew.Seconds + " s. Anyone can use it."
@@ -121,13 +118,13 @@ namespace VargheimMysticCrafting
                         // status effect carries the brew's own flask icon
                         // (shown on the HUD while the timer runs).
                         s.m_teleportable = true;
-                        if (bb.Effect != null && s.m_icons != null && s.m_icons.Length > 0)
+                        if (brew.Effect != null && s.m_icons != null && s.m_icons.Length > 0)
                         {
-                            bb.Effect.m_icon = s.m_icons[0];
+                            brew.Effect.m_icon = s.m_icons[0];
                             // The first kit and first potion with an icon give theirs to the
                             // shared cooldown; later brews do not overwrite it.
-                            if (bb.Kit && s_kitCd.m_icon == null) s_kitCd.m_icon = s.m_icons[0];
-                            if (!bb.Kit && s_potionCd.m_icon == null) s_potionCd.m_icon = s.m_icons[0];
+                            if (brew.Kit && s_kitCd.m_icon == null) s_kitCd.m_icon = s.m_icons[0];
+                            if (!brew.Kit && s_potionCd.m_icon == null) s_potionCd.m_icon = s.m_icons[0];
                         }
                     });
                 // Every recipe needs one of another profession's own materials.
