@@ -187,11 +187,11 @@ namespace AltaRio
                 // and its own earlier list: they leave the vanilla hammer while
                 // they show under the new one (Exclusive, default), and are
                 // restored if the setting goes off.
-                var catVanilla = new List<GameObject>(vanilla.m_pieces);
+                var candidates = new List<GameObject>(vanilla.m_pieces);
                 foreach (var p in s_table.m_pieces)
-                    if (p != null && !catVanilla.Contains(p)) catVanilla.Add(p);
+                    if (p != null && !candidates.Contains(p)) candidates.Add(p);
                 s_table.m_pieces.Clear();
-                foreach (var p in catVanilla)
+                foreach (var p in candidates)
                 {
                     if (p == null || p.GetComponent<Ship>() != null) continue;
                     // A hidden-station match overrides a HammerParts match.
@@ -205,7 +205,7 @@ namespace AltaRio
                 }
             }
 
-            int repl = 0;
+            int moved = 0;
             var hammerItem = Item(db, HammerPrefab);
             // Added only once per ObjectDB, looked up by name. Changing HammerRecipe later does
             // not alter a recipe that already exists.
@@ -235,7 +235,7 @@ namespace AltaRio
                 smithStation = g != null ? g.GetComponent<CraftingStation>() : null;
                 if (smithStation != null) break;
             }
-            int sm = 0;
+            int smithCount = 0;
             var benchStations = new HashSet<string>((BenchStations.Value ?? "").Split(',')
                 .Select(s => s.Trim()).Where(s => s.Length > 0), StringComparer.Ordinal);
             foreach (var rec in db.m_recipes)
@@ -254,14 +254,14 @@ namespace AltaRio
                     }
                     // Counts Weaponsmith items already at the station too, so reruns report the
                     // same total.
-                    if (smithStation != null) sm++;
+                    if (smithStation != null) smithCount++;
                     continue;
                 }
                 // Recipes already at the bench, except the hammer itself, count as moved. The
                 // summary then stays the same across reruns.
                 if (rec.m_craftingStation == station)
                 {
-                    if (rec.m_item != hammerItem?.GetComponent<ItemDrop>()) repl++;
+                    if (rec.m_item != hammerItem?.GetComponent<ItemDrop>()) moved++;
                     continue;
                 }
                 // A recipe moves if its item is named in BenchRecipes, or if its current station
@@ -271,15 +271,15 @@ namespace AltaRio
                 {
                     rec.m_craftingStation = station;
                     rec.m_minStationLevel = 1;
-                    repl++;
+                    moved++;
                 }
             }
             if (!s_loggedOk)
             {
                 Plugin.Log("Shipwright: bench " + bench.name + " is the '" + StationName + "' station (Sailing "
                     + BenchLevel.Value + "); hammer shows " + shown
-                    + " parts" + (Exclusive.Value ? " (removed from the vanilla Hammer)" : "") + "; " + repl
-                    + " recipe(s) moved to the bench; " + sm + " Weaponsmith boat item(s) at "
+                    + " parts" + (Exclusive.Value ? " (removed from the vanilla Hammer)" : "") + "; " + moved
+                    + " recipe(s) moved to the bench; " + smithCount + " Weaponsmith boat item(s) at "
                     + (smithStation != null ? smithStation.gameObject.name : "(no station found, left where they were)") + "; " + hidden
                     + " station(s) taken out of the build menu.");
                 s_loggedOk = true;

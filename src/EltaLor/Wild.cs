@@ -197,18 +197,18 @@ namespace EltaLor
             List<Pickable> remove = null;
             foreach (var kv in s_eyePins)
             {
-                var p2 = kv.Key;
-                bool keep = active && p2 != null && !s_pickedRef(p2) &&
-                            Vector3.Distance(p2.transform.position, p.transform.position) <= EyeRange.Value * 1.5f;
+                var pk = kv.Key;
+                bool keep = active && pk != null && !s_pickedRef(pk) &&
+                            Vector3.Distance(pk.transform.position, p.transform.position) <= EyeRange.Value * 1.5f;
                 // Removal is collected first because the dictionary cannot change while it is
                 // being enumerated.
-                if (!keep) (remove ?? (remove = new List<Pickable>())).Add(p2);
+                if (!keep) (remove ?? (remove = new List<Pickable>())).Add(pk);
             }
             if (remove != null)
-                foreach (var p2 in remove)
+                foreach (var pk in remove)
                 {
-                    if (s_eyePins.TryGetValue(p2, out var pin) && pin != null) Minimap.instance.RemovePin(pin);
-                    s_eyePins.Remove(p2);
+                    if (s_eyePins.TryGetValue(pk, out var pin) && pin != null) Minimap.instance.RemovePin(pin);
+                    s_eyePins.Remove(pk);
                 }
             if (!active) return;
             foreach (var pk in UnityEngine.Object.FindObjectsOfType<Pickable>())

@@ -148,7 +148,7 @@ namespace PelvoTro
         // Trail rider: while the local player rides a mount, it runs and stamina faster.
         private static readonly Dictionary<Sadle, Orig> s_boosted = new Dictionary<Sadle, Orig>();
         private sealed class Orig { public float Run, Speed, Swim, Stamina, Regen; }
-        private sealed class Saved { public float A, B; }
+        private sealed class Saved { public float Duration, Chance; }
         private static readonly AccessTools.FieldRef<Character, HitData> s_lastHit = SafePatch.FieldRef<Character, HitData>("m_lastHit", m => Debug.LogWarning("PelvoTro: " + m));
 
         private void Update()
@@ -338,7 +338,7 @@ namespace PelvoTro
                     {
                         // Originals are kept in __state and only restored when this is non-null,
                         // so fields are changed only for the span of one Procreate call.
-                        __state = new Saved { A = __instance.m_pregnancyDuration, B = __instance.m_pregnancyChance };
+                        __state = new Saved { Duration = __instance.m_pregnancyDuration, Chance = __instance.m_pregnancyChance };
                         // A speedup above 1 makes this factor negative; the original is restored
                         // in ProcPost either way.
                         __instance.m_pregnancyDuration *= 1f - BreedFaster.Value;
@@ -362,7 +362,7 @@ namespace PelvoTro
                 s_cur = null;
                 // Runs as a finalizer so the prefab values come back even when Procreate throws;
                 // without it the speedup would compound every call.
-                if (__state != null) { __instance.m_pregnancyDuration = __state.A; __instance.m_pregnancyChance = __state.B; }
+                if (__state != null) { __instance.m_pregnancyDuration = __state.Duration; __instance.m_pregnancyChance = __state.Chance; }
             }
 
             [HarmonyPatch(typeof(Character), "SetLevel"), HarmonyPrefix]

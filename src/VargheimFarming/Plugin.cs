@@ -395,13 +395,13 @@ namespace VargheimFarming
             {
                 try
                 {
-                    var a = Zdo(__instance);
-                    var b = __result != null ? Zdo(__result.transform) : null;
+                    var sapling = Zdo(__instance);
+                    var crop = __result != null ? Zdo(__result.transform) : null;
                     // The hardy flag is copied from the sapling to the grown crop, because Grow
                     // swaps in a new object with its own ZDO.
-                    if (a != null && b != null && a.GetBool("vp_hardy"))
+                    if (sapling != null && crop != null && sapling.GetBool("vp_hardy"))
                     {
-                        b.Set("vp_hardy", true);
+                        crop.Set("vp_hardy", true);
                     }
                 }
                 catch (Exception e) { Api.Oops("VargheimFarming/Farming.cs", e); }

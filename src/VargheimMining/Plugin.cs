@@ -188,18 +188,18 @@ namespace VargheimMining
             foreach (Collider col in Physics.OverlapSphere(me, r, -1, QueryTriggerInteraction.Collide))
             {
                 if (col == null) continue;
-                MineRock5 nr = col.GetComponentInParent<MineRock5>();
-                if (nr != null)
+                MineRock5 deposit = col.GetComponentInParent<MineRock5>();
+                if (deposit != null)
                 {
                     // One deposit has many colliders. The handled set makes sure each deposit is
                     // checked and lit at most once per pass.
-                    if (handled.Add(nr.GetInstanceID())) Glow(nr, HasOre(nr.m_dropItems), me, r, seen);
+                    if (handled.Add(deposit.GetInstanceID())) Glow(deposit, HasOre(deposit.m_dropItems), me, r, seen);
                     continue;
                 }
-                MineRock r1 = col.GetComponentInParent<MineRock>();
-                if (r1 != null)
+                MineRock rock = col.GetComponentInParent<MineRock>();
+                if (rock != null)
                 {
-                    if (handled.Add(r1.GetInstanceID())) Glow(r1, HasOre(r1.m_dropItems), me, r, seen);
+                    if (handled.Add(rock.GetInstanceID())) Glow(rock, HasOre(rock.m_dropItems), me, r, seen);
                     continue;
                 }
                 // other destructible rocks aren't MineRocks; their drops come from DropOnDestroyed

@@ -238,21 +238,21 @@ namespace VargheimWeaponsmithing
                 if (__state == null || player == null) return;
                 try
                 {
-                    bool bal = Api.HasPerk(Prof, BalanceLevel.Value), mas = Api.HasPerk(Prof, MasterLevel.Value), que = Api.HasPerk(Prof, QuenchLevel.Value);
+                    bool balanced = Api.HasPerk(Prof, BalanceLevel.Value), masterwork = Api.HasPerk(Prof, MasterLevel.Value), quench = Api.HasPerk(Prof, QuenchLevel.Value);
                     // Without any of the three perks there is nothing to tag, so the inventory
                     // scan is skipped.
-                    if (!bal && !mas && !que) return;
+                    if (!balanced && !masterwork && !quench) return;
                     foreach (var item in player.GetInventory().GetAllItems())
                     {
                         // Only items that were not in the inventory before the craft and share the
                         // crafted name get marked, so weapons already carried are never re-tagged.
                         if (item == null || __state.Before.Contains(item) || item.m_shared.m_name != __state.Name) continue;
-                        if (bal) item.m_customData["vp_balanced"] = "1";
+                        if (balanced) item.m_customData["vp_balanced"] = "1";
                         // Max durability is read after the quench tag is set, so the new weapon
                         // starts at the raised maximum; with a bonus of 0.25 a base of 200 becomes
                         // 250.
-                        if (que) { item.m_customData["vp_quench"] = "1"; item.m_durability = item.GetMaxDurability(); }
-                        if (mas) item.m_customData["vp_masterwork"] = player.GetPlayerName();
+                        if (quench) { item.m_customData["vp_quench"] = "1"; item.m_durability = item.GetMaxDurability(); }
+                        if (masterwork) item.m_customData["vp_masterwork"] = player.GetPlayerName();
                     }
                 }
                 catch (Exception e) { Api.Oops("VargheimWeaponsmithing/Weaponsmithing.cs", e); }

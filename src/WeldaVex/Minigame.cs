@@ -730,10 +730,10 @@ namespace WeldaVex
             float blink = 0.5f + 0.5f * Mathf.Sin(Time.time * 7f);
 
             bool run = s_phase == Phase.Run, tense = !run && s_phase == Phase.Tense;
-            float maxLine = Traverse.Create(s_float).Field("m_lineLength").GetValue<float>();
+            float lineLength = Traverse.Create(s_float).Field("m_lineLength").GetValue<float>();
             // Progress is 0 at the hook and 1 when the line is gone. For example, 30 m at the
             // start and 12 m now gives 0.6.
-            float progress = 1f - Mathf.Clamp01(maxLine / s_startLine);
+            float progress = 1f - Mathf.Clamp01(lineLength / s_startLine);
             // Exponential smoothing at rate 8 per second keeps the bar's easing the same at any
             // frame rate.
             s_lineShown = Mathf.Lerp(s_lineShown, progress, 1f - Mathf.Exp(-8f * dt));
@@ -843,7 +843,7 @@ namespace WeldaVex
             Bar(catchBar, new Color(1f, 1f, 1f, 0.08f), 3f);
             Bar(new Rect(catchBar.x, catchBar.y, catchBar.width * s_lineShown, catchBar.height), run ? new Color(0.40f, 0.52f, 0.68f) : new Color(0.52f, 0.74f, 0.95f), 3f);
             // The distance text turns dark once the fill under it passes 85%.
-            GUI.Label(new Rect(catchBar.x, catchBar.y, catchBar.width - 5f * px, catchBar.height), Mathf.RoundToInt(maxLine) + " m", Style(9f * px, TextAnchor.MiddleRight, s_lineShown > 0.85f ? new Color(0f, 0f, 0f, 0.75f) : valueCol));
+            GUI.Label(new Rect(catchBar.x, catchBar.y, catchBar.width - 5f * px, catchBar.height), Mathf.RoundToInt(lineLength) + " m", Style(9f * px, TextAnchor.MiddleRight, s_lineShown > 0.85f ? new Color(0f, 0f, 0f, 0.75f) : valueCol));
 
             // STAMINA, in beside the rest instead of hanging off the panel's edge.
             float sRowY = cRowY + 17f * px;

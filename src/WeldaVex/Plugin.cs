@@ -120,13 +120,13 @@ public class Plugin : BaseUnityPlugin
         foreach (string part in (text ?? "").Split(','))
         {
             int colon = part.IndexOf(':');
-            float level_, value;
+            float pointLevel, value;
             // An entry counts only when it has a level before the colon and both sides parse with
             // the invariant culture. Anything else is skipped silently, so a typo drops one point
             // rather than the whole curve.
-            if (colon > 0 && float.TryParse(part.Substring(0, colon).Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out level_) && float.TryParse(part.Substring(colon + 1).Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out value))
+            if (colon > 0 && float.TryParse(part.Substring(0, colon).Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out pointLevel) && float.TryParse(part.Substring(colon + 1).Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out value))
             {
-                points.Add(new KeyValuePair<float, float>(level_, value));
+                points.Add(new KeyValuePair<float, float>(pointLevel, value));
             }
         }
         // An empty, null or wholly unparsable curve returns the caller's fallback.
@@ -326,11 +326,11 @@ public class Plugin : BaseUnityPlugin
         {
             try
             {
-                ItemDrop go = Plugin.ItemOf(__instance);
-                if (character == null || character != Player.m_localPlayer || go == null || go.m_itemData == null) return;
+                ItemDrop drop = Plugin.ItemOf(__instance);
+                if (character == null || character != Player.m_localPlayer || drop == null || drop.m_itemData == null) return;
                 float now = Time.time;
                 Prune(now);
-                GameObject itemGo = go.gameObject;
+                GameObject itemGo = drop.gameObject;
                 string key = KeyOf(itemGo);
                 Pending p;
                 // A later pickup of an already staged catch only follows the new object and item.
@@ -341,11 +341,11 @@ public class Plugin : BaseUnityPlugin
                     // Already graded: only follow the object, the grading happens once
                     p.GoId = itemGo.GetInstanceID();
                     p.LastTry = now;
-                    p.Item = go.m_itemData;
+                    p.Item = drop.m_itemData;
                     return;
                 }
                 // First pickup: stage, or don't
-                ItemDrop.ItemData item = go.m_itemData;
+                ItemDrop.ItemData item = drop.m_itemData;
                 Player player = character as Player;
                 // Nothing is staged when the inventory cannot take the fish. The perfect flag is
                 // then not consumed, and no stars are changed for a fish that will not land.
